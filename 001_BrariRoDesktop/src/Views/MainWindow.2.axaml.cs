@@ -1,0 +1,41 @@
+namespace BrariRo.Desktop.Views;
+
+using System;
+using Avalonia.Controls;
+using Avalonia.Data;
+using BrariRo.Desktop.Converters;
+
+public partial class MainWindow : Window
+{
+    private static class XamlBuilders
+    {
+        public static object BuildBoolToColorConverter(IServiceProvider serviceProvider)
+        {
+            return new BoolToColorConverter();
+        }
+
+        public static object BuildBoolToThemeIconConverter(IServiceProvider serviceProvider)
+        {
+            return new BoolToThemeIconConverter();
+        }
+
+        public static object BuildElevatedTextConverter(IServiceProvider serviceProvider)
+        {
+            return new ElevatedTextConverter();
+        }
+
+        public static object BuildMenuItemWithBindings(IServiceProvider serviceProvider)
+        {
+            var menuItem = new MenuItem();
+            // Both bindings are attached between BeginInit and EndInit, so the item completes
+            // initialization with them in place.
+            menuItem.BeginInit();
+            // Relative paths resolve against the item's DataContext, so each entry takes its
+            // caption and action from its own data object.
+            menuItem.Bind(MenuItem.HeaderProperty, new Binding("Header"));
+            menuItem.Bind(MenuItem.CommandProperty, new Binding("Command"));
+            menuItem.EndInit();
+            return menuItem;
+        }
+    }
+}

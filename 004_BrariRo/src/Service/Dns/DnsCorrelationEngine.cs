@@ -1,0 +1,220 @@
+using System.Collections.Concurrent;
+using BrariRo.Grpc;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace BrariRo.Service.Dns;
+
+/// <summary>
+/// Ties resolver lookups to processes: lookups from a known process are recorded at once, and
+/// resolver-side lookups wait up to 10 s for a socket to one of their answer addresses.
+/// </summary>
+public sealed class DnsCorrelationEngine : BackgroundService
+{
+    private readonly ILogger<DnsCorrelationEngine> _logger;
+    private readonly DnsHeuristics _heuristics;
+    private readonly DnsRingBuffer _ringBuffer;
+    private readonly ConcurrentDictionary<string, PendingResolution> _pendingByIp = new(StringComparer.OrdinalIgnoreCase);
+
+    private sealed class PendingResolution
+    {
+        public long TimestampMs { get; set; }
+        public string QueryName { get; set; } = "";
+        public uint QueryType { get; set; }
+        public bool IsNxdomain { get; set; }
+        public double Entropy { get; set; }
+        public List<DnsFlagProto> Flags { get; set; } = [];
+        public string Reason { get; set; } = "";
+        public List<string> AnswerIps { get; set; } = [];
+    }
+
+    public DnsCorrelationEngine(
+        ILogger<DnsCorrelationEngine> logger,
+        DnsHeuristics heuristics,
+        DnsRingBuffer ringBuffer)
+    {
+        _logger = logger;
+        _heuristics = heuristics;
+        _ringBuffer = ringBuffer;
+    }
+
+    public void IngestDnsResolution(
+        string queryName,
+        uint queryType,
+        bool isNxdomain,
+        int directPid,
+        string directProcessName,
+        IEnumerable<string> answerIps)
+    {
+        long timestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var answerIpsList = answerIps?.ToList() ?? [];
+
+        // Direct PID correlation (from DnsQueryWatcher provider context)
+        if (directPid > 4 && !string.IsNullOrWhiteSpace(directProcessName) &&
+            !directProcessName.Equals("svchost.exe", StringComparison.OrdinalIgnoreCase) &&
+            !directProcessName.Equals("svchost", StringComparison.OrdinalIgnoreCase))
+        {
+            var (flags, reason, entropy) = _heuristics.EvaluateQuery(queryName, queryType, isNxdomain, directProcessName);
+
+            var query = new DnsQueryProto
+            {
+                TimestampUtcMs = timestampMs,
+                QueryName = queryName,
+                QueryType = queryType,
+                Nxdomain = isNxdomain,
+                Entropy = entropy,
+                FlagReason = reason,
+                PidCorrelated = true,
+                ProcessName = directProcessName,
+                Pid = directPid
+            };
+            query.Flags.AddRange(flags);
+            query.AnswerIps.AddRange(answerIpsList);
+
+            _ringBuffer.RecordQuery(query);
+            return;
+        }
+
+        // Otherwise, it came from DNS Client Events (provider svchost) -> buffer as pending, awaiting socket correlation
+        var (pendFlags, pendReason, pendEntropy) = _heuristics.EvaluateQuery(queryName, queryType, isNxdomain, "System Resolver");
+
+        var pending = new PendingResolution
+        {
+            TimestampMs = timestampMs,
+            QueryName = queryName,
+            QueryType = queryType,
+            IsNxdomain = isNxdomain,
+            Entropy = pendEntropy,
+            Flags = pendFlags,
+            Reason = pendReason,
+            AnswerIps = answerIpsList
+        };
+
+        // With no answer address, no socket can ever match, so the lookup is recorded at once as
+        // uncorrelated.
+        if (answerIpsList.Count == 0 || isNxdomain)
+        {
+            // No answers or NXDOMAIN, archive immediately with null PID
+            var query = new DnsQueryProto
+            {
+                TimestampUtcMs = timestampMs,
+                QueryName = queryName,
+                QueryType = queryType,
+                Nxdomain = isNxdomain,
+                Entropy = pendEntropy,
+                FlagReason = pendReason,
+                PidCorrelated = false,
+                ProcessName = "System Resolver",
+                Pid = 0
+            };
+            query.Flags.AddRange(pendFlags);
+            _ringBuffer.RecordQuery(query);
+            return;
+        }
+
+        // Key by IP answer
+        foreach (var ip in answerIpsList)
+        {
+            // Every answer address points to the same pending object, and a later lookup resolving
+            // to the same address replaces the earlier one.
+            _pendingByIp[ip] = pending;
+        }
+    }
+
+    public void OnSocketConnectionObserved(string processName, uint pid, string remoteIp)
+    {
+        if (string.IsNullOrWhiteSpace(remoteIp) || pid <= 4) return;
+
+        // Removal is per address only, so the other addresses of the same lookup stay pending and
+        // may later be archived as uncorrelated too, recording the lookup twice.
+        if (_pendingByIp.TryRemove(remoteIp, out var pending))
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            // A match older than 10 s is dropped without being recorded; the expiry sweep will
+            // never see it because it is already removed.
+            if (now - pending.TimestampMs <= 10000)
+            {
+                var query = new DnsQueryProto
+                {
+                    TimestampUtcMs = pending.TimestampMs,
+                    QueryName = pending.QueryName,
+                    QueryType = pending.QueryType,
+                    Nxdomain = pending.IsNxdomain,
+                    Entropy = pending.Entropy,
+                    FlagReason = pending.Reason,
+                    PidCorrelated = true,
+                    ProcessName = processName,
+                    Pid = (int)pid
+                };
+                query.Flags.AddRange(pending.Flags);
+                query.AnswerIps.AddRange(pending.AnswerIps);
+
+                _ringBuffer.RecordQuery(query);
+            }
+        }
+    }
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            try
+            {
+                FlushExpiredPendingResolutions();
+                // Sweeping every 2 s means a pending lookup can wait up to about 12 s before it is
+                // archived.
+                await Task.Delay(2000, stoppingToken);
+            }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Error in DnsCorrelationEngine expiration sweep");
+            }
+        }
+    }
+
+    private void FlushExpiredPendingResolutions()
+    {
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var expiredKeys = new List<string>();
+
+        foreach (var kvp in _pendingByIp)
+        {
+            if (now - kvp.Value.TimestampMs > 10000)
+            {
+                expiredKeys.Add(kvp.Key);
+            }
+        }
+
+        // The set removes duplicate pending entries shared by several expired addresses, so each
+        // lookup is archived once per sweep.
+        var toArchive = new HashSet<PendingResolution>();
+        foreach (var key in expiredKeys)
+        {
+            if (_pendingByIp.TryRemove(key, out var expired))
+            {
+                toArchive.Add(expired);
+            }
+        }
+
+        foreach (var p in toArchive)
+        {
+            var query = new DnsQueryProto
+            {
+                TimestampUtcMs = p.TimestampMs,
+                QueryName = p.QueryName,
+                QueryType = p.QueryType,
+                Nxdomain = p.IsNxdomain,
+                Entropy = p.Entropy,
+                FlagReason = p.Reason,
+                PidCorrelated = false,
+                ProcessName = "System Resolver",
+                Pid = 0
+            };
+            query.Flags.AddRange(p.Flags);
+            query.AnswerIps.AddRange(p.AnswerIps);
+
+            _ringBuffer.RecordQuery(query);
+        }
+    }
+}

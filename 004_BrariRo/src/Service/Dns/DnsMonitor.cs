@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace BrariRo.Service.Dns
+{
+    /// <summary>
+    /// Background listener for DNS resolutions reported by the Microsoft-Windows-DNS-Client provider.
+    /// Resolves the owning process of each query and forwards it to the correlation engine.
+    /// </summary>
+    public sealed class DnsMonitor : BackgroundService
+    {
+        /// <summary>
+        /// The constructor fills every field, so the service can assume none of them is null.
+        /// </summary>
+        private readonly ILogger<DnsMonitor> _logger;
+        private readonly DnsCorrelationEngine _correlationEngine;
+        private readonly BrariRo.Service.Services.ServiceLicenseManager _licenseManager;
+
+        // Microsoft-Windows-DNS-Client provider GUID: {1C950233-BE22-4F12-AC5B-E1E6D010B1DD}
+        private static readonly Guid DnsClientProviderGuid = new Guid(
+            "1C950233-BE22-4F12-AC5B-E1E6D010B1DD"
+        );
+        private readonly BrariRo.Service.Services.ProcessResolver _processResolver;
+
+        public DnsMonitor(
+            ILogger<DnsMonitor> logger,
+            DnsCorrelationEngine correlationEngine,
+            BrariRo.Service.Services.ServiceLicenseManager licenseManager,
+            BrariRo.Service.Services.ProcessResolver processResolver
+        )
+        {
+            _logger = logger;
+            _correlationEngine = correlationEngine;
+            _licenseManager = licenseManager;
+            _processResolver = processResolver;
+        }
+
+        /// <summary>
+        /// This loop only waits until shutdown. Resolutions come in through HandleDnsResolution,
+        /// not from this loop.
+        /// </summary>
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        {
+            _logger.LogInformation(
+                "DnsMonitor initializing (Microsoft-Windows-DNS-Client ETW listener)..."
+            );
+
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                try
+                {
+                    // Cancelling the token makes Delay throw OperationCanceledException, which
+                    // ends the loop below.
+                    await Task.Delay(10000, stoppingToken); // Heartbeat every 10s
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "Error in DnsMonitor heartbeat");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Feeds one resolved query to the correlation engine, filling in the owning process name
+        /// when possible.
+        /// </summary>
+        public void HandleDnsResolution(
+            string queryName,
+            uint queryType,
+            bool isNxdomain,
+            int eventPid,
+            System.Collections.Generic.IEnumerable<string> answerIps
+        )
+        {
+            string? resolvedName = null;
+            // A zero or negative PID cannot be looked up, so the process name stays null and the
+            // query is still ingested.
+            if (eventPid > 0)
+            {
+                try
+                {
+                    var procName = _processResolver.Resolve((uint)eventPid).Item1;
+                    resolvedName = procName;
+                }
+                catch { }
+            }
+
+            _correlationEngine.IngestDnsResolution(
+                queryName,
+                queryType,
+                isNxdomain,
+                eventPid,
+                resolvedName,
+                answerIps
+            );
+        }
+    }
+}
