@@ -114,6 +114,52 @@ namespace BrariRo.Service.Interop
         public uint RemotePort;
     }
 
+    internal enum TcpTableClass
+    {
+        TCP_TABLE_BASIC_LISTENER,
+        TCP_TABLE_BASIC_CONNECTIONS,
+        TCP_TABLE_BASIC_ALL,
+        TCP_TABLE_OWNER_PID_LISTENER,
+        TCP_TABLE_OWNER_PID_CONNECTIONS,
+        TCP_TABLE_OWNER_PID_ALL,
+        TCP_TABLE_OWNER_MODULE_LISTENER,
+        TCP_TABLE_OWNER_MODULE_CONNECTIONS,
+        TCP_TABLE_OWNER_MODULE_ALL,
+    }
+
+    /// <summary>
+    /// MIB_TCP_STATE by its native numbers; the names are the strings the connection table shows.
+    /// </summary>
+    internal enum TcpState : uint
+    {
+        CLOSED = 1,
+        LISTENING = 2,
+        SYN_SENT = 3,
+        SYN_RECEIVED = 4,
+        ESTABLISHED = 5,
+        FIN_WAIT1 = 6,
+        FIN_WAIT2 = 7,
+        CLOSE_WAIT = 8,
+        CLOSING = 9,
+        LAST_ACK = 10,
+        TIME_WAIT = 11,
+        DELETE_TCB = 12,
+    }
+
+    internal struct MIB_TCP6ROW_OWNER_PID
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        public byte[] LocalAddr;
+        public uint LocalScopeId;
+        public uint LocalPort;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        public byte[] RemoteAddr;
+        public uint RemoteScopeId;
+        public uint RemotePort;
+        public uint State;
+        public uint OwningPid;
+    }
+
     internal enum UdpTableClass
     {
         UDP_TABLE_BASIC,
