@@ -6,7 +6,7 @@ namespace LucidDoc.Probes;
 
 public class AdapterDriverProbe : ISystemProbe
 {
-    public ProbeCategory Category => ProbeCategory.Drivers;
+    public ProbeCategory Category => ProbeCategory.NetworkAdapters;
     public string Name => "Network Adapters & Virtual/VPN Interfaces";
     public string Description => "Audits physical and virtual network interfaces, VPN TAP/TUN drivers, and link states.";
 
@@ -59,7 +59,7 @@ public class AdapterDriverProbe : ISystemProbe
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "Active Physical Adapters",
-                    Severity = ProbeSeverity.Healthy,
+                    Severity = ProbeSeverity.Pass,
                     Description = $"Detected {physicalLinks.Count} active physical network interface(s).",
                     TechnicalDetails = string.Join("\n", physicalLinks)
                 });
@@ -75,14 +75,14 @@ public class AdapterDriverProbe : ISystemProbe
                 });
             }
 
-            // NotPresent is used here so that active VPNs add a note without raising the summary
+            // Info is used here so that active VPNs add a note without raising the summary
             // warning count.
             if (virtualActive.Count > 0)
             {
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "Virtual / VPN Network Adapters Active",
-                    Severity = ProbeSeverity.NotPresent,
+                    Severity = ProbeSeverity.Info,
                     Description = $"Found {virtualActive.Count} active VPN or virtual interface(s).",
                     TechnicalDetails = string.Join("\n", virtualActive) + "\n\nNote: Some VPNs (WireGuard, Tailscale) route traffic outside default NDIS hooks, which may affect per-process socket attribution.",
                     RecommendedFix = "If traffic rates appear missing for certain apps, verify if VPN split-tunneling is active."
@@ -93,7 +93,7 @@ public class AdapterDriverProbe : ISystemProbe
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "Standard Interface Topology",
-                    Severity = ProbeSeverity.Healthy,
+                    Severity = ProbeSeverity.Pass,
                     Description = "No competing virtual TAP/TUN or VPN network adapters detected."
                 });
             }
@@ -105,7 +105,7 @@ public class AdapterDriverProbe : ISystemProbe
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "Default Gateway Configured",
-                    Severity = ProbeSeverity.Healthy,
+                    Severity = ProbeSeverity.Pass,
                     Description = $"Primary default gateway route resolved on {gatewayIfaces.First().Name}."
                 });
             }
@@ -134,8 +134,8 @@ public class AdapterDriverProbe : ISystemProbe
         result.Duration = sw.Elapsed;
         // With no findings the result is Healthy; otherwise it is the highest severity present,
         // relying on the enum being ordered by severity.
-        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Healthy : result.Findings.Max(f => f.Severity);
-        result.Summary = result.OverallSeverity == ProbeSeverity.Healthy
+        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Pass : result.Findings.Max(f => f.Severity);
+        result.Summary = result.OverallSeverity == ProbeSeverity.Pass
             ? "Network interfaces and adapter configurations are healthy."
             : $"Adapter probe identified {result.Findings.Count(f => f.Severity >= ProbeSeverity.Warning)} warning(s).";
 

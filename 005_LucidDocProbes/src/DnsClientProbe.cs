@@ -18,14 +18,14 @@ public class DnsClientProbe : ISystemProbe
         try
         {
             // The Status getter throws if the service does not exist or cannot be queried, which
-            // leads to the NotPresent finding below.
+            // leads to the Info finding below.
             using var dnsService = new ServiceController("Dnscache");
             if (dnsService.Status == ServiceControllerStatus.Running)
             {
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "DNS Client Service Active",
-                    Severity = ProbeSeverity.Healthy,
+                    Severity = ProbeSeverity.Pass,
                     Description = "The Windows DNS Client (Dnscache) service is running normally.",
                     TechnicalDetails = $"Dnscache Status: {dnsService.Status}"
                 });
@@ -47,7 +47,7 @@ public class DnsClientProbe : ISystemProbe
             result.Findings.Add(new DiagnosticFinding
             {
                 Title = "Unable to Query Dnscache Service",
-                Severity = ProbeSeverity.NotPresent,
+                Severity = ProbeSeverity.Info,
                 Description = "Querying Dnscache status encountered an error: " + ex.Message
             });
         }
@@ -80,7 +80,7 @@ public class DnsClientProbe : ISystemProbe
                     result.Findings.Add(new DiagnosticFinding
                     {
                         Title = "DNS Client ETW Provider Available",
-                        Severity = ProbeSeverity.Healthy,
+                        Severity = ProbeSeverity.Pass,
                         Description = "The Microsoft-Windows-DNS-Client provider is registered and available for per-process threat attribution.",
                         TechnicalDetails = "Provider GUID {1C950233-BE22-4F12-AC5B-E1E6D010B1DD} confirmed active."
                     });
@@ -92,7 +92,7 @@ public class DnsClientProbe : ISystemProbe
             result.Findings.Add(new DiagnosticFinding
             {
                 Title = "DNS Provider Check Warning",
-                Severity = ProbeSeverity.NotPresent,
+                Severity = ProbeSeverity.Info,
                 Description = "Failed to query logman providers: " + ex.Message
             });
         }
@@ -100,10 +100,10 @@ public class DnsClientProbe : ISystemProbe
         sw.Stop();
         result.Duration = sw.Elapsed;
         result.Summary = "Audited Dnscache service and Microsoft-Windows-DNS-Client ETW provider.";
-        // Unlike the other probes this maps only Critical and Warning; NotPresent findings leave
-        // the overall result Healthy.
+        // Unlike the other probes this maps only Critical and Warning; Info findings leave
+        // the overall result Pass.
         result.OverallSeverity = result.Findings.Exists(f => f.Severity == ProbeSeverity.Critical) ? ProbeSeverity.Critical :
-                               result.Findings.Exists(f => f.Severity == ProbeSeverity.Warning) ? ProbeSeverity.Warning : ProbeSeverity.Healthy;
+                               result.Findings.Exists(f => f.Severity == ProbeSeverity.Warning) ? ProbeSeverity.Warning : ProbeSeverity.Pass;
 
         return Task.FromResult(result);
     }

@@ -7,7 +7,7 @@ namespace LucidDoc.Probes;
 
 public class EStatsSocketProbe : ISystemProbe
 {
-    public ProbeCategory Category => ProbeCategory.Network;
+    public ProbeCategory Category => ProbeCategory.EStatsSockets;
     public string Name => "TCP Extended Statistics (EStats) & Socket Subsystem";
     public string Description => "Tests dynamic TCP_ESTATS_DATA_ROD buffer sizing and per-socket kernel telemetry.";
 
@@ -120,7 +120,7 @@ public class EStatsSocketProbe : ISystemProbe
             result.Findings.Add(new DiagnosticFinding
             {
                 Title = "Loopback Socket Allocation",
-                Severity = ProbeSeverity.Healthy,
+                Severity = ProbeSeverity.Pass,
                 Description = $"Successfully bound and established local test connection on loopback port {port}."
             });
 
@@ -190,7 +190,7 @@ public class EStatsSocketProbe : ISystemProbe
                                     result.Findings.Add(new DiagnosticFinding
                                     {
                                         Title = "EStats Collection Activation",
-                                        Severity = ProbeSeverity.Healthy,
+                                        Severity = ProbeSeverity.Pass,
                                         Description = "SetPerTcpConnectionEStats successfully enabled byte tracking on socket."
                                     });
 
@@ -232,7 +232,7 @@ public class EStatsSocketProbe : ISystemProbe
                                         result.Findings.Add(new DiagnosticFinding
                                         {
                                             Title = $"EStats Buffer Sized ({matchedRodSize} Bytes)",
-                                            Severity = ProbeSeverity.Healthy,
+                                            Severity = ProbeSeverity.Pass,
                                             Description = $"OS kernel accepted {matchedRodSize}-byte TCP_ESTATS_DATA_ROD buffer. Kernel telemetry is 100% compatible.",
                                             TechnicalDetails = $"Matched candidate: {matchedRodSize} bytes (tested {string.Join(", ", RodCandidates)})."
                                         });
@@ -261,7 +261,7 @@ public class EStatsSocketProbe : ISystemProbe
                                         result.Findings.Add(new DiagnosticFinding
                                         {
                                             Title = "EStats Verified (SYSTEM Service Active)",
-                                            Severity = ProbeSeverity.Healthy,
+                                            Severity = ProbeSeverity.Pass,
                                             Description = "SetPerTcpConnectionEStats requires SYSTEM privileges. Verified working via BrariRo.Service estats-diag log.",
                                             TechnicalDetails = "Direct user-mode probe returned ERROR_ACCESS_DENIED (5) as expected for non-elevated processes, while background SYSTEM service has full access."
                                         });
@@ -271,7 +271,7 @@ public class EStatsSocketProbe : ISystemProbe
                                         result.Findings.Add(new DiagnosticFinding
                                         {
                                             Title = "EStats Requires Elevation",
-                                            Severity = ProbeSeverity.NotPresent,
+                                            Severity = ProbeSeverity.Info,
                                             Description = "SetPerTcpConnectionEStats returned ERROR_ACCESS_DENIED in standard user mode. Run LucidDoc as Administrator to probe buffer sizes directly."
                                         });
                                     }
@@ -296,7 +296,7 @@ public class EStatsSocketProbe : ISystemProbe
                         {
                             // No retry happens, so a connection missing from the single snapshot
                             // ends here.
-                            result.Findings.Add(new DiagnosticFinding { Title = "Socket Lookup Incomplete", Severity = ProbeSeverity.NotPresent, Description = "Could not correlate test socket in MIB table within timeout." });
+                            result.Findings.Add(new DiagnosticFinding { Title = "Socket Lookup Incomplete", Severity = ProbeSeverity.Info, Description = "Could not correlate test socket in MIB table within timeout." });
                         }
                     }
                 }
@@ -329,8 +329,8 @@ public class EStatsSocketProbe : ISystemProbe
         result.Duration = sw.Elapsed;
         // Overall severity is the highest finding, which relies on ProbeSeverity values being
         // ordered from least to most severe.
-        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Healthy : result.Findings.Max(f => f.Severity);
-        result.Summary = result.OverallSeverity == ProbeSeverity.Healthy
+        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Pass : result.Findings.Max(f => f.Severity);
+        result.Summary = result.OverallSeverity == ProbeSeverity.Pass
             ? "TCP Extended Statistics (EStats) and socket enumeration are fully supported."
             : $"EStats probe finished with {result.Findings.Count(f => f.Severity >= ProbeSeverity.Warning)} warning(s).";
 

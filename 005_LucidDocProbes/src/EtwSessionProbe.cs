@@ -10,7 +10,7 @@ namespace LucidDoc.Probes;
 /// </summary>
 public class EtwSessionProbe : ISystemProbe
 {
-    public ProbeCategory Category => ProbeCategory.EventTracing;
+    public ProbeCategory Category => ProbeCategory.EtwTracing;
     public string Name => "Event Tracing for Windows (ETW) & Perf Counters";
     public string Description => "Audits active ETW tracing sessions against the 64-session OS limit and checks Perflib registry.";
 
@@ -80,7 +80,7 @@ public class EtwSessionProbe : ISystemProbe
                     result.Findings.Add(new DiagnosticFinding
                     {
                         Title = "ETW Session Capacity Healthy",
-                        Severity = ProbeSeverity.Ok,
+                        Severity = ProbeSeverity.Pass,
                         Description = $"Found {sessionCount} active ETW sessions (well below 64-session OS threshold)."
                     });
                 }
@@ -144,7 +144,7 @@ public class EtwSessionProbe : ISystemProbe
                     result.Findings.Add(new DiagnosticFinding
                     {
                         Title = "Performance Counter Registry OK",
-                        Severity = ProbeSeverity.Ok,
+                        Severity = ProbeSeverity.Pass,
                         Description = "Perflib performance counters are enabled."
                     });
                 }
@@ -156,8 +156,8 @@ public class EtwSessionProbe : ISystemProbe
         result.Duration = sw.Elapsed;
         // Severity is assumed to be ordered so Max yields the worst finding; with no findings the
         // result is OK.
-        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Ok : result.Findings.Max(f => f.Severity);
-        result.Summary = result.OverallSeverity == ProbeSeverity.Ok
+        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Pass : result.Findings.Max(f => f.Severity);
+        result.Summary = result.OverallSeverity == ProbeSeverity.Pass
             ? "ETW tracing subsystem and performance counters are operational."
             : $"ETW inspection flagged {result.Findings.Count(f => f.Severity >= ProbeSeverity.Warning)} item(s).";
 

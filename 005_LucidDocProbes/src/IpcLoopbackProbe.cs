@@ -13,7 +13,7 @@ namespace LucidDoc.Probes;
 /// </summary>
 public class IpcLoopbackProbe : ISystemProbe
 {
-    public ProbeCategory Category => ProbeCategory.LoopbackIpc;
+    public ProbeCategory Category => ProbeCategory.IpcLoopback;
     public string Name => "gRPC IPC & Local Loopback Connectivity";
     public string Description => "Tests ports 9400/9401 bindings, port collisions, and WinINet proxy bypass settings.";
 
@@ -35,7 +35,7 @@ public class IpcLoopbackProbe : ISystemProbe
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "gRPC Port 9401 Active & Responding",
-                    Severity = ProbeSeverity.Ok,
+                    Severity = ProbeSeverity.Pass,
                     Description = "Port 9401 is open on localhost and accepting TCP connections for gRPC IPC."
                 });
             }
@@ -74,7 +74,7 @@ public class IpcLoopbackProbe : ISystemProbe
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "Web Dashboard Port 9400 Active",
-                    Severity = ProbeSeverity.Ok,
+                    Severity = ProbeSeverity.Pass,
                     Description = $"Web UI endpoint responded with HTTP {(int)response.StatusCode}."
                 });
             }
@@ -139,7 +139,7 @@ public class IpcLoopbackProbe : ISystemProbe
                         result.Findings.Add(new DiagnosticFinding
                         {
                             Title = "System Proxy Configured with Loopback Bypass",
-                            Severity = ProbeSeverity.Ok,
+                            Severity = ProbeSeverity.Pass,
                             Description = "System proxy is enabled with proper loopback bypass rules."
                         });
                     }
@@ -149,7 +149,7 @@ public class IpcLoopbackProbe : ISystemProbe
                     result.Findings.Add(new DiagnosticFinding
                     {
                         Title = "Direct Loopback (No Proxy Interference)",
-                        Severity = ProbeSeverity.Ok,
+                        Severity = ProbeSeverity.Pass,
                         Description = "No system proxy active. Direct loopback communication enabled."
                     });
                 }
@@ -183,8 +183,8 @@ public class IpcLoopbackProbe : ISystemProbe
         result.Duration = sw.Elapsed;
         // Severity is assumed to be ordered so Max yields the worst finding; with no findings the
         // result is OK.
-        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Ok : result.Findings.Max(f => f.Severity);
-        result.Summary = result.OverallSeverity == ProbeSeverity.Ok
+        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Pass : result.Findings.Max(f => f.Severity);
+        result.Summary = result.OverallSeverity == ProbeSeverity.Pass
             ? "gRPC IPC channel and loopback network stack are operational."
             : $"IPC probe detected {result.Findings.Count(f => f.Severity >= ProbeSeverity.Warning)} warning/critical item(s).";
 

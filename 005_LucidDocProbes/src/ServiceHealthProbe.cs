@@ -10,7 +10,7 @@ namespace LucidDoc.Probes;
 /// </summary>
 public class ServiceHealthProbe : ISystemProbe
 {
-    public ProbeCategory Category => ProbeCategory.PlatformService;
+    public ProbeCategory Category => ProbeCategory.WindowsService;
     public string Name => "Windows Service & Data Health";
     public string Description => "Checks BrariRo.Service SCM registration, run state, and %PROGRAMDATA% permissions.";
 
@@ -36,7 +36,7 @@ public class ServiceHealthProbe : ISystemProbe
                     result.Findings.Add(new DiagnosticFinding
                     {
                         Title = "BrariRo Service Running",
-                        Severity = ProbeSeverity.Ok,
+                        Severity = ProbeSeverity.Pass,
                         Description = "The BrariRo Windows Service is registered and actively running."
                     });
                 }
@@ -115,7 +115,7 @@ public class ServiceHealthProbe : ISystemProbe
                 result.Findings.Add(new DiagnosticFinding
                 {
                     Title = "Data Directory Writable",
-                    Severity = ProbeSeverity.Ok,
+                    Severity = ProbeSeverity.Pass,
                     Description = "%PROGRAMDATA%\\BrariRo is accessible and writable."
                 });
             }
@@ -159,7 +159,7 @@ public class ServiceHealthProbe : ISystemProbe
                     result.Findings.Add(new DiagnosticFinding
                     {
                         Title = "Telemetry Rollup Logs",
-                        Severity = ProbeSeverity.Ok,
+                        Severity = ProbeSeverity.Pass,
                         Description = $"Found {rollups.Length} historical hourly rollup log files in history folder."
                     });
                 }
@@ -169,8 +169,8 @@ public class ServiceHealthProbe : ISystemProbe
 
         sw.Stop();
         result.Duration = sw.Elapsed;
-        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Ok : result.Findings.Max(f => f.Severity);
-        result.Summary = result.OverallSeverity == ProbeSeverity.Ok
+        result.OverallSeverity = result.Findings.Count == 0 ? ProbeSeverity.Pass : result.Findings.Max(f => f.Severity);
+        result.Summary = result.OverallSeverity == ProbeSeverity.Pass
             ? "Windows Service is healthy and data directories are verified."
             : $"Service health check flagged {result.Findings.Count(f => f.Severity >= ProbeSeverity.Warning)} warning/critical item(s).";
 

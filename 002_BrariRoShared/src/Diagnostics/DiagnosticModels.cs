@@ -12,7 +12,8 @@ namespace BrariRo.Shared.Diagnostics
         EtwTracing,
         IpcLoopback,
         NetworkAdapters,
-        PermissionsAndFileSystem
+        PermissionsAndFileSystem,
+        Dns
     }
 
     public enum ProbeSeverity
