@@ -80,7 +80,7 @@ public sealed class QueryExecutor
         {
             // TopProcesses is not requested here, yet both the top-talker and per-process paths
             // read it.
-            history = await _grpcClient.GetHistoricalTelemetryAsync(minutes, includeTimeline: true, includeTopProcesses: false, ct);
+            history = await _grpcClient.GetHistoricalTelemetryAsync(minutes, includeProcesses: false, ct: ct);
         }
         catch (Exception ex)
         {

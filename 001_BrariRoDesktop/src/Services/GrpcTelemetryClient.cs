@@ -161,8 +161,8 @@ public sealed class GrpcTelemetryClient : IDisposable
             {
                 ProcessName = processName ?? "",
                 ProcessPath = processPath ?? "",
-                Mode = mode,
-                Scope = scope,
+                Mode = (Grpc.AppFirewallModeProto)mode,
+                Scope = (Grpc.RuleScopeProto)scope,
                 Pid = pid,
                 Notes = notes ?? ""
             }, cancellationToken: ct);
@@ -185,8 +185,8 @@ public sealed class GrpcTelemetryClient : IDisposable
                 Id = r.Id,
                 ProcessName = r.ProcessName,
                 ProcessPath = r.ProcessPath,
-                Mode = r.Mode,
-                Scope = r.Scope,
+                Mode = (Shared.Models.AppFirewallMode)r.Mode,
+                Scope = (Shared.Models.RuleScope)r.Scope,
                 CreatedUtcMs = r.CreatedUtcMs,
                 Notes = r.Notes,
                 Pid = r.Pid
@@ -219,10 +219,10 @@ public sealed class GrpcTelemetryClient : IDisposable
         {
             EnsureConnected();
             // Only two behaviours exist on the wire. Any value other than
-            // InteractiveBlockByDefault is sent as NotificationsOnly.
-            var proto = behavior == Shared.Models.DefaultFirewallBehavior.InteractiveBlockByDefault
+            // Interactive is sent as PermissiveAllowByDefault.
+            var proto = behavior == Shared.Models.DefaultFirewallBehavior.Interactive
                 ? Grpc.DefaultFirewallBehaviorProto.InteractiveBlockByDefault
-                : Grpc.DefaultFirewallBehaviorProto.NotificationsOnly;
+                : Grpc.DefaultFirewallBehaviorProto.PermissiveAllowByDefault;
             var r = await _client!.SetDefaultFirewallBehaviorAsync(
                 new SetDefaultBehaviorRequest { Behavior = proto }, cancellationToken: ct);
             return r.Success;
@@ -237,10 +237,10 @@ public sealed class GrpcTelemetryClient : IDisposable
             EnsureConnected();
             var r = await _client!.GetDefaultFirewallBehaviorAsync(new Empty(), cancellationToken: ct);
             return r.Behavior == Grpc.DefaultFirewallBehaviorProto.InteractiveBlockByDefault
-                ? Shared.Models.DefaultFirewallBehavior.InteractiveBlockByDefault
-                : Shared.Models.DefaultFirewallBehavior.NotificationsOnly;
+                ? Shared.Models.DefaultFirewallBehavior.Interactive
+                : Shared.Models.DefaultFirewallBehavior.Permissive;
         }
-        catch (global::Grpc.Core.RpcException) { return Shared.Models.DefaultFirewallBehavior.NotificationsOnly; }
+        catch (global::Grpc.Core.RpcException) { return Shared.Models.DefaultFirewallBehavior.Permissive; }
     }
 
     // Quick-toggle of the global firewall mode.
@@ -439,7 +439,7 @@ public sealed class GrpcTelemetryClient : IDisposable
                 try
                 {
                     EnsureConnected();
-                    using var call = _client!.SubscribeBudgetAlerts(new Empty(), cancellationToken: ct);
+                    using var call = _client!.StreamBudgetAlerts(new Empty(), cancellationToken: ct);
                     await foreach (var alert in call.ResponseStream.ReadAllAsync(ct))
                         await channel.Writer.WriteAsync(alert, ct);
                 }
@@ -532,8 +532,8 @@ public sealed class GrpcTelemetryClient : IDisposable
                 _ => "Normal"
             },
             DefaultFirewallBehavior = p.DefaultFirewallBehavior == DefaultFirewallBehaviorProto.InteractiveBlockByDefault
-                ? Shared.Models.DefaultFirewallBehavior.InteractiveBlockByDefault
-                : Shared.Models.DefaultFirewallBehavior.NotificationsOnly,
+                ? Shared.Models.DefaultFirewallBehavior.Interactive
+                : Shared.Models.DefaultFirewallBehavior.Permissive,
             PendingPrompts = p.PendingPrompts.Select(MapPrompt).ToList(),
             Adapters = p.Adapters.Select(MapAdapter).ToList(),
             Connections = p.Connections.Select(MapConnection).ToList(),
@@ -642,8 +642,8 @@ public sealed class GrpcTelemetryClient : IDisposable
             ProcessName = p.ProcessName,
             Pid = p.Pid,
             ProcessPath = p.ProcessPath,
-            FirewallMode = p.FirewallMode,
-            RuleScope = p.RuleScope,
+            FirewallMode = (Shared.Models.AppFirewallMode)p.FirewallMode,
+            RuleScope = (Shared.Models.RuleScope)p.RuleScope,
             ConnectionCount = p.ConnectionCount,
             BytesSent = p.BytesSent,
             BytesReceived = p.BytesReceived,

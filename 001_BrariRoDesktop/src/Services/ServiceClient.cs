@@ -4,10 +4,8 @@ using System.Text.Json.Serialization;
 using Grpc.Core;
 using Grpc.Net.Client;
 using BrariRo.Shared.Diagnostics;
-using BrariRo.Shared.Grpc;
 using BrariRo.Shared.Licensing;
 using Microsoft.Win32;
-using static BrariRo.Shared.Grpc.BrariRoService;
 
 namespace BrariRo.Desktop.Services;
 

@@ -102,8 +102,8 @@ public sealed partial class DashboardViewModel : ObservableObject
             {
                 if (_grpc != null)
                 {
-                    await _grpc.SetAppFirewallModeAsync(it.ProcessName, it.ProcessPath, BrariRo.Shared.Models.AppFirewallMode.Blocked,
-                        BrariRo.Shared.Models.RuleScope.Both, it.Pid, "Emergency Latency Bufferbloat Quarantine");
+                    await _grpc.SetAppFirewallModeAsync(it.ProcessName, it.ProcessPath, BrariRo.Shared.Models.AppFirewallMode.DisableAll,
+                        BrariRo.Shared.Models.RuleScope.UntilAppQuits, it.Pid, "Emergency Latency Bufferbloat Quarantine");
                 }
             });
             LatencyContributors.Add(item);

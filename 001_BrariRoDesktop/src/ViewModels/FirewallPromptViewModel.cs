@@ -41,10 +41,10 @@ public sealed partial class FirewallPromptViewModel : ObservableObject
     /// Each mode command shares ApplyModeAsync, so all of them are guarded by the same busy flag.
     /// </summary>
     [RelayCommand]
-    private async Task AllowAll() => await ApplyModeAsync(AppFirewallMode.AllowAll);
+    private async Task AllowAll() => await ApplyModeAsync(AppFirewallMode.EnableAll);
 
     [RelayCommand]
-    private async Task BlockAll() => await ApplyModeAsync(AppFirewallMode.BlockAll);
+    private async Task BlockAll() => await ApplyModeAsync(AppFirewallMode.DisableAll);
 
     [RelayCommand]
     private async Task LanOnly() => await ApplyModeAsync(AppFirewallMode.LanOnly);

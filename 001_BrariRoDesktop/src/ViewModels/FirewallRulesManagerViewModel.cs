@@ -54,21 +54,21 @@ namespace BrariRo.Desktop.ViewModels
 
         public string ModeDisplay => Mode switch
         {
-            AppFirewallMode.AppAllow => "🟢 Allow All",
-            AppFirewallMode.AppBlock => "🔴 Block All",
-            AppFirewallMode.AppLanOnly => "🏠 LAN Only",
-            AppFirewallMode.AppInboundOnly => "⬇️ Incoming Only",
-            AppFirewallMode.AppOutboundOnly => "⬆️ Outgoing Only",
+            AppFirewallMode.EnableAll => "🟢 Allow All",
+            AppFirewallMode.DisableAll => "🔴 Block All",
+            AppFirewallMode.LanOnly => "🏠 LAN Only",
+            AppFirewallMode.IncomingOnly => "⬇️ Incoming Only",
+            AppFirewallMode.OutgoingOnly => "⬆️ Outgoing Only",
             _ => "⚪ Default"
         };
 
         public string ModeColor => Mode switch
         {
-            AppFirewallMode.AppAllow => "#2ECC71",
-            AppFirewallMode.AppBlock => "#E74C3C",
-            AppFirewallMode.AppLanOnly => "#3498DB",
-            AppFirewallMode.AppInboundOnly => "#F39C12",
-            AppFirewallMode.AppOutboundOnly => "#9B59B6",
+            AppFirewallMode.EnableAll => "#2ECC71",
+            AppFirewallMode.DisableAll => "#E74C3C",
+            AppFirewallMode.LanOnly => "#3498DB",
+            AppFirewallMode.IncomingOnly => "#F39C12",
+            AppFirewallMode.OutgoingOnly => "#9B59B6",
             _ => "#95A5A6"
         };
 
@@ -227,10 +227,10 @@ namespace BrariRo.Desktop.ViewModels
             {
                 filtered = FilterMode switch
                 {
-                    "Blocked" => filtered.Where(r => r.Mode == AppFirewallMode.AppBlock),
-                    "Allowed" => filtered.Where(r => r.Mode == AppFirewallMode.AppAllow),
-                    "LanOnly" => filtered.Where(r => r.Mode == AppFirewallMode.AppLanOnly),
-                    "Directional" => filtered.Where(r => r.Mode == AppFirewallMode.AppInboundOnly || r.Mode == AppFirewallMode.AppOutboundOnly),
+                    "Blocked" => filtered.Where(r => r.Mode == AppFirewallMode.DisableAll),
+                    "Allowed" => filtered.Where(r => r.Mode == AppFirewallMode.EnableAll),
+                    "LanOnly" => filtered.Where(r => r.Mode == AppFirewallMode.LanOnly),
+                    "Directional" => filtered.Where(r => r.Mode == AppFirewallMode.IncomingOnly || r.Mode == AppFirewallMode.OutgoingOnly),
                     "Temporary" => filtered.Where(r => r.Scope != RuleScope.Permanent),
                     _ => filtered
                 };

@@ -67,8 +67,8 @@ public sealed partial class ProcessExitItemViewModel : ObservableObject
             var (success, _) = await _grpc.SetAppFirewallModeAsync(
                 ProcessName,
                 BinaryPath,
-                AppFirewallMode.AppFirewallModeBlocked,
-                RuleScope.RuleScopePermanent,
+                AppFirewallMode.DisableAll,
+                RuleScope.Permanent,
                 0,
                 $"Blocked from Ephemeral Process Forensics (PID {ProcessId})");
 

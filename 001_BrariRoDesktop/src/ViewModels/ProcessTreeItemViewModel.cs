@@ -20,7 +20,7 @@ public sealed partial class ProcessTreeItemViewModel : ObservableObject
     [ObservableProperty] private string _bytesOut = "";
     [ObservableProperty] private long _rawBytesIn;
     [ObservableProperty] private long _rawBytesOut;
-    [ObservableProperty] private AppFirewallMode _firewallMode = AppFirewallMode.Normal;
+    [ObservableProperty] private AppFirewallMode _firewallMode = AppFirewallMode.None;
     [ObservableProperty] private RuleScope _ruleScope;
 
     public uint Pid { get; }
@@ -31,21 +31,21 @@ public sealed partial class ProcessTreeItemViewModel : ObservableObject
 
     public string FirewallModeDisplay => FirewallMode switch
     {
-        AppFirewallMode.AllowAll        => "🟢 Allow All",
-        AppFirewallMode.NoInternetAccess => "🔴 Block All",
-        AppFirewallMode.LocalNetworkOnly => "🏠 LAN Only",
-        AppFirewallMode.DownloadOnly     => "⬇️ In Only",
-        AppFirewallMode.UploadOnly       => "⬆️ Out Only",
+        AppFirewallMode.EnableAll        => "🟢 Allow All",
+        AppFirewallMode.DisableAll       => "🔴 Block All",
+        AppFirewallMode.LanOnly          => "🏠 LAN Only",
+        AppFirewallMode.IncomingOnly     => "⬇️ In Only",
+        AppFirewallMode.OutgoingOnly     => "⬆️ Out Only",
         _                                => "⚪ Normal"
     };
 
     public string FirewallModeColor => FirewallMode switch
     {
-        AppFirewallMode.AllowAll         => "#2ECC71",
-        AppFirewallMode.NoInternetAccess => "#E74C3C",
-        AppFirewallMode.LocalNetworkOnly => "#3498DB",
-        AppFirewallMode.DownloadOnly     => "#F39C12",
-        AppFirewallMode.UploadOnly       => "#9B59B6",
+        AppFirewallMode.EnableAll        => "#2ECC71",
+        AppFirewallMode.DisableAll       => "#E74C3C",
+        AppFirewallMode.LanOnly          => "#3498DB",
+        AppFirewallMode.IncomingOnly     => "#F39C12",
+        AppFirewallMode.OutgoingOnly     => "#9B59B6",
         _                                => "#7F8C8D"
     };
 

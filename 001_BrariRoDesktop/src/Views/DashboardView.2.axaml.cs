@@ -10,8 +10,6 @@ namespace BrariRo.Desktop.Views;
 
 public partial class DashboardView : UserControl
 {
-    public DashboardView() => InitializeComponent();
-
     private class DashboardBuilder
     {
         /// <summary>

@@ -13,11 +13,6 @@ namespace BrariRo.Desktop.Views;
 
 public partial class DashboardView : UserControl
 {
-    public DashboardView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one anomaly card in code, with no data of its own: every binding resolves against the
     /// DataContext the card inherits, so the same tree serves any anomaly item placed in it.

@@ -2,10 +2,15 @@ using Avalonia.Controls;
 
 namespace BrariRo.Desktop.Views;
 
+/// <summary>
+/// DashboardView backend logic.
+/// </summary>
 public partial class DashboardView : UserControl
 {
     public DashboardView()
     {
+        // Loads the markup; its bindings resolve against whatever DataContext this control is
+        // given.
         InitializeComponent();
 
         if (ThroughputChart is not null)

@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace BrariRo.Desktop.Views;
 
-public class FirewallModeDisclaimerDialog : Window
+public partial class FirewallModeDisclaimerDialog : Window
 {
     /// <summary>
     /// Stays false unless the confirm button is clicked, so any other way of closing counts as
@@ -28,13 +28,5 @@ public class FirewallModeDisclaimerDialog : Window
     {
         Confirmed = false;
         Close(false);
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -11,11 +11,8 @@ using BrariRo.Desktop.ViewModels;
 
 namespace BrariRo.Desktop.Views
 {
-    public class FirewallPromptWindow : Window
+    public partial class FirewallPromptWindow : Window
     {
-        internal Button SoundToggleButton;
-        internal TextBlock SoundIconText;
-
         public FirewallPromptWindow()
         {
             InitializeComponent(true);
@@ -108,16 +105,6 @@ namespace BrariRo.Desktop.Views
             catch
             {
             }
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            SoundToggleButton = this.FindControl<Button>("SoundToggleButton");
-            SoundIconText = this.FindControl<TextBlock>("SoundIconText");
         }
     }
 }

@@ -2,11 +2,22 @@ namespace BrariRo.Desktop.Views;
 
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using BrariRo.Desktop.Converters;
 
 public partial class MainWindow : Window
 {
+    private static object CreateBoolToColorConverter() => XamlBuilders.BuildBoolToColorConverter(null!);
+    private static object CreateBoolToThemeIconConverter() => XamlBuilders.BuildBoolToThemeIconConverter(null!);
+    private static object CreateElevatedTextConverter() => XamlBuilders.BuildElevatedTextConverter(null!);
+
+    /// <summary>
+    /// Each custom sound entry is a menu item whose header and command come from the item.
+    /// </summary>
+    private static IDataTemplate CreateCustomSoundItemTemplate() =>
+        new FuncDataTemplate<object>((_, _) => (MenuItem)XamlBuilders.BuildMenuItemWithBindings(null!));
+
     private static class XamlBuilders
     {
         public static object BuildBoolToColorConverter(IServiceProvider serviceProvider)

@@ -11,7 +11,7 @@ using BrariRo.Desktop.ViewModels;
 
 namespace BrariRo.Desktop.Views
 {
-    public class ReportGeneratorWindow : Window
+    public partial class ReportGeneratorWindow : Window
     {
         public ReportGeneratorWindow()
         {
@@ -44,11 +44,6 @@ namespace BrariRo.Desktop.Views
         private void OnCloseClicked(object? sender, RoutedEventArgs e)
         {
             Close();
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
         }
     }
 }

@@ -13,11 +13,6 @@ namespace BrariRo.Desktop.Views;
 
 public partial class ThemeManagerWindow : Window
 {
-    public ThemeManagerWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Each time the template is read, a new FuncDataTemplate is created, and it builds a fresh
     /// card for every item. The card takes its values from bindings on the item's DataContext, not
@@ -55,7 +50,7 @@ public partial class ThemeManagerWindow : Window
         card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("BrandAccentBrush"));
         // Border thickness, rather than brush, signals the active theme: every card has the accent
         // border brush, and only the converter decides how visible it is.
-        card.Bind(Border.BorderThicknessProperty, new Binding("IsActive") { Converter = FindConverter("ActiveToBorderThickness") });
+        card.Bind(Border.BorderThicknessProperty, new Binding("IsActive") { Converter = FindConverter("ActiveToBorderThicknessConverter") });
 
         // Column 0 stretches to hold the details, and the Auto column keeps the action buttons at
         // their natural width on the right.
@@ -184,7 +179,7 @@ public partial class ThemeManagerWindow : Window
         var applyText = new TextBlock();
         // The button's label comes from the converter and depends on IsActive. No text is set
         // here, so a missing converter resource changes what the button shows.
-        applyText.Bind(TextBlock.TextProperty, new Binding("IsActive") { Converter = FindConverter("ActiveToButtonText") });
+        applyText.Bind(TextBlock.TextProperty, new Binding("IsActive") { Converter = FindConverter("ActiveToButtonTextConverter") });
         applyButton.Content = applyText;
         actions.Children.Add(applyButton);
 

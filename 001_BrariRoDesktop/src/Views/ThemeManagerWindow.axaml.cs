@@ -14,6 +14,7 @@ public partial class ThemeManagerWindow : Window
     public ThemeManagerWindow()
     {
         InitializeComponent();
+        AddConverterResources();
     }
 
     /// <summary>

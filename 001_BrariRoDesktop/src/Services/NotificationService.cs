@@ -1,0 +1,45 @@
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Notifications;
+using Avalonia.Threading;
+using BrariRo.Desktop.ViewModels;
+
+namespace BrariRo.Desktop.Services;
+
+/// <summary>
+/// In-app notices, shown in the corner of the main window. A click on the update notice opens the
+/// update dialog.
+/// </summary>
+public static class NotificationService
+{
+    private static bool _enabled;
+    private static WindowNotificationManager? _manager;
+
+    public static Task Initialize()
+    {
+        _enabled = true;
+        return Task.CompletedTask;
+    }
+
+    public static Task ShowUpdateAvailable(string version) => Dispatcher.UIThread.InvokeAsync(() =>
+    {
+        if (!_enabled) return;
+        if ((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow is not Window window)
+            return;
+        _manager ??= new WindowNotificationManager(window) { Position = NotificationPosition.BottomRight, MaxItems = 3 };
+        _manager.Show(new Notification(
+            "Update available",
+            $"BrariRo {version} is ready to download. Click to review.",
+            NotificationType.Information,
+            TimeSpan.FromSeconds(15),
+            onClick: () => (window.DataContext as MainWindowViewModel)?.ShowUpdateDialogCommand.Execute(null)));
+    }).GetTask();
+
+    public static void Shutdown()
+    {
+        _enabled = false;
+        _manager = null;
+    }
+}
