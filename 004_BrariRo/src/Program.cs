@@ -1,3 +1,4 @@
+using BrariRo.Service;
 using BrariRo.Service.Dns;
 using BrariRo.Service.Grpc;
 using BrariRo.Service.Quotas;
@@ -23,9 +24,12 @@ builder.Host.UseWindowsService(options =>
 });
 
 int port = builder.Configuration.GetValue("Agent:Port", 9400);
+int grpcPort = builder.Configuration.GetValue("Agent:GrpcPort", 9401);
 var autoOpenBrowser = builder.Configuration.GetValue("Agent:OpenBrowser", false);
+ServicePaths.CommonDataRoot = builder.Configuration.GetValue("Agent:DataRoot", ServicePaths.CommonDataRoot);
 
-builder.WebHost.UseNamedPipes(options =>
+// The named pipe and its access rules exist on Windows only; elsewhere gRPC is on the TCP port alone.
+if (OperatingSystem.IsWindows()) builder.WebHost.UseNamedPipes(options =>
 {
     PipeSecurity pipeSecurity = new();
     pipeSecurity.AddAccessRule(new PipeAccessRule(
@@ -44,11 +48,11 @@ builder.WebHost.UseNamedPipes(options =>
 
 builder.WebHost.ConfigureKestrel(options =>
 {
-    options.ListenNamedPipe("brariro-ipc", listenOptions =>
+    if (OperatingSystem.IsWindows()) options.ListenNamedPipe("brariro-ipc", listenOptions =>
     {
         listenOptions.Protocols = HttpProtocols.Http2;
     });
-    options.ListenLocalhost(9401, listenOptions =>
+    options.ListenLocalhost(grpcPort, listenOptions =>
     {
         listenOptions.Protocols = HttpProtocols.Http2;
     });
@@ -174,14 +178,16 @@ if (autoOpenBrowser && !args.Contains("--no-browser") && Environment.UserInterac
     });
 }
 
-bool isElevated = new WindowsPrincipal(WindowsIdentity.GetCurrent())
+bool isElevated = OperatingSystem.IsWindows() && new WindowsPrincipal(WindowsIdentity.GetCurrent())
     .IsInRole(WindowsBuiltInRole.Administrator);
 
 Console.WriteLine();
 Console.WriteLine("  BrariRo Service v0.1.0");
 Console.WriteLine($"  Dashboard:  http://localhost:{port}");
 Console.WriteLine($"  WebSocket:  ws://localhost:{port}/ws");
-Console.WriteLine($"  gRPC IPC:   \\\\.\\pipe\\brariro-ipc  (Named Pipe, HTTP/2)");
+Console.WriteLine(OperatingSystem.IsWindows()
+    ? $"  gRPC IPC:   \\\\.\\pipe\\brariro-ipc  (Named Pipe, HTTP/2)"
+    : $"  gRPC:       http://localhost:{grpcPort}  (HTTP/2)");
 Console.WriteLine($"  Elevated:   {(isElevated ? "Yes (ETW active)" : "No (run as Admin for traffic attribution)")}");
 Console.WriteLine($"  Mode:       {(Environment.UserInteractive ? "Console" : "Windows Service")}");
 Console.WriteLine($"  Press Ctrl+C to stop.");

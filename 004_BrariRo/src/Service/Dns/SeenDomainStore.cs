@@ -24,7 +24,7 @@ namespace BrariRo.Service.Dns
         private readonly object _lock = new();
 
         private static readonly string DataDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            ServicePaths.CommonDataRoot,
             "BrariRo"
         );
         private static readonly string StoreFilePath = Path.Combine(DataDir, "seen_domains.json");

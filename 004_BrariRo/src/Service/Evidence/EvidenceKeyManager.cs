@@ -25,7 +25,8 @@ public sealed class KeyringEntry
 
 /// <summary>
 /// Holds one Ed25519 pair for evidence signing, stored encrypted with machine scope, so any account
-/// on the same machine can unprotect it.
+/// on the same machine can unprotect it. Where DPAPI does not exist (off Windows) the pair is kept
+/// in a file that only its owner can read.
 /// </summary>
 public sealed class EvidenceKeyManager
 {
@@ -50,7 +51,7 @@ public sealed class EvidenceKeyManager
     public EvidenceKeyManager()
     {
         _keysDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            ServicePaths.CommonDataRoot,
             "BrariRo", "keys");
         _privateKeyPath = Path.Combine(_keysDir, "evidence_signing.key");
         _keyringPath = Path.Combine(_keysDir, "keyring.json");
@@ -72,7 +73,7 @@ public sealed class EvidenceKeyManager
                 if (File.Exists(_privateKeyPath))
                 {
                     var encryptedBytes = File.ReadAllBytes(_privateKeyPath);
-                    var storedKeyBytes = ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine);
+                    var storedKeyBytes = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine) : encryptedBytes;
                     
                     // The stored blob is the 32-byte public key followed by the 32-byte private
                     // key; any other length falls through and a new pair replaces the file.
@@ -100,10 +101,11 @@ public sealed class EvidenceKeyManager
                 Array.Copy(pubKey, 0, rawKeyBytes, 0, 32);
                 Array.Copy(privKey, 0, rawKeyBytes, 32, 32);
 
-                var protectedBytes = ProtectedData.Protect(rawKeyBytes, null, DataProtectionScope.LocalMachine);
+                var protectedBytes = OperatingSystem.IsWindows() ? ProtectedData.Protect(rawKeyBytes, null, DataProtectionScope.LocalMachine) : rawKeyBytes;
                 // The new key is written before the keyring is updated; if the keyring write
                 // fails, the key is still used and persisted.
                 File.WriteAllBytes(_privateKeyPath, protectedBytes);
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(_privateKeyPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
 
                 // Update keyring
                 UpdateKeyring();

@@ -172,8 +172,8 @@ public sealed class BrariRoGrpcService : BrariRoService.BrariRoServiceBase
                 Id            = rule.Id,
                 ProcessName   = rule.ProcessName,
                 ProcessPath   = rule.ProcessPath,
-                Mode          = rule.Mode,
-                Scope         = rule.Scope,
+                Mode          = (AppFirewallModeProto)rule.Mode,
+                Scope         = (RuleScopeProto)rule.Scope,
                 CreatedUtcMs  = rule.CreatedUtcMs,
                 Notes         = rule.Notes,
                 Pid           = rule.Pid
@@ -195,8 +195,8 @@ public sealed class BrariRoGrpcService : BrariRoService.BrariRoServiceBase
         {
             ProcessName  = request.ProcessName,
             ProcessPath  = request.ProcessPath,
-            Mode         = request.Mode,
-            Scope        = request.Scope,
+            Mode         = (BrariRo.Shared.Models.AppFirewallMode)request.Mode,
+            Scope        = (BrariRo.Shared.Models.RuleScope)request.Scope,
             Pid          = request.Pid,
             Notes        = request.Notes
         };
@@ -233,8 +233,8 @@ public sealed class BrariRoGrpcService : BrariRoService.BrariRoServiceBase
         // Any value other than the interactive one, including unknown enum numbers sent by a newer
         // client, maps to silent allow.
         _processFirewall.DefaultBehavior = request.Behavior == DefaultFirewallBehaviorProto.InteractiveBlockByDefault
-            ? BrariRo.Shared.Models.DefaultFirewallBehavior.InteractiveBlockByDefault
-            : BrariRo.Shared.Models.DefaultFirewallBehavior.SilentAllowByDefault;
+            ? BrariRo.Shared.Models.DefaultFirewallBehavior.Interactive
+            : BrariRo.Shared.Models.DefaultFirewallBehavior.Permissive;
 
         return Task.FromResult(new SetDefaultBehaviorResponse { Success = true, Error = "" });
     }
@@ -242,9 +242,9 @@ public sealed class BrariRoGrpcService : BrariRoService.BrariRoServiceBase
     public override Task<GetDefaultBehaviorResponse> GetDefaultFirewallBehavior(
         Empty request, ServerCallContext context)
     {
-        var proto = _processFirewall.DefaultBehavior == BrariRo.Shared.Models.DefaultFirewallBehavior.InteractiveBlockByDefault
+        var proto = _processFirewall.DefaultBehavior == BrariRo.Shared.Models.DefaultFirewallBehavior.Interactive
             ? DefaultFirewallBehaviorProto.InteractiveBlockByDefault
-            : DefaultFirewallBehaviorProto.SilentAllowByDefault;
+            : DefaultFirewallBehaviorProto.PermissiveAllowByDefault;
 
         return Task.FromResult(new GetDefaultBehaviorResponse { Behavior = proto });
     }
@@ -484,9 +484,9 @@ public sealed class BrariRoGrpcService : BrariRoService.BrariRoServiceBase
                 "KillAllExternal" => FirewallQuickModeProto.FwKillAllExternal,
                 _                 => FirewallQuickModeProto.FwNormal
             },
-            DefaultFirewallBehavior = s.DefaultFirewallBehavior == BrariRo.Shared.Models.DefaultFirewallBehavior.InteractiveBlockByDefault
+            DefaultFirewallBehavior = s.DefaultFirewallBehavior == BrariRo.Shared.Models.DefaultFirewallBehavior.Interactive
                 ? DefaultFirewallBehaviorProto.InteractiveBlockByDefault
-                : DefaultFirewallBehaviorProto.SilentAllowByDefault,
+                : DefaultFirewallBehaviorProto.PermissiveAllowByDefault,
             CpuPercent            = s.CpuPercent,
             MemoryPercent         = s.MemoryPercent,
             MemoryUsedBytes       = s.MemoryUsedBytes,
@@ -596,8 +596,8 @@ public sealed class BrariRoGrpcService : BrariRoService.BrariRoServiceBase
                 BytesSent        = summary.BytesSent,
                 BytesReceived    = summary.BytesReceived,
                 ProcessPath      = summary.ProcessPath ?? "",
-                FirewallMode     = summary.FirewallMode,
-                RuleScope        = summary.RuleScope,
+                FirewallMode     = (AppFirewallModeProto)summary.FirewallMode,
+                RuleScope        = (RuleScopeProto)summary.RuleScope,
                 AvgHandshakeRttMs = summary.AvgHandshakeRttMs,
                 HandshakeSamples  = summary.HandshakeSamples
             });

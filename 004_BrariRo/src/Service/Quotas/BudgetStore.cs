@@ -13,7 +13,7 @@ public sealed class BudgetStore
     /// share one set of files.
     /// </summary>
     private static readonly string DataDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        ServicePaths.CommonDataRoot,
         "BrariRo");
 
     private static readonly string BudgetsPath = Path.Combine(DataDir, "data_budgets.json");

@@ -95,8 +95,8 @@ public sealed class DataBudgetEngine
                             {
                                 ProcessName = Path.GetFileName(b.BinaryPath),
                                 ProcessPath = b.BinaryPath,
-                                Mode = Shared.Models.AppFirewallMode.Block,
-                                Scope = Shared.Models.RuleScope.Outbound
+                                Mode = Shared.Models.AppFirewallMode.IncomingOnly,
+                                Scope = Shared.Models.RuleScope.Permanent
                             });
                         }
                     }
@@ -209,8 +209,8 @@ public sealed class DataBudgetEngine
                 {
                     ProcessName = Path.GetFileName(matchedBudget.BinaryPath),
                     ProcessPath = matchedBudget.BinaryPath,
-                    Mode = Shared.Models.AppFirewallMode.Block,
-                    Scope = Shared.Models.RuleScope.Outbound
+                    Mode = Shared.Models.AppFirewallMode.IncomingOnly,
+                    Scope = Shared.Models.RuleScope.Permanent
                 });
 
                 if (matchedBudget.NotifyOnExceed)
@@ -337,7 +337,7 @@ public sealed class DataBudgetEngine
             return (false, "Byte allowance must be greater than zero.", null);
 
         // An unspecified period defaults to Monthly before the rule is stored.
-        if (rule.Period == BudgetPeriodProto.Unspecified)
+        if (rule.Period == BudgetPeriodProto.BudgetPeriodUnspecified)
             rule.Period = BudgetPeriodProto.Monthly;
 
         lock (_budgetLock)
@@ -372,8 +372,8 @@ public sealed class DataBudgetEngine
                 {
                     ProcessName = Path.GetFileName(rule.BinaryPath),
                     ProcessPath = rule.BinaryPath,
-                    Mode = Shared.Models.AppFirewallMode.Block,
-                    Scope = Shared.Models.RuleScope.Outbound
+                    Mode = Shared.Models.AppFirewallMode.IncomingOnly,
+                    Scope = Shared.Models.RuleScope.Permanent
                 });
             }
 

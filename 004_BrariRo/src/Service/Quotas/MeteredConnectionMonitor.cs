@@ -210,8 +210,8 @@ public sealed class MeteredConnectionMonitor : BackgroundService
                     {
                         ProcessName = name,
                         ProcessPath = "",
-                        Mode = Shared.Models.AppFirewallMode.Block,
-                        Scope = Shared.Models.RuleScope.Outbound
+                        Mode = Shared.Models.AppFirewallMode.IncomingOnly,
+                        Scope = Shared.Models.RuleScope.Permanent
                     });
                     blockedCount++;
                 }
@@ -272,6 +272,9 @@ public sealed class MeteredConnectionMonitor : BackgroundService
     /// </summary>
     private static bool CheckIsMeteredConnection()
     {
+        // WinRT exists only on Windows; elsewhere a failed call leaves a WinRT module whose
+        // finalizer crashes the process, so the call is not made.
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             var profile = NetworkInformation.GetInternetConnectionProfile();

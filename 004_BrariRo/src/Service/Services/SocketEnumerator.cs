@@ -23,7 +23,7 @@ public sealed class SocketEnumerator : BackgroundService
     private readonly HashSet<string> _enabledConnections = new();
 
     private static readonly string _diagLogPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        ServicePaths.CommonDataRoot,
         "BrariRo", "estats-diag.log");
 
     // ROD row sizes to probe at startup (use first that succeeds from kernel side)

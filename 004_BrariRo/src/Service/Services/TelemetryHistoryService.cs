@@ -18,7 +18,7 @@ public sealed class TelemetryHistoryService
     /// service reads and writes the same history files.
     /// </summary>
     private static readonly string HistoryDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        ServicePaths.CommonDataRoot,
         "BrariRo", "history");
 
     public record MinuteRollup(

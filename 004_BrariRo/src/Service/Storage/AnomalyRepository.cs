@@ -11,7 +11,7 @@ public sealed class AnomalyRepository
 {
     private static readonly TimeSpan MaxRetention = TimeSpan.FromDays(30);
     private static readonly string StorageDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        ServicePaths.CommonDataRoot,
         "BrariRo");
     private static readonly string EventsFilePath = Path.Combine(StorageDir, "anomaly_events.json");
 

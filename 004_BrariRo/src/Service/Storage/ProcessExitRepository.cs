@@ -61,9 +61,9 @@ public sealed class ProcessExitRecord
     /// <summary>
     /// Converts this in-memory DTO into a gRPC Protobuf summary.
     /// </summary>
-    public Grpc.ProcessExitSummaryProto ToProto()
+    public global::BrariRo.Grpc.ProcessExitSummaryProto ToProto()
     {
-        var proto = new Grpc.ProcessExitSummaryProto
+        var proto = new global::BrariRo.Grpc.ProcessExitSummaryProto
         {
             ProcessId = (int)Pid,
             ProcessName = ProcessName,
@@ -111,7 +111,7 @@ public sealed class ProcessExitRepository
 
     public ProcessExitRepository()
     {
-        _storageDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BrariRo");
+        _storageDir = Path.Combine(ServicePaths.CommonDataRoot, "BrariRo");
         _filePath = Path.Combine(_storageDir, "process_exits.json");
         LoadFromDisk();
     }
@@ -177,7 +177,7 @@ public sealed class ProcessExitRepository
     /// <summary>
     /// Fetches recent exits, optionally filtering by sinceUtcMs and substring name filter.
     /// </summary>
-    public List<Grpc.ProcessExitSummaryProto> GetRecentExits(long sinceUtcMs, int limit, string filter)
+    public List<global::BrariRo.Grpc.ProcessExitSummaryProto> GetRecentExits(long sinceUtcMs, int limit, string filter = "")
     {
         // The query is lazy. ToList runs inside the lock so that enumeration and ToProto never
         // overlap with RecordExit changing the list.

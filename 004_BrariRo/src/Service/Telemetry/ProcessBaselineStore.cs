@@ -16,7 +16,7 @@ public sealed class ProcessBaselineStore
     /// </summary>
     private static readonly TimeSpan IdleEvictionThreshold = TimeSpan.FromDays(7);
     private static readonly string StorageDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        ServicePaths.CommonDataRoot,
         "BrariRo");
     private static readonly string BaselineFilePath = Path.Combine(StorageDir, "traffic_baselines.json");
 
