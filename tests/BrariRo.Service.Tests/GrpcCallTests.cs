@@ -115,6 +115,32 @@ public class GrpcCallTests(ServiceFixture service)
     }
 
     [Fact]
+    public async Task InteractiveDefault_PromptsForAnApplicationWithoutARule_UntilOneIsSet()
+    {
+        var firewall = Get<ProcessFirewallService>();
+        var connection = new ConnectionSnapshot { Pid = 999_002, Protocol = "TCP", State = "ESTABLISHED", ProcessName = "fetchmail", ProcessPath = "/usr/bin/fetchmail", RemoteAddress = "203.0.113.9", RemotePort = 993 };
+        try
+        {
+            firewall.DefaultBehavior = DefaultFirewallBehavior.Interactive;
+            firewall.ObserveConnections([connection, connection]);
+            var prompt = Assert.Single(Get<StateCache>().GetSnapshot().PendingPrompts, p => p.ProcessPath == "/usr/bin/fetchmail");
+            Assert.Equal(("203.0.113.9", 993u), (prompt.RemoteAddress, prompt.RemotePort));
+            await Eventually(() => File.ReadAllText(service.NetshStateFile).Contains("firewallpolicy=blockinbound,blockoutbound"));
+
+            var (ok, error) = await firewall.SetRuleAsync(new ProcessFirewallRule { ProcessName = "fetchmail", ProcessPath = "/usr/bin/fetchmail", Mode = AppFirewallMode.EnableAll });
+            Assert.True(ok, error);
+            firewall.ObserveConnections([connection]);
+            Assert.DoesNotContain(firewall.GetPendingPrompts(), p => p.ProcessPath == "/usr/bin/fetchmail");
+        }
+        finally
+        {
+            firewall.DefaultBehavior = DefaultFirewallBehavior.Permissive;
+            await firewall.DeleteRuleAsync("", "fetchmail", "/usr/bin/fetchmail");
+        }
+        await Eventually(() => File.ReadAllText(service.NetshStateFile).Contains("firewallpolicy=blockinbound,allowoutbound"));
+    }
+
+    [Fact]
     public async Task QuickModeNormal_IsAllowedWithoutALicence_AndTurnsTheFirewallOn()
     {
         var reply = await Client.SetFirewallQuickModeAsync(new SetFirewallQuickModeRequest { Mode = FirewallQuickModeProto.FwNormal });
