@@ -14,6 +14,7 @@ public sealed class DnsCorrelationEngine : BackgroundService
     private readonly ILogger<DnsCorrelationEngine> _logger;
     private readonly DnsHeuristics _heuristics;
     private readonly DnsRingBuffer _ringBuffer;
+    private readonly SeenDomainStore _seenStore;
     private readonly ConcurrentDictionary<string, PendingResolution> _pendingByIp = new(StringComparer.OrdinalIgnoreCase);
 
     private sealed class PendingResolution
@@ -31,11 +32,13 @@ public sealed class DnsCorrelationEngine : BackgroundService
     public DnsCorrelationEngine(
         ILogger<DnsCorrelationEngine> logger,
         DnsHeuristics heuristics,
-        DnsRingBuffer ringBuffer)
+        DnsRingBuffer ringBuffer,
+        SeenDomainStore seenStore)
     {
         _logger = logger;
         _heuristics = heuristics;
         _ringBuffer = ringBuffer;
+        _seenStore = seenStore;
     }
 
     public void IngestDnsResolution(
@@ -156,11 +159,18 @@ public sealed class DnsCorrelationEngine : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        while (!stoppingToken.IsCancellationRequested)
+        for (long sweep = 0; !stoppingToken.IsCancellationRequested; sweep++)
         {
             try
             {
                 FlushExpiredPendingResolutions();
+                // Every 5 minutes (from the first sweep) a domain first seen over 30 days ago
+                // becomes new again, and the seen domains are saved.
+                if (sweep % 150 == 0)
+                {
+                    _seenStore.PruneOldEntries(TimeSpan.FromDays(30));
+                    _seenStore.SaveToDisk();
+                }
                 // Sweeping every 2 s means a pending lookup can wait up to about 12 s before it is
                 // archived.
                 await Task.Delay(2000, stoppingToken);

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Diagnostics.Tracing.Parsers;
+using Microsoft.Diagnostics.Tracing.Session;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -40,14 +42,19 @@ namespace BrariRo.Service.Dns
         }
 
         /// <summary>
-        /// This loop only waits until shutdown. Resolutions come in through HandleDnsResolution,
-        /// not from this loop.
+        /// Starts the ETW session on the DNS-Client provider (Windows, elevated service only), whose
+        /// events reach HandleDnsResolution; this loop then only waits until shutdown.
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             _logger.LogInformation(
                 "DnsMonitor initializing (Microsoft-Windows-DNS-Client ETW listener)..."
             );
+            if (OperatingSystem.IsWindows() && TraceEventSession.IsElevated() == true)
+                _ = Task.Run(() => RunSession(stoppingToken), stoppingToken);
+            else
+                _logger.LogInformation("DNS-Client ETW listener inactive ({Reason}); no resolutions are observed",
+                    OperatingSystem.IsWindows() ? "service not elevated" : "ETW exists only on Windows");
 
             while (!stoppingToken.IsCancellationRequested)
             {
@@ -65,6 +72,36 @@ namespace BrariRo.Service.Dns
                 {
                     _logger.LogWarning(ex, "Error in DnsMonitor heartbeat");
                 }
+            }
+        }
+
+        /// <summary>
+        /// Listens until shutdown for event 3008 (a query completed): its name, type, status (9003 is
+        /// a name error) and answers ("type:  5 alias;93.184.216.34;::ffff:1.2.3.4;").
+        /// </summary>
+        private void RunSession(CancellationToken stoppingToken)
+        {
+            try
+            {
+                using var session = new TraceEventSession("BrariRo-DnsTrace") { StopOnDispose = true };
+                session.EnableProvider(DnsClientProviderGuid);
+                using var stop = stoppingToken.Register(() => session.Stop());
+                new RegisteredTraceEventParser(session.Source).All += e =>
+                {
+                    if ((int)e.ID != 3008) return;
+                    var answers = (e.PayloadByName("QueryResults") as string ?? "")
+                        .Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+                        .Select(a => a.StartsWith("::ffff:") ? a[7..] : a)
+                        .Where(a => System.Net.IPAddress.TryParse(a, out _));
+                    HandleDnsResolution(e.PayloadByName("QueryName") as string ?? "",
+                        Convert.ToUInt32(e.PayloadByName("QueryType")),
+                        Convert.ToInt64(e.PayloadByName("QueryStatus")) == 9003, e.ProcessID, answers.ToList());
+                };
+                session.Source.Process();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "DNS-Client ETW session failed; no resolutions are observed");
             }
         }
 

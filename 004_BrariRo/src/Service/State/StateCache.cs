@@ -22,6 +22,10 @@ public sealed class StateCache
     private List<ConnectionSnapshot> _connections = new();
     private readonly Queue<ThroughputSample> _history = new();
     private readonly Dictionary<uint, (long Sent, long Received)> _etwTraffic = new();
+    /// <summary>Bytes each connection (by id) had moved at the last poll; null before the first poll, whose counts predate the service.</summary>
+    private Dictionary<string, long>? _connectionBytes;
+    /// <summary>ETW bytes of each PID already charged to the data budgets.</summary>
+    private readonly Dictionary<uint, long> _etwCharged = new();
     private double _cpuPercent, _memoryPercent, _gpuPercent;
     private ulong _memoryUsedBytes, _memoryTotalBytes, _gpuVramUsedBytes;
 
@@ -90,21 +94,60 @@ public sealed class StateCache
 
     /// <summary>
     /// Replaces the connection table with one poll's list, then hands it to the exit tracker, the
-    /// anomaly scorer and the firewall's prompt check.
+    /// anomaly scorer, the firewall's prompt check and the DNS correlation, and charges each
+    /// process's transfer since the last poll to the data budgets.
     /// </summary>
     public void ReplaceConnections(List<ConnectionSnapshot> connections)
     {
         List<ProcessTrafficSummary> summaries;
+        List<(ConnectionSnapshot Connection, long Bytes)> transfers;
         lock (_lock)
         {
             _connections = connections;
             summaries = BuildSummaries(connections);
+            transfers = MeasureTransfers(connections);
         }
 
         var now = DateTime.UtcNow;
         ProcessExitTracker?.Observe(connections, now);
         AnomalyScorer?.Observe(summaries, connections, now);
         ProcessFirewall?.ObserveConnections(connections);
+        foreach (var c in connections)
+            DnsCorrelationEngine?.OnSocketConnectionObserved(c.ProcessName, c.Pid, c.RemoteAddress);
+        foreach (var (c, bytes) in transfers)
+            DataBudgetEngine?.TrackProcessTransfer(c.ProcessName, c.ProcessPath, (ulong)bytes);
+    }
+
+    /// <summary>
+    /// Called under _lock: the bytes each process moved since the last poll, from ETW's totals while
+    /// ETW runs, else from its connections' counters. A connection seen for the first time counts
+    /// in full, a closed one no more, and a counter below its last value is a new connection on the
+    /// same addresses.
+    /// </summary>
+    private List<(ConnectionSnapshot, long)> MeasureTransfers(List<ConnectionSnapshot> connections)
+    {
+        var previous = _connectionBytes;
+        _connectionBytes = new();
+        var transfers = new List<(ConnectionSnapshot, long)>();
+        foreach (var group in connections.GroupBy(c => c.Pid))
+        {
+            long bytes = 0;
+            foreach (var c in group)
+            {
+                long total = c.BytesSent + c.BytesReceived;
+                _connectionBytes[c.Id] = total;
+                if (previous != null)
+                    bytes += previous.TryGetValue(c.Id, out var before) && before <= total ? total - before : total;
+            }
+            if (EtwActive && _etwTraffic.TryGetValue(group.Key, out var etw))
+            {
+                _etwCharged.TryGetValue(group.Key, out var charged);
+                bytes = etw.Sent + etw.Received - charged;
+                _etwCharged[group.Key] = etw.Sent + etw.Received;
+            }
+            if (bytes > 0) transfers.Add((group.First(), bytes));
+        }
+        return transfers;
     }
 
     public SystemSnapshot GetSnapshot()
