@@ -78,9 +78,7 @@ public sealed class QueryExecutor
         BrariRo.Grpc.HistoricalTelemetryResponse history;
         try
         {
-            // TopProcesses is not requested here, yet both the top-talker and per-process paths
-            // read it.
-            history = await _grpcClient.GetHistoricalTelemetryAsync(minutes, includeProcesses: false, ct: ct);
+            history = await _grpcClient.GetHistoricalTelemetryAsync(minutes, includeConnections: false, ct: ct);
         }
         catch (Exception ex)
         {
@@ -186,6 +184,7 @@ public sealed class QueryExecutor
         // Find matching process in aggregated history
         var proc = history.TopProcesses.FirstOrDefault(p =>
             p.ProcessName.Equals(target, StringComparison.OrdinalIgnoreCase) ||
+            (p.ProcessName + ".exe").Equals(target, StringComparison.OrdinalIgnoreCase) ||
             p.ProcessName.StartsWith(target, StringComparison.OrdinalIgnoreCase));
 
         if (proc == null)

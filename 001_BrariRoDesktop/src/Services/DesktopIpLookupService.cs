@@ -35,14 +35,9 @@ namespace BrariRo.Desktop.Services
 
             // The in-flight set lets each address start only one background lookup at a time;
             // callers get null until IpResolved fires.
-            if (_inFlight.TryAdd(ip, 0))
+            if (_grpc != null && _inFlight.TryAdd(ip, 0))
             {
-                // Before Initialize, the in-flight entry is still added and never removed, so the
-                // address is not retried later.
-                if (_grpc != null)
-                {
-                    _ = ResolveInBackgroundAsync(ip);
-                }
+                _ = ResolveInBackgroundAsync(ip);
             }
 
             return null;

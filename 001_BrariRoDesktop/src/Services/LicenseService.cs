@@ -19,12 +19,13 @@ namespace BrariRo.Desktop.Services;
 public sealed partial class LicenseService : ObservableObject
 {
     // DPAPI entropy for the per-user copy and the machine-wide backup copy
-    private static readonly byte[] EntropyBytes = System.Text.Encoding.UTF8.GetBytes("BRARIRO_DPAPI_SALT_2026_V1");
-    private static readonly byte[] MachineEntropyBytes = System.Text.Encoding.UTF8.GetBytes("BRARIRO_MACHINE_SALT_2026_V1");
+    private static readonly byte[] EntropyBytes = LicensingGuard.PrimaryEntropyBytes;
+    private static readonly byte[] MachineEntropyBytes = LicensingGuard.MachineEntropyBytes;
 
-    private const string LicensingAppId = "YOUR_FAILSAFE_APP_ID";
-    private const string LicenseVerificationKey = "36c6765cc9d65ba614d10db90762d1d1d16ab4a5e4a73803b11f93174942cbf9";
-    private const string CrlUrl = "https://licensing-api.example/v1/crl";
+    private const string LicensingAppId = FailsafeLicensingConfig.ProductionAppId;
+    private const string LicenseVerificationKey = FailsafeLicensingConfig.ProductionPublicKeyHex;
+    // settings.json key "license_crl_url" replaces the built-in revocation list address.
+    private static string CrlUrl => DesktopSettings.GetString("license_crl_url", FailsafeLicensingConfig.CrlEndpoint);
 
     private static string PrimaryLicenseFilePath =>
         Path.Combine(
@@ -612,6 +613,7 @@ public sealed partial class LicenseService : ObservableObject
                 }
 
                 ApplyLicenseRecord(record);
+                _ = ValidateLicenseAsync();
             }
             else
             {

@@ -105,8 +105,7 @@ public sealed class UnitFormatService
             using (var doc = JsonDocument.Parse(existing))
             {
                 foreach (var prop in doc.RootElement.EnumerateObject())
-                    dict[prop.Name] = prop.Value.ValueKind == JsonValueKind.String
-                        ? prop.Value.GetString()! : prop.Value.ToString();
+                    dict[prop.Name] = prop.Value.Clone();
             }
             dict["unit"] = _useBitsPerSecond ? "bits" : "bytes";
             // Creates the folder on first save.

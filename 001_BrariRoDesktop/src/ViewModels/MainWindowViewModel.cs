@@ -20,6 +20,7 @@ namespace BrariRo.Desktop.ViewModels;
 public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 {
     private readonly GrpcTelemetryClient _grpc = new();
+    private readonly BrariRo.Desktop.Queries.ProcessFuzzyMatcher _processMatcher = new();
     private CancellationTokenSource _cts = new();
 
     [ObservableProperty] private int _activeTabIndex;
@@ -221,6 +222,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 StatusText = $"Connected · {snapshot.MachineName}";
                 InBytesPerSec = snapshot.TotalInBytesPerSec;
                 OutBytesPerSec = snapshot.TotalOutBytesPerSec;
+                foreach (var p in snapshot.ProcessSummaries) _processMatcher.RegisterObservedProcess(p.ProcessName);
                 // Per-process views and prompt handling run on the UI thread, and this await holds
                 // the stream until that work finishes, including an open prompt window; snapshots
                 // are consumed one at a time and never pile up behind a slow UI.
@@ -476,8 +478,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         if (_ownerWindow?.TryGetTarget(out var window) == true && window != null)
         {
-            var fuzzyMatcher    = new BrariRo.Desktop.Queries.ProcessFuzzyMatcher();
-            var templateParser  = new BrariRo.Desktop.Queries.TemplateQueryParser(fuzzyMatcher);
+            var templateParser  = new BrariRo.Desktop.Queries.TemplateQueryParser(_processMatcher);
             var phiSilicaClient = new BrariRo.Desktop.Queries.PhiSilicaClient();
             var translator      = new BrariRo.Desktop.Queries.QueryTranslator(phiSilicaClient, templateParser);
             var executor        = new BrariRo.Desktop.Queries.QueryExecutor(_grpc);
