@@ -26,7 +26,8 @@ public sealed class GrpcTelemetryClient : IDisposable
         // both, so a non-null channel here implies a non-null client. There is no locking, so
         // concurrent first calls can each build a channel.
         if (_channel is not null) return;
-        _channel = GrpcChannel.ForAddress("http://localhost:9401", new GrpcChannelOptions
+        // settings.json "service_grpc_url" follows a service started with another Agent:GrpcPort.
+        _channel = GrpcChannel.ForAddress(DesktopSettings.GetString("service_grpc_url", "http://localhost:9401"), new GrpcChannelOptions
         {
             MaxReceiveMessageSize = null
         });
