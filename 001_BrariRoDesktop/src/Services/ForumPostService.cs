@@ -16,16 +16,17 @@ namespace BrariRo.Desktop.Services;
 public static class ForumPostService
 {
     /// <summary>
-    /// Also used to build thread URLs when the response has no view_url.
+    /// Built-in forum address; settings.json key "forum_url" replaces it. Also used to build thread
+    /// URLs when the response has no view_url.
     /// </summary>
-    private const string ForumBaseUrl = "https://forum.example";
+    public const string DefaultForumBaseUrl = "https://forum.example";
+    private static string ForumBaseUrl => DesktopSettings.GetString("forum_url", DefaultForumBaseUrl).TrimEnd('/');
 
     /// <summary>Troubleshooting subforum node_id on the forum.</summary>
     private const int TroubleshootingNodeId = 13;
 
     private static readonly HttpClient _httpClient = new()
     {
-        BaseAddress = new Uri(ForumBaseUrl),
         Timeout = TimeSpan.FromSeconds(15)
     };
 
@@ -54,7 +55,7 @@ public static class ForumPostService
             var title = BbCodeFormatter.BuildForumTitle(report);
             var message = BbCodeFormatter.FormatReport(report, userDescription);
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/threads/");
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{ForumBaseUrl}/api/threads/");
             // The bearer token is sent as the XF-Api-Key header, with XF-Api-User naming the user
             // the post is made as.
             request.Headers.Add("XF-Api-Key", bearerToken);

@@ -27,11 +27,12 @@ public static class TicketSubmissionService
     /// </summary>
     private static readonly HttpClient _httpClient = new HttpClient
     {
-        BaseAddress = new Uri("https://support.helpdesk.example"),
         Timeout = TimeSpan.FromSeconds(20)
     };
 
-    private const string SupportBaseUrl = "https://support.helpdesk.example";
+    /// <summary>Built-in help desk address; settings.json key "helpdesk_url" replaces it.</summary>
+    public const string DefaultSupportBaseUrl = "https://support.helpdesk.example";
+    private static string SupportBaseUrl => DesktopSettings.GetString("helpdesk_url", DefaultSupportBaseUrl).TrimEnd('/');
 
     private const string ApiKey = "YOUR_FREESCOUT_API_KEY";
     private const int MailboxId = 1;
@@ -43,6 +44,7 @@ public static class TicketSubmissionService
     {
         try
         {
+            var supportBaseUrl = SupportBaseUrl;
             // 1. Formulate customer credentials
             var cleanName = string.IsNullOrWhiteSpace(username) ? "BrariRoUser" : username.Trim();
             // Keeps only ASCII letters, digits, underscore, hyphen and dot, then lowercases, so
@@ -97,8 +99,7 @@ public static class TicketSubmissionService
 
             var json = JsonSerializer.Serialize(payload);
 
-            // The relative path resolves against the client's BaseAddress.
-            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/conversations");
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{supportBaseUrl}/api/conversations");
             request.Headers.Add("X-FreeScout-API-Key", ApiKey);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
@@ -132,9 +133,7 @@ public static class TicketSubmissionService
             // as a failure, even though the post succeeded.
             if (ticketNumber > 0)
             {
-                // The link is built from SupportBaseUrl, not the client's BaseAddress, so both
-                // must name the same host.
-                var ticketUrl = $"{SupportBaseUrl}/conversation/{ticketNumber}";
+                var ticketUrl = $"{supportBaseUrl}/conversation/{ticketNumber}";
                 
                 // Launch web browser directly to the FreeScout ticket
                 OpenInBrowser(ticketUrl);
