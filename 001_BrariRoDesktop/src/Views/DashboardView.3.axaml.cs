@@ -45,14 +45,14 @@ public partial class DashboardView : UserControl
             FontSize = 10,
             FontWeight = FontWeight.Bold
         };
-        severityText.Bind(TextBlock.TextProperty, new Binding("SeverityLabel"));
+        severityText.Bind(TextBlock.TextProperty, new Binding("TriggerDisplayName"));
         var severityBadge = new Border
         {
             CornerRadius = new CornerRadius(4),
             Padding = new Thickness(6, 2, 6, 2),
             Child = severityText
         };
-        severityBadge.Bind(Border.BackgroundProperty, new Binding("SeverityBrush"));
+        severityBadge.Bind(Border.BackgroundProperty, new Binding("TriggerColor"));
         Grid.SetColumn(severityBadge, 0);
         header.Children.Add(severityBadge);
 
@@ -63,7 +63,7 @@ public partial class DashboardView : UserControl
             Margin = new Thickness(8, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        timeText.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
+        timeText.Bind(TextBlock.TextProperty, new Binding("FormattedTime"));
         Grid.SetColumn(timeText, 1);
         header.Children.Add(timeText);
 
@@ -74,7 +74,7 @@ public partial class DashboardView : UserControl
             FontWeight = FontWeight.Bold
         };
         // StringFormat keeps one decimal place, so a ZScore of 3.47 shows as "z=3.5".
-        zScoreText.Bind(TextBlock.TextProperty, new Binding("ZScore") { StringFormat = "z={0:F1}" });
+        zScoreText.Bind(TextBlock.TextProperty, new Binding("AnomalyScore") { StringFormat = "z={0:F1}" });
         // The z-score badge uses fixed amber on dark brown rather than theme brushes, so it looks
         // the same in every theme.
         var zScoreBadge = new Border
@@ -95,7 +95,7 @@ public partial class DashboardView : UserControl
             FontSize = 12.5,
             FontWeight = FontWeight.SemiBold
         };
-        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("ProcessName"));
         titleStack.Children.Add(titleText);
 
         // The path is trimmed with an ellipsis, so the same value is also bound as the tooltip to
@@ -106,8 +106,8 @@ public partial class DashboardView : UserControl
             Opacity = 0.5,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        pathText.Bind(TextBlock.TextProperty, new Binding("SourcePath"));
-        pathText.Bind(ToolTip.TipProperty, new Binding("SourcePath"));
+        pathText.Bind(TextBlock.TextProperty, new Binding("BinaryPath"));
+        pathText.Bind(ToolTip.TipProperty, new Binding("BinaryPath"));
         titleStack.Children.Add(pathText);
 
         var detailText = new TextBlock
@@ -115,7 +115,7 @@ public partial class DashboardView : UserControl
             FontSize = 10.5,
             Opacity = 0.85
         };
-        detailText.Bind(TextBlock.TextProperty, new Binding("Description"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("RateSummary"));
         content.Children.Add(detailText);
 
         var destinationsText = new TextBlock
@@ -126,8 +126,8 @@ public partial class DashboardView : UserControl
         };
         // The destinations line is trimmed like the path, and the tooltip shows the value without
         // the "Dests: " prefix.
-        destinationsText.Bind(TextBlock.TextProperty, new Binding("Destinations") { StringFormat = "Dests: {0}" });
-        destinationsText.Bind(ToolTip.TipProperty, new Binding("Destinations"));
+        destinationsText.Bind(TextBlock.TextProperty, new Binding("DestinationsSummary") { StringFormat = "Dests: {0}" });
+        destinationsText.Bind(ToolTip.TipProperty, new Binding("DestinationsSummary"));
         content.Children.Add(destinationsText);
 
         var actions = new StackPanel
@@ -182,9 +182,9 @@ public partial class DashboardView : UserControl
             CornerRadius = new CornerRadius(4),
             Content = new TextBlock { Text = "Export .lwfx" }
         };
-        // Export likewise relies only on the bound ExportEvidenceCommand; the card itself writes
+        // Export likewise relies only on the bound ExportClipCommand; the card itself writes
         // no file.
-        exportButton.Bind(Button.CommandProperty, new Binding("ExportEvidenceCommand"));
+        exportButton.Bind(Button.CommandProperty, new Binding("ExportClipCommand"));
         ToolTip.SetTip(exportButton, "Export signed forensic evidence (.lwfx)");
         actions.Children.Add(exportButton);
 

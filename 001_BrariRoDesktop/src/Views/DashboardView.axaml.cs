@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace BrariRo.Desktop.Views;
 
@@ -12,6 +13,7 @@ public partial class DashboardView : UserControl
         // Loads the markup; its bindings resolve against whatever DataContext this control is
         // given.
         InitializeComponent();
+        AnomalyList.ItemTemplate = new FuncDataTemplate<ViewModels.AnomalyClipItemViewModel>((_, _) => BuildAnomalyCard());
 
         if (ThroughputChart is not null)
         {
