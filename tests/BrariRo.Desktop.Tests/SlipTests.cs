@@ -42,6 +42,11 @@ public sealed class HistoryService : IDisposable
             ConnectionsSample = new List<ConnectionSnapshot>()
         };
         File.WriteAllText(Path.Combine(history, $"rollup_{DateTime.UtcNow:yyyyMMdd_HH}.json"), JsonSerializer.Serialize(new[] { rollup }));
+        // A firewall rule kept from an earlier licensed run: listed, but changed only under a licence.
+        File.WriteAllText(Path.Combine(data, "BrariRo", "firewall_rules.json"), JsonSerializer.Serialize(new
+        {
+            Rules = new[] { new ProcessFirewallRule { Id = "kept", ProcessName = "backup-agent", ProcessPath = "/opt/backup/backup-agent", Mode = AppFirewallMode.DisableAll, CreatedUtcMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() } }
+        }));
 
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "BrariRo.sln"))) root = Path.GetDirectoryName(root)!;
