@@ -1,4 +1,6 @@
 using Avalonia;
+using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 
@@ -21,3 +23,18 @@ public sealed class ActiveToBorderThicknessConverter() : FuncValueConverter<bool
 
 /// <summary>The apply button of the active theme reads as its state.</summary>
 public sealed class ActiveToButtonTextConverter() : FuncValueConverter<bool, string>(active => active ? "✓ Active" : "Apply");
+
+/// <summary>A colour given as hex text, for a brush's Color.</summary>
+public sealed class HexToColorConverter() : FuncValueConverter<string, Color>(hex => Color.Parse(hex));
+
+/// <summary>
+/// A radio button of a group bound to one value: checked while the value equals its parameter;
+/// checking it sets the value to its parameter.
+/// </summary>
+public sealed class EqualsParameterConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => Equals(value, parameter);
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value is true ? parameter : BindingOperations.DoNothing;
+}

@@ -13,10 +13,12 @@ public partial class MainWindow : Window
     private static object CreateElevatedTextConverter() => XamlBuilders.BuildElevatedTextConverter(null!);
 
     /// <summary>
-    /// Each custom sound entry is a menu item whose header and command come from the item.
+    /// Each custom sound entry is a menu item whose header and command come from the item: the
+    /// template draws the header inside the submenu's own item, which gets the command when it
+    /// is prepared (see BuildAlertSoundMenu).
     /// </summary>
     private static IDataTemplate CreateCustomSoundItemTemplate() =>
-        new FuncDataTemplate<object>((_, _) => (MenuItem)XamlBuilders.BuildMenuItemWithBindings(null!));
+        new FuncDataTemplate<object>((_, _) => new TextBlock { [!TextBlock.TextProperty] = new Binding("DisplayText") });
 
     private static class XamlBuilders
     {
@@ -33,20 +35,6 @@ public partial class MainWindow : Window
         public static object BuildElevatedTextConverter(IServiceProvider serviceProvider)
         {
             return new ElevatedTextConverter();
-        }
-
-        public static object BuildMenuItemWithBindings(IServiceProvider serviceProvider)
-        {
-            var menuItem = new MenuItem();
-            // Both bindings are attached between BeginInit and EndInit, so the item completes
-            // initialization with them in place.
-            menuItem.BeginInit();
-            // Relative paths resolve against the item's DataContext, so each entry takes its
-            // caption and action from its own data object.
-            menuItem.Bind(MenuItem.HeaderProperty, new Binding("Header"));
-            menuItem.Bind(MenuItem.CommandProperty, new Binding("Command"));
-            menuItem.EndInit();
-            return menuItem;
         }
     }
 }

@@ -38,17 +38,18 @@ public partial class MainWindow : Window
         Resources.Add("BoolToThemeIcon", CreateBoolToThemeIconConverter());
         Resources.Add("ElevatedText", CreateElevatedTextConverter());
 
-        AddKeyBinding("Ctrl+F", "OpenFirewallRulesCommand");
-        AddKeyBinding("Ctrl+T", "OpenThemesCommand");
-        AddKeyBinding("Ctrl+Shift+D", "OpenDiagnosticsCommand");
-        AddKeyBinding("Ctrl+Shift+S", "OpenSupportHubCommand");
-        AddKeyBinding("Ctrl+Shift+L", "OpenLicenseCommand");
-        AddKeyBinding("Ctrl+Shift+E", "OpenEphemeralForensicsCommand");
-        AddKeyBinding("Ctrl+Shift+X", "ExportEvidenceCommand");
-        AddKeyBinding("Ctrl+Shift+V", "VerifyEvidenceCommand");
-        AddKeyBinding("Ctrl+Shift+B", "OpenDataBudgetsCommand");
-        AddKeyBinding("Ctrl+Shift+N", "OpenDnsIntelligenceCommand");
-        AddKeyBinding("Ctrl+K", "OpenDvrQueryCommand");
+        AddKeyBinding("Ctrl+F", "ShowFirewallRulesManagerCommand");
+        AddKeyBinding("Ctrl+T", "ShowThemeManagerCommand");
+        AddKeyBinding("Ctrl+Shift+D", "LaunchDoctorCommand");
+        AddKeyBinding("Ctrl+Shift+S", "ShowSupportCommand");
+        AddKeyBinding("Ctrl+Shift+L", "ShowLicenseCommand");
+        AddKeyBinding("Ctrl+Shift+E", "ShowRecentlyExitedProcessesCommand");
+        AddKeyBinding("Ctrl+Shift+X", "ShowExportEvidenceDialogCommand");
+        AddKeyBinding("Ctrl+Shift+V", "ShowEvidenceVerificationDialogCommand");
+        AddKeyBinding("Ctrl+Shift+B", "ShowDataBudgetsManagerCommand");
+        AddKeyBinding("Ctrl+Shift+N", "ShowDnsIntelligenceCommand");
+        AddKeyBinding("Ctrl+K", "ShowNlQueryBarCommand");
+        AddKeyBinding("Ctrl+R", "ShowReportsCommand");
 
         var root = new DockPanel();
         root.Children.Add(BuildHeaderBar());
@@ -98,7 +99,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(4, 0, 0, 0)
         };
-        version.Bind(TextBlock.TextProperty, new Binding("VersionText"));
+        version.Bind(TextBlock.TextProperty, new Binding("AppVersion"));
         brand.Children.Add(version);
 
         // Colors are ARGB. 0x1A alpha is 26/255, about 10%, giving a faint tint. 0x4D is 77/255,
@@ -114,7 +115,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(8, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        updateButton.Bind(Button.CommandProperty, new Binding("CheckForUpdatesCommand"));
+        updateButton.Bind(Button.CommandProperty, new Binding("ShowUpdateDialogCommand"));
         // The badge is hidden unless IsUpdateAvailable is true. The same command is also reachable
         // from the BrariRo menu.
         updateButton.Bind(IsVisibleProperty, new Binding("IsUpdateAvailable"));
@@ -135,7 +136,7 @@ public partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFF00FF9Du),
             LetterSpacing = 0.5
         };
-        updateText.Bind(TextBlock.TextProperty, new Binding("UpdateBadgeText"));
+        updateText.Bind(TextBlock.TextProperty, new Binding("UpdatePillText"));
         updateContent.Children.Add(updateText);
         updateButton.Content = updateContent;
         brand.Children.Add(updateButton);
@@ -187,8 +188,8 @@ public partial class MainWindow : Window
         themeButton.Click += OnThemeToggleClicked;
         ToolTip.SetTip(themeButton, "Toggle light / dark theme");
         var themeIcon = new TextBlock { FontSize = 16 };
-        // The converter picks the glyph from IsDarkTheme.
-        themeIcon.Bind(TextBlock.TextProperty, new Binding("IsDarkTheme")
+        // The converter picks the glyph from IsDark.
+        themeIcon.Bind(TextBlock.TextProperty, new Binding("IsDark")
         {
             Converter = (IValueConverter)Resources["BoolToThemeIcon"]!
         });
@@ -205,20 +206,20 @@ public partial class MainWindow : Window
         Grid.SetColumn(throughput, 3);
         // The rate paths go through the Dashboard child view model. A null Dashboard leaves the
         // text empty rather than failing.
-        throughput.Children.Add(CreateRateDisplay("↓", "Dashboard.DownloadRateText", "BrandBlueBrush"));
-        throughput.Children.Add(CreateRateDisplay("↑", "Dashboard.UploadRateText", "BrandOrangeBrush"));
+        throughput.Children.Add(CreateRateDisplay("↓", "Dashboard.DownloadRate", "BrandBlueBrush"));
+        throughput.Children.Add(CreateRateDisplay("↑", "Dashboard.UploadRate", "BrandOrangeBrush"));
 
         var unitButton = new Button
         {
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             Padding = new Thickness(4, 2, 4, 2)
         };
-        unitButton.Bind(Button.CommandProperty, new Binding("ToggleSpeedUnitCommand"));
+        unitButton.Bind(Button.CommandProperty, new Binding("ToggleUnitCommand"));
         // The tooltip only describes the button. The unit switch itself happens in
-        // ToggleSpeedUnitCommand, and SpeedUnitLabel shows the result.
+        // ToggleUnitCommand, and UnitLabel shows the result.
         ToolTip.SetTip(unitButton, "Switch between MB/s and Mbps");
         var unitText = new TextBlock { FontSize = 10, Opacity = 0.5 };
-        unitText.Bind(TextBlock.TextProperty, new Binding("SpeedUnitLabel"));
+        unitText.Bind(TextBlock.TextProperty, new Binding("UnitLabel"));
         unitButton.Content = unitText;
         throughput.Children.Add(unitButton);
         grid.Children.Add(throughput);
@@ -254,41 +255,41 @@ public partial class MainWindow : Window
 
         // Application menu
         var appMenu = new MenuItem { Header = "_BrariRo" };
-        appMenu.Items.Add(CreateCommandItem("💬 _Natural-Language DVR Query…", "OpenDvrQueryCommand", "Ctrl+K", "Ctrl+K"));
-        appMenu.Items.Add(CreateCommandItem("📊 _Data Budgets & Tethering Guardian…", "OpenDataBudgetsCommand", "Ctrl+Shift+B"));
-        appMenu.Items.Add(CreateCommandItem("🌐 _Per-Process DNS Intelligence…", "OpenDnsIntelligenceCommand", "Ctrl+Shift+N"));
-        appMenu.Items.Add(CreateCommandItem("👻 _Ephemeral Process Forensics…", "OpenEphemeralForensicsCommand", "Ctrl+Shift+E"));
-        appMenu.Items.Add(CreateCommandItem("🔏 _Export Signed Forensic Evidence (.lwfx)…", "ExportEvidenceCommand", "Ctrl+Shift+X"));
-        appMenu.Items.Add(CreateCommandItem("🛡\uFE0F _Verify Forensic Evidence (.lwfx)…", "VerifyEvidenceCommand", "Ctrl+Shift+V"));
-        appMenu.Items.Add(CreateCommandItem("🩺 _LucidDoc Diagnostics…", "OpenDiagnosticsCommand", "Ctrl+Shift+D"));
-        appMenu.Items.Add(CreateCommandItem("🛡\uFE0F _Support Hub…", "OpenSupportHubCommand", "Ctrl+Shift+S"));
-        appMenu.Items.Add(CreateCommandItem("🔑 _License & Device Activation…", "OpenLicenseCommand", "Ctrl+Shift+L", "Ctrl+Shift+L"));
+        appMenu.Items.Add(CreateCommandItem("💬 _Natural-Language DVR Query…", "ShowNlQueryBarCommand", "Ctrl+K", "Ctrl+K"));
+        appMenu.Items.Add(CreateCommandItem("📊 _Data Budgets & Tethering Guardian…", "ShowDataBudgetsManagerCommand", "Ctrl+Shift+B"));
+        appMenu.Items.Add(CreateCommandItem("🌐 _Per-Process DNS Intelligence…", "ShowDnsIntelligenceCommand", "Ctrl+Shift+N"));
+        appMenu.Items.Add(CreateCommandItem("👻 _Ephemeral Process Forensics…", "ShowRecentlyExitedProcessesCommand", "Ctrl+Shift+E"));
+        appMenu.Items.Add(CreateCommandItem("🔏 _Export Signed Forensic Evidence (.lwfx)…", "ShowExportEvidenceDialogCommand", "Ctrl+Shift+X"));
+        appMenu.Items.Add(CreateCommandItem("🛡\uFE0F _Verify Forensic Evidence (.lwfx)…", "ShowEvidenceVerificationDialogCommand", "Ctrl+Shift+V"));
+        appMenu.Items.Add(CreateCommandItem("🩺 _LucidDoc Diagnostics…", "LaunchDoctorCommand", "Ctrl+Shift+D"));
+        appMenu.Items.Add(CreateCommandItem("🛡\uFE0F _Support Hub…", "ShowSupportCommand", "Ctrl+Shift+S"));
+        appMenu.Items.Add(CreateCommandItem("🔑 _License & Device Activation…", "ShowLicenseCommand", "Ctrl+Shift+L", "Ctrl+Shift+L"));
         appMenu.Items.Add(new Separator());
-        appMenu.Items.Add(CreateCommandItem("🔄 Check for _Updates…", "CheckForUpdatesCommand"));
+        appMenu.Items.Add(CreateCommandItem("🔄 Check for _Updates…", "ShowUpdateDialogCommand"));
         appMenu.Items.Add(new Separator());
         appMenu.Items.Add(CreateCommandItem("_About BrariRo…", "ShowAboutCommand"));
-        appMenu.Items.Add(CreateCommandItem("_Help", "ShowHelpCommand"));
+        appMenu.Items.Add(CreateCommandItem("_Help", "OpenHelpCommand"));
         menu.Items.Add(appMenu);
 
         // Firewall menu
         var firewallMenu = new MenuItem { Header = "_Firewall" };
 
         var policyMenu = new MenuItem { Header = "Default Filtering Policy" };
-        // Both policy items share SetFilteringPolicyCommand. The string CommandParameter is what
+        // Both policy items share SetDefaultBehaviorCommand. The string CommandParameter is what
         // tells the two apart.
-        var permissive = CreateCommandItem("○ Permissive (Allow by Default)", "SetFilteringPolicyCommand");
+        var permissive = CreateCommandItem("○ Permissive (Allow by Default)", "SetDefaultBehaviorCommand");
         permissive.CommandParameter = "Permissive";
         policyMenu.Items.Add(permissive);
-        var interactive = CreateCommandItem("● Interactive (Block by Default & Alert…) [Pro]", "SetFilteringPolicyCommand");
+        var interactive = CreateCommandItem("● Interactive (Block by Default & Alert…) [Pro]", "SetDefaultBehaviorCommand");
         interactive.CommandParameter = "Interactive";
         policyMenu.Items.Add(interactive);
         firewallMenu.Items.Add(policyMenu);
 
-        firewallMenu.Items.Add(CreateCommandItem("🛡\uFE0F _Firewall Rules & Policies Manager…", "OpenFirewallRulesCommand", "Ctrl+F"));
-        firewallMenu.Items.Add(CreateCommandItem("📊 _Data Budgets & Tethering Guardian…", "OpenDataBudgetsCommand", "Ctrl+Shift+B"));
+        firewallMenu.Items.Add(CreateCommandItem("🛡\uFE0F _Firewall Rules & Policies Manager…", "ShowFirewallRulesManagerCommand", "Ctrl+F"));
+        firewallMenu.Items.Add(CreateCommandItem("📊 _Data Budgets & Tethering Guardian…", "ShowDataBudgetsManagerCommand", "Ctrl+Shift+B"));
         firewallMenu.Items.Add(BuildAlertSoundMenu());
         firewallMenu.Items.Add(new Separator());
-        // Each emergency mode is sent as a string parameter to SetPanicModeCommand. The colored
+        // Each emergency mode is sent as a string parameter to SetFirewallModeCommand. The colored
         // dot is a fixed brush, so it does not change with the theme.
         firewallMenu.Items.Add(CreatePanicModeItem("KillAll", 0xFFFF4444u, "Kill All"));
         firewallMenu.Items.Add(CreatePanicModeItem("AllowAll", 0xFFFF8C00u, "Allow All"));
@@ -301,17 +302,17 @@ public partial class MainWindow : Window
 
         // View menu
         var viewMenu = new MenuItem { Header = "_View" };
-        viewMenu.Items.Add(CreateCommandItem("🎨 _Themes & Palettes…", "OpenThemesCommand", "Ctrl+T"));
+        viewMenu.Items.Add(CreateCommandItem("🎨 _Themes & Palettes…", "ShowThemeManagerCommand", "Ctrl+T"));
         var toggleTheme = new MenuItem { Header = "🌓 _Toggle Dark / Light" };
         toggleTheme.Click += OnThemeToggleClicked;
         viewMenu.Items.Add(toggleTheme);
         viewMenu.Items.Add(new Separator());
-        viewMenu.Items.Add(CreateCommandItem("⇄ _Unit: MB/s ↔ Mbps", "ToggleSpeedUnitCommand"));
+        viewMenu.Items.Add(CreateCommandItem("⇄ _Unit: MB/s ↔ Mbps", "ToggleUnitCommand"));
         menu.Items.Add(viewMenu);
 
         // Reports menu
         var reportsMenu = new MenuItem { Header = "_Reports" };
-        reportsMenu.Items.Add(CreateCommandItem("📊 _Generate Report…", "GenerateReportCommand", "Ctrl+R"));
+        reportsMenu.Items.Add(CreateCommandItem("📊 _Generate Report…", "ShowReportsCommand", "Ctrl+R"));
         reportsMenu.Items.Add(new Separator());
         reportsMenu.Items.Add(CreateCommandItem("📁 _Open Reports Folder", "OpenReportsFolderCommand"));
         menu.Items.Add(reportsMenu);
@@ -333,7 +334,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         // StringFormat wraps the bound name, so "Siren" displays as "Active: Siren".
-        activeText.Bind(TextBlock.TextProperty, new Binding("AlertSoundName") { StringFormat = "Active: {0}" });
+        activeText.Bind(TextBlock.TextProperty, new Binding("ActiveAlertSoundDisplayName") { StringFormat = "Active: {0}" });
         BindResource(activeText, TextBlock.ForegroundProperty, "AppForegroundBrush");
         activeHeader.Children.Add(activeText);
         // This item is disabled, so it acts as a read-only caption showing the current sound.
@@ -341,11 +342,11 @@ public partial class MainWindow : Window
         soundMenu.Items.Add(new MenuItem { IsEnabled = false, Header = activeHeader });
 
         soundMenu.Items.Add(new Separator());
-        soundMenu.Items.Add(CreateAlertSoundItem("PiercingAlarm", "IsPiercingAlarmSelected", "⚡ Piercing Alarm (Default)"));
-        soundMenu.Items.Add(CreateAlertSoundItem("StaccatoWarning", "IsStaccatoWarningSelected", "⚠\uFE0F Staccato Warning"));
-        soundMenu.Items.Add(CreateAlertSoundItem("HighChime", "IsHighChimeSelected", "✨ High Chime (Radar Ping)"));
-        soundMenu.Items.Add(CreateAlertSoundItem("DeepPulse", "IsDeepPulseSelected", "📢 Deep Alert Pulse"));
-        soundMenu.Items.Add(CreateAlertSoundItem("Muted", "IsMutedSelected", "🔕 Mute (Silent)"));
+        soundMenu.Items.Add(CreateAlertSoundItem("PiercingAlarm", "IsPiercingAlarmActive", "⚡ Piercing Alarm (Default)"));
+        soundMenu.Items.Add(CreateAlertSoundItem("StaccatoWarning", "IsStaccatoWarningActive", "⚠\uFE0F Staccato Warning"));
+        soundMenu.Items.Add(CreateAlertSoundItem("HighChime", "IsHighChimeActive", "✨ High Chime (Radar Ping)"));
+        soundMenu.Items.Add(CreateAlertSoundItem("DeepPulse", "IsDeepPulseActive", "📢 Deep Alert Pulse"));
+        soundMenu.Items.Add(CreateAlertSoundItem("Muted", "IsMutedActive", "🔕 Mute (Silent)"));
         soundMenu.Items.Add(new Separator());
 
         var customSounds = new MenuItem { Header = "🎵 Custom .WAV Sounds (Up to 5)" };
@@ -353,13 +354,14 @@ public partial class MainWindow : Window
         // An empty collection leaves the submenu with no children.
         customSounds.Bind(ItemsControl.ItemsSourceProperty, new Binding("CustomSounds"));
         customSounds.ItemTemplate = CreateCustomSoundItemTemplate();
+        customSounds.ContainerPrepared += (_, e) => e.Container.Bind(MenuItem.CommandProperty, new Binding("SelectCommand"));
         soundMenu.Items.Add(customSounds);
 
         soundMenu.Items.Add(new Separator());
         soundMenu.Items.Add(CreateCommandItem("📁 Open Sounds Folder ↗", "OpenSoundsFolderCommand"));
         soundMenu.Items.Add(CreateCommandItem("➕ Add Custom Sound (.wav)…", "AddCustomSoundCommand"));
         soundMenu.Items.Add(new Separator());
-        soundMenu.Items.Add(CreateCommandItem("▶ Preview Current Sound", "PreviewSoundCommand"));
+        soundMenu.Items.Add(CreateCommandItem("▶ Preview Current Sound", "TestAlertSoundCommand"));
 
         return soundMenu;
     }
@@ -393,7 +395,7 @@ public partial class MainWindow : Window
     private static MenuItem CreatePanicModeItem(string mode, uint color, string label)
     {
         var item = new MenuItem { CommandParameter = mode };
-        item.Bind(MenuItem.CommandProperty, new Binding("SetPanicModeCommand"));
+        item.Bind(MenuItem.CommandProperty, new Binding("SetFirewallModeCommand"));
 
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         header.Children.Add(new Ellipse
@@ -427,9 +429,9 @@ public partial class MainWindow : Window
 
         var firewallText = CreateStatusText(1);
         firewallText.Margin = new Thickness(16, 0, 16, 0);
-        // The text reads "Firewall: {mode}". A value of Interactive, for example, shows "Firewall:
-        // Interactive".
-        firewallText.Bind(TextBlock.TextProperty, new Binding("Dashboard.FirewallMode") { StringFormat = "Firewall: {0}" });
+        // The text reads "Firewall: {mode}". A value of Kill All, for example, shows "Firewall:
+        // Kill All".
+        firewallText.Bind(TextBlock.TextProperty, new Binding("Dashboard.FirewallModeStatus") { StringFormat = "Firewall: {0}" });
         grid.Children.Add(firewallText);
 
         var elevatedText = CreateStatusText(2);
@@ -469,7 +471,7 @@ public partial class MainWindow : Window
         // SelectedIndex ties the view model to the order of the Items.Add calls below: 0 is
         // Dashboard, 1 Processes, 2 Connections, 3 Support. Reordering or inserting a tab shifts
         // what each index selects.
-        tabs.Bind(TabControl.SelectedIndexProperty, new Binding("SelectedTabIndex"));
+        tabs.Bind(TabControl.SelectedIndexProperty, new Binding("ActiveTabIndex"));
 
         tabs.Items.Add(CreateTab("📊  Dashboard", new DashboardView(), "Dashboard"));
         tabs.Items.Add(CreateTab("🔀  Processes", new ProcessTreeView(), "ProcessTree"));

@@ -188,7 +188,7 @@ public partial class ThemeManagerWindow : Window
             Padding = new Thickness(8, 6, 8, 6),
             FontSize = 11
         };
-        editButton.Bind(Button.CommandProperty, WindowCommand("EditThemeCommand"));
+        editButton.Bind(Button.CommandProperty, WindowCommand("EditCustomThemeCommand"));
         editButton.Bind(Button.CommandParameterProperty, new Binding());
         // Edit and Delete are hidden for built-in themes. Clone stays visible for every theme,
         // because it is the route to customizing a built-in one.
@@ -206,7 +206,7 @@ public partial class ThemeManagerWindow : Window
             Padding = new Thickness(8, 6, 8, 6),
             FontSize = 11
         };
-        cloneButton.Bind(Button.CommandProperty, WindowCommand("CloneThemeCommand"));
+        cloneButton.Bind(Button.CommandProperty, WindowCommand("CloneAndEditCommand"));
         cloneButton.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(cloneButton, "Clone as custom theme and customize");
         var cloneContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
