@@ -98,6 +98,8 @@ public class DesktopStartTests
         Assert.Equal(UnitFormatService.Instance.FormatRate(latest.TotalInBytesPerSec), vm.Dashboard.DownloadRate);
         Assert.Equal(UnitFormatService.Instance.FormatRate(latest.TotalOutBytesPerSec), vm.Dashboard.UploadRate);
         Assert.Equal(latest.TcpConnectionCount.ToString("N0"), vm.Dashboard.TcpConnections);
+        // The latency mode arrives under the schema's value names, which the dashboard compares.
+        Assert.StartsWith("LATENCY_", latest.LatencyMode);
     }
 
     /// <summary>The service as built beside the tests, on loopback ports of its own with its own data folder.</summary>

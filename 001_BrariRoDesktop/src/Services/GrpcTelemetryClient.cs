@@ -553,7 +553,8 @@ public sealed class GrpcTelemetryClient : IDisposable
             LastProcessExitUtcMs = p.LastProcessExitUtcMs,
             GatewayRttMs = p.GatewayRttMs,
             TargetRttMs = p.TargetRttMs,
-            LatencyMode = p.LatencyMode.ToString()
+            // The views compare the schema's value names (LATENCY_FULL, …), not the C# enum names.
+            LatencyMode = BrariroReflection.Descriptor.FindTypeByName<Google.Protobuf.Reflection.EnumDescriptor>(nameof(LatencyModeProto)).FindValueByNumber((int)p.LatencyMode).Name
         };
 
     /// <summary>
