@@ -107,6 +107,28 @@ public class FeedTests(ServiceFixture service)
     }
 
     [Fact]
+    public void ConnectionMissingFromOnePoll_IsChargedOnlyItsGrowthWhenBack()
+    {
+        var engine = Get<DataBudgetEngine>();
+        var rule = engine.ApplyBudget(new DataBudgetRule { BinaryPath = "/opt/tools/fetch", ByteAllowance = 1_000_000 }).Rule!;
+        var cache = new StateCache { DataBudgetEngine = engine };
+        ConnectionSnapshot Conn(long received) => new()
+        {
+            Id = "TCP:10.0.0.2:50000-203.0.113.5:443-77", Protocol = "TCP", State = "ESTABLISHED", Pid = 77,
+            ProcessName = "fetch", ProcessPath = "/opt/tools/fetch", RemoteAddress = "203.0.113.5", BytesReceived = received
+        };
+        try
+        {
+            cache.ReplaceConnections([]);
+            cache.ReplaceConnections([Conn(4000)]);
+            cache.ReplaceConnections([]); // the poll skipped the table
+            cache.ReplaceConnections([Conn(4500)]);
+            Assert.Equal(4500ul, engine.GetAllBudgets().Single(b => b.RuleId == rule.RuleId).ConsumedBytes);
+        }
+        finally { engine.RemoveBudget(rule.RuleId, null); }
+    }
+
+    [Fact]
     public async Task ResolverLookup_ThenAConnectionToItsAnswer_IsLoggedForTheConnectingProcess()
     {
         const string name = "q7x9k2m4v8b3n6z1w5t0.example.net";

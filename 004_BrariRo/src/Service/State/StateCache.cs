@@ -14,16 +14,25 @@ namespace BrariRo.Service.State;
 /// </summary>
 public sealed class StateCache
 {
-    /// <summary>Five minutes of one-second throughput samples.</summary>
-    private const int MaxHistory = 300;
+    /// <summary>
+    /// One minute of one-second throughput samples: the desktop seeds its chart with them whole, and
+    /// without a licence its chart goes back 60 seconds.
+    /// </summary>
+    private const int MaxHistory = 60;
 
     private readonly object _lock = new();
     private List<AdapterSnapshot> _adapters = new();
     private List<ConnectionSnapshot> _connections = new();
     private readonly Queue<ThroughputSample> _history = new();
     private readonly Dictionary<uint, (long Sent, long Received)> _etwTraffic = new();
-    /// <summary>Bytes each connection (by id) had moved at the last poll; null before the first poll, whose counts predate the service.</summary>
-    private Dictionary<string, long>? _connectionBytes;
+    /// <summary>
+    /// Bytes each connection (by id) had moved when last seen, and the poll that saw it; null before
+    /// the first poll, whose counts predate the service.
+    /// </summary>
+    private Dictionary<string, (long Bytes, int Poll)>? _connectionBytes;
+    private int _poll;
+    /// <summary>Polls a connection may be missing from (a poll can skip a whole table) before it counts as closed.</summary>
+    private const int MissedPollsKept = 10;
     /// <summary>ETW bytes of each PID already charged to the data budgets.</summary>
     private readonly Dictionary<uint, long> _etwCharged = new();
     private double _cpuPercent, _memoryPercent, _gpuPercent;
@@ -121,13 +130,15 @@ public sealed class StateCache
     /// <summary>
     /// Called under _lock: the bytes each process moved since the last poll, from ETW's totals while
     /// ETW runs, else from its connections' counters. A connection seen for the first time counts
-    /// in full, a closed one no more, and a counter below its last value is a new connection on the
-    /// same addresses.
+    /// in full, and a counter below its last value is a new connection on the same addresses. One
+    /// that a poll misses keeps its last counter, so only what it moved since counts when it is back;
+    /// after MissedPollsKept polls without it, it is closed and forgotten.
     /// </summary>
     private List<(ConnectionSnapshot, long)> MeasureTransfers(List<ConnectionSnapshot> connections)
     {
         var previous = _connectionBytes;
-        _connectionBytes = new();
+        _poll++;
+        _connectionBytes = previous?.Where(p => _poll - p.Value.Poll <= MissedPollsKept).ToDictionary() ?? new();
         var transfers = new List<(ConnectionSnapshot, long)>();
         foreach (var group in connections.GroupBy(c => c.Pid))
         {
@@ -135,9 +146,9 @@ public sealed class StateCache
             foreach (var c in group)
             {
                 long total = c.BytesSent + c.BytesReceived;
-                _connectionBytes[c.Id] = total;
+                _connectionBytes[c.Id] = (total, _poll);
                 if (previous != null)
-                    bytes += previous.TryGetValue(c.Id, out var before) && before <= total ? total - before : total;
+                    bytes += previous.TryGetValue(c.Id, out var before) && before.Bytes <= total ? total - before.Bytes : total;
             }
             if (EtwActive && _etwTraffic.TryGetValue(group.Key, out var etw))
             {
