@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using System.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Failsafe.Licensing.Verify
 {
@@ -94,7 +95,7 @@ namespace Failsafe.Licensing.Verify
             if (entry.Status == "compromised") return null;
             if (entry.Status == "sunset" && !string.IsNullOrEmpty(entry.SunsetAt))
             {
-              if (DateTime.TryParse(entry.SunsetAt, out var sunsetDate) && now > sunsetDate)
+              if (DateTime.TryParse(entry.SunsetAt, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var sunsetDate) && now > sunsetDate)
               {
                 return null;
               }
@@ -202,7 +203,7 @@ namespace Failsafe.Licensing.Verify
       }
 
       // A token without exp is not checked for expiry.
-      if (!string.IsNullOrEmpty(payload.Exp) && DateTime.TryParse(payload.Exp, out var expDate))
+      if (!string.IsNullOrEmpty(payload.Exp) && DateTime.TryParse(payload.Exp, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var expDate))
       {
         if (now > expDate)
         {

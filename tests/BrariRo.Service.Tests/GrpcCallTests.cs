@@ -153,8 +153,12 @@ public class GrpcCallTests(ServiceFixture service)
     [Fact]
     public async Task History_IsClampedToFiveMinutesWithoutALicence()
     {
-        var reply = await Client.GetHistoricalTelemetryAsync(new HistoricalTelemetryRequest { TimeframeMinutes = 60, IncludeProcesses = true });
-        Assert.InRange(reply.EndTimestampMs - reply.StartTimestampMs, 299_000, 301_000);
+        // 0 is read as 60 minutes by the query.
+        foreach (var minutes in new[] { 60, 0 })
+        {
+            var reply = await Client.GetHistoricalTelemetryAsync(new HistoricalTelemetryRequest { TimeframeMinutes = minutes, IncludeProcesses = true });
+            Assert.InRange(reply.EndTimestampMs - reply.StartTimestampMs, 299_000, 301_000);
+        }
     }
 
     [Fact]

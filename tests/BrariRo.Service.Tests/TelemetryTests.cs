@@ -52,6 +52,19 @@ public class TelemetryTests(ServiceFixture service)
     }
 
     [Fact]
+    public void FreeDesktopChart_FedTheSnapshotAfterMinutesOfSamples_GoesBackAMinuteAtMost()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+        var cache = new StateCache();
+        for (int i = 0; i < 300; i++) cache.UpdateAdapters([new AdapterSnapshot { Name = "eth0", InBytesPerSec = i }]);
+
+        var chart = new Desktop.ViewModels.ThroughputChartViewModel();
+        chart.IngestSnapshot(cache.GetSnapshot());
+        Assert.Equal("60 Seconds", chart.SelectedDuration);
+        Assert.InRange(chart.ScrubMaxSeconds, 1, 60);
+    }
+
+    [Fact]
     public void HandshakeTracker_AveragesConnectToEstablishedTimes_OncePerHandshake()
     {
         var tracker = new HandshakeRttTracker();

@@ -93,6 +93,24 @@ public class LicenseTokenTests
     }
 
     [Fact]
+    public void Verify_ReadsExpiryAsUtc_InAZoneEastOfUtc()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var token = Sign(Payload(exp: DateTime.UtcNow.AddHours(-1).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+            Assert.Equal("LICENSE_EXPIRED", new ClientLicenseVerifier("app-1", Key.Public, storage: new MemoryLicenseStorage()).Verify(token).Code);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
     public void GuardClockRollback_ToleranceAndFirstRun()
     {
         var last = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);

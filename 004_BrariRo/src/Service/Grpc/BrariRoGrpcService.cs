@@ -296,8 +296,9 @@ public sealed class BrariRoGrpcService : BrariRoService.BrariRoServiceBase
         if (!_licenseManager.IsProLicensed)
         {
             // Clamps the caller's request in place before querying; a request of 60 minutes
-            // becomes 5, while a request already under 5 is left unchanged.
-            request.TimeframeMinutes = Math.Min(request.TimeframeMinutes, 5); // Max 5 minutes for Free users
+            // becomes 5, as does 0 or less (which the query reads as 60), while a request from 1 to 5
+            // is left unchanged.
+            request.TimeframeMinutes = request.TimeframeMinutes is > 0 and < 5 ? request.TimeframeMinutes : 5; // Max 5 minutes for Free users
         }
 
         var res = _historyService.QueryHistory(request);

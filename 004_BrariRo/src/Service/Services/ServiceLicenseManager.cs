@@ -17,7 +17,7 @@ public sealed class ServiceLicenseManager : IDisposable
     private readonly object _lock = new();
 
     private static readonly string CommonDir = Path.Combine(
-        ServicePaths.CommonDataRoot, "BrariRo");
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BrariRo");
     private static readonly string MachineLicensePath = Path.Combine(CommonDir, "license.dat");
     private static readonly string WatermarkPath = Path.Combine(CommonDir, "watermark.dat");
 
