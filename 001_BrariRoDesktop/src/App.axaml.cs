@@ -45,6 +45,7 @@ public sealed class App : Application
         _vm.SetOwnerWindow(window);
 
         ProtocolHandlerService.SetMainWindow(window);
+        NotificationService.SetMainWindow(window);
 
         string[] cmdArgs = Environment.GetCommandLineArgs();
         for (int i = 1; i < cmdArgs.Length; i++)

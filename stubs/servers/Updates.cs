@@ -24,7 +24,7 @@ public static partial class Updates
                 .Where(f => !f.EndsWith(".notes", StringComparison.OrdinalIgnoreCase))
                 .Select(f => (Path: f, Version: Version.TryParse(VersionInName().Match(Path.GetFileName(f)).Value, out var v) ? v : null))
                 .Where(f => f.Version != null)
-                .MaxBy(f => f.Version);
+                .OrderByDescending(f => f.Version).FirstOrDefault();
             if (newest.Path == null)
                 return Results.NotFound("The update folder holds no file with a version in its name.");
 

@@ -23,13 +23,21 @@ public static class NotificationService
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Makes the notice area as the main window opens: a manager made just before its first notice
+    /// is not in place yet and drops it.
+    /// </summary>
+    public static void SetMainWindow(Window window) => window.Opened += (_, _) => CreateManager(window);
+
+    private static WindowNotificationManager CreateManager(Window window) =>
+        _manager ??= new WindowNotificationManager(window) { Position = NotificationPosition.BottomRight, MaxItems = 3 };
+
     public static Task ShowUpdateAvailable(string version) => Dispatcher.UIThread.InvokeAsync(() =>
     {
         if (!_enabled) return;
         if ((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow is not Window window)
             return;
-        _manager ??= new WindowNotificationManager(window) { Position = NotificationPosition.BottomRight, MaxItems = 3 };
-        _manager.Show(new Notification(
+        CreateManager(window).Show(new Notification(
             "Update available",
             $"BrariRo {version} is ready to download. Click to review.",
             NotificationType.Information,
