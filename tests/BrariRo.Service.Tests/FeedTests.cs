@@ -59,11 +59,14 @@ public class FeedTests(ServiceFixture service)
             Assert.True(await Eventually(() => Task.FromResult(
                 service.Netsh("advfirewall", "firewall", "show", "rule", "name=all").Output.Contains(path))));
 
-            // Each poll charges only what the connection moved since the one before.
+            // Each poll charges only what the connection moved since the one before: the 300,000
+            // bytes once, with any retransmission (which the sent-bytes counter includes).
             async Task<ulong> Consumed() => (await service.Client.GetDataBudgetsAsync(new Empty())).Budgets.Single(b => b.RuleId == rule.RuleId).ConsumedBytes;
-            Assert.True(await Eventually(async () => await Consumed() == 300_000));
+            ulong consumed = 0;
+            Assert.True(await Eventually(async () => (consumed = await Consumed()) >= 300_000));
             await Task.Delay(3200);
-            Assert.Equal(300_000ul, await Consumed());
+            Assert.Equal(consumed, await Consumed());
+            Assert.InRange(consumed, 300_000ul, 450_000ul);
         }
         finally
         {
