@@ -199,18 +199,22 @@ public sealed class ThroughputChartControl : Control
     {
         // Redraws only while hovering, since only the hover card reads the lookup cache. The post
         // moves the redraw onto the UI thread when the event arrives from elsewhere.
+        var weakSelf = new WeakReference<ThroughputChartControl>(this);
         BrariRo.Desktop.Services.DesktopIpLookupService.Instance.IpResolved += (ip, info) =>
         {
-            if (_isHovering)
+            if (weakSelf.TryGetTarget(out var self) && self._isHovering)
             {
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => InvalidateVisual());
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => self.InvalidateVisual());
             }
         };
 
         // Redraws through the UI thread so the next Render picks up the new theme's colors.
         BrariRo.Desktop.Services.ThemeService.Instance.ThemeChanged += (sender, theme) =>
         {
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => InvalidateVisual());
+            if (weakSelf.TryGetTarget(out var self))
+            {
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => self.InvalidateVisual());
+            }
         };
     }
 
