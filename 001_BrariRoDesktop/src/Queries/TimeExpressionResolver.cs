@@ -46,7 +46,7 @@ public static class TimeExpressionResolver
         // ── last 5 minutes ──
         if (lower.Contains("last 5 min") || lower.Contains("last 5m") ||
             lower.Contains("past 5 min") || lower.Contains("past 5m") ||
-            lower.Contains("5 minutes"))
+            Regex.IsMatch(lower, @"\b5 minutes"))
         {
             return new ResolvedTimeRange
             {
@@ -75,8 +75,8 @@ public static class TimeExpressionResolver
 
         // ── last hour ──
         if (lower.Contains("last hour") || lower.Contains("past hour") ||
-            lower.Contains("1 hour") || lower.Contains("past 60") ||
-            lower.Contains("last 60"))
+            Regex.IsMatch(lower, @"\b1 hour") ||
+            (Regex.IsMatch(lower, @"\b(?:past|last) 60\b") && !NumberHourRegex.IsMatch(lower)))
         {
             return new ResolvedTimeRange
             {
