@@ -139,8 +139,8 @@ public sealed class FirewallAlertSoundService
     private static extern bool PlaySoundFile(string pszSound, IntPtr hmod, SoundFlags fdwSound);
 
     /// <summary>
-    /// The byte array is passed straight to PlaySound with SND_MEMORY; the cached arrays are held
-    /// in fields, so with SND_ASYNC the buffer stays referenced after the call returns.
+    /// The byte array is passed straight to PlaySound with SND_MEMORY; the cached arrays are pinned
+    /// and held in fields, so with SND_ASYNC the buffer stays in place after the call returns.
     /// </summary>
     [DllImport("winmm.dll", EntryPoint = "PlaySound", CharSet = CharSet.Auto, SetLastError = true)]
     private static extern bool PlaySoundMemory(byte[] ptrToSound, IntPtr hmod, SoundFlags fdwSound);
@@ -178,7 +178,7 @@ public sealed class FirewallAlertSoundService
             {
                 // Generated once on first use and reused; each tone costs a few hundred
                 // milliseconds of samples to synthesize.
-                _cachedPiercingWav ??= GeneratePiercingWav();
+                _cachedPiercingWav ??= PinnedCopy(GeneratePiercingWav());
                 PlaySoundMemory(_cachedPiercingWav,
                     IntPtr.Zero,
                     SoundFlags.SND_ASYNC | SoundFlags.SND_NODEFAULT | SoundFlags.SND_MEMORY);
@@ -189,7 +189,7 @@ public sealed class FirewallAlertSoundService
             if (string.Equals(soundId, SoundStaccatoWarning, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(soundId, "SystemExclamation", StringComparison.OrdinalIgnoreCase))
             {
-                _cachedStaccatoWav ??= GenerateStaccatoWav();
+                _cachedStaccatoWav ??= PinnedCopy(GenerateStaccatoWav());
                 PlaySoundMemory(_cachedStaccatoWav,
                     IntPtr.Zero,
                     SoundFlags.SND_ASYNC | SoundFlags.SND_NODEFAULT | SoundFlags.SND_MEMORY);
@@ -200,7 +200,7 @@ public sealed class FirewallAlertSoundService
             if (string.Equals(soundId, SoundHighChime, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(soundId, "SystemChime", StringComparison.OrdinalIgnoreCase))
             {
-                _cachedHighChimeWav ??= GenerateHighChimeWav();
+                _cachedHighChimeWav ??= PinnedCopy(GenerateHighChimeWav());
                 PlaySoundMemory(_cachedHighChimeWav,
                     IntPtr.Zero,
                     SoundFlags.SND_ASYNC | SoundFlags.SND_NODEFAULT | SoundFlags.SND_MEMORY);
@@ -211,7 +211,7 @@ public sealed class FirewallAlertSoundService
             if (string.Equals(soundId, SoundDeepPulse, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(soundId, "SystemBeep", StringComparison.OrdinalIgnoreCase))
             {
-                _cachedDeepPulseWav ??= GenerateDeepPulseWav();
+                _cachedDeepPulseWav ??= PinnedCopy(GenerateDeepPulseWav());
                 PlaySoundMemory(_cachedDeepPulseWav,
                     IntPtr.Zero,
                     SoundFlags.SND_ASYNC | SoundFlags.SND_NODEFAULT | SoundFlags.SND_MEMORY);
@@ -235,7 +235,7 @@ public sealed class FirewallAlertSoundService
             }
 
             // Fallback to synthetic tone
-            _cachedPiercingWav ??= GeneratePiercingWav();
+            _cachedPiercingWav ??= PinnedCopy(GeneratePiercingWav());
             PlaySoundMemory(_cachedPiercingWav,
                 IntPtr.Zero,
                 SoundFlags.SND_ASYNC | SoundFlags.SND_NODEFAULT | SoundFlags.SND_MEMORY);
@@ -244,6 +244,13 @@ public sealed class FirewallAlertSoundService
         {
             // Ignore sound playback errors
         }
+    }
+
+    private static byte[] PinnedCopy(byte[] data)
+    {
+        var pinned = GC.AllocateArray<byte>(data.Length, pinned: true);
+        data.CopyTo(pinned, 0);
+        return pinned;
     }
 
     private static byte[] WritePcmWav(int sampleRate, short[] samples)
