@@ -138,7 +138,7 @@ public sealed class TelemetryBufferService
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
                         JsonValueKind.Number => prop.Value.GetDouble(),
-                        _ => prop.Value.ToString()
+                        _ => prop.Value.Clone()
                     };
             }
             dict["telemetry_buffer_minutes"] = _durationMinutes;
