@@ -357,7 +357,7 @@ public sealed class ThemeService
 
             var json = File.ReadAllText(sourceFilePath);
             var theme = JsonSerializer.Deserialize<BrariRoTheme>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            if (theme == null || string.IsNullOrWhiteSpace(theme.Id))
+            if (theme == null || string.IsNullOrWhiteSpace(theme.Id) || Path.GetFileName(theme.Id) != theme.Id)
             {
                 error = "Invalid BrariRo theme JSON file format.";
                 return false;
