@@ -175,7 +175,7 @@ namespace BrariRo.Desktop.ViewModels
                     // treated as no location; the map link stays hidden and OpenMap does nothing.
                     if (info.Lat != 0 || info.Lon != 0)
                     {
-                        MapUrl = $"https://www.google.com/maps?q={info.Lat},{info.Lon}";
+                        MapUrl = FormattableString.Invariant($"https://www.google.com/maps?q={info.Lat},{info.Lon}");
                         HasMapLink = true;
                     }
                 }
