@@ -75,12 +75,14 @@ public sealed partial class DataBudgetsViewModel : ObservableObject
             }
 
             var profiles = await _client.GetTravelProfilesAsync();
+            var previousProfileId = SelectedProfile?.ProfileId;
             Profiles.Clear();
             foreach (var p in profiles) Profiles.Add(p);
 
             // Keeps the user's current choice across refreshes; only the first load picks the
-            // first profile. After Profiles is rebuilt, SelectedProfile may still point at the
-            // object from the previous fetch.
+            // first profile. After Profiles is rebuilt, the selection is re-pointed at the
+            // freshly fetched profile with the same id.
+            SelectedProfile = Profiles.FirstOrDefault(p => p.ProfileId == previousProfileId);
             if (SelectedProfile == null && Profiles.Count > 0)
             {
                 SelectedProfile = Profiles[0];
@@ -142,6 +144,10 @@ public sealed partial class DataBudgetsViewModel : ObservableObject
             // wiped too.
             await Task.Delay(2000);
             BannerMessage = "";
+        }
+        else
+        {
+            BannerMessage = "Failed to save the Travel Profile.";
         }
     }
 
