@@ -63,8 +63,8 @@ public sealed partial class FirewallPromptViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Builds the rule from the prompt and the scope chosen at the moment of the click, then always
-    /// closes the prompt.
+    /// Builds the rule from the prompt and the scope chosen at the moment of the click, then closes
+    /// the prompt unless the service call failed or was refused.
     /// </summary>
     private async Task ApplyModeAsync(AppFirewallMode mode)
     {
@@ -84,6 +84,7 @@ public sealed partial class FirewallPromptViewModel : ObservableObject
         };
         // Set before the service call so the choice is visible even if the call throws.
         SelectedRule = rule;
+        var applied = false;
 
         try
         {
@@ -91,7 +92,11 @@ public sealed partial class FirewallPromptViewModel : ObservableObject
             // service.
             if (_grpc != null)
             {
-                await _grpc.SetAppFirewallModeAsync(rule.ProcessName, rule.ProcessPath, rule.Mode, rule.Scope, rule.Pid, rule.Notes);
+                (applied, _) = await _grpc.SetAppFirewallModeAsync(rule.ProcessName, rule.ProcessPath, rule.Mode, rule.Scope, rule.Pid, rule.Notes);
+            }
+            else
+            {
+                applied = true;
             }
         }
         catch (Exception)
@@ -99,10 +104,18 @@ public sealed partial class FirewallPromptViewModel : ObservableObject
         }
         finally
         {
-            // Raised whether the call succeeded, failed or was skipped; IsBusy stays true
+            // Raised when the call succeeded or was skipped; IsBusy stays true
             // afterwards, so this prompt accepts only one choice.
-            RuleSelected?.Invoke(rule);
-            RequestClose?.Invoke();
+            if (applied)
+            {
+                RuleSelected?.Invoke(rule);
+                RequestClose?.Invoke();
+            }
+            else
+            {
+                // Nothing was applied; the prompt stays open for another choice or Dismiss.
+                IsBusy = false;
+            }
         }
     }
 }
