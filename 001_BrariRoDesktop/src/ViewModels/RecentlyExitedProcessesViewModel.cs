@@ -18,6 +18,7 @@ public sealed partial class RecentlyExitedProcessesViewModel : ObservableObject
 
     private readonly GrpcTelemetryClient _grpc;
     private readonly ThroughputChartViewModel? _chart;
+    private bool _reloadPending;
 
     /// <summary>
     /// Optional callback invoked when a process exit record requests seeking to its timestamp.
@@ -55,9 +56,13 @@ public sealed partial class RecentlyExitedProcessesViewModel : ObservableObject
 
     public async Task LoadRecentExitsAsync()
     {
-        // A change that arrives while a load is running is dropped, not queued, so the list can
-        // lag the current filter until the next refresh.
-        if (IsLoading) return;
+        // A change that arrives while a load is running is queued, and one more load runs
+        // with the current filter once the running load finishes.
+        if (IsLoading)
+        {
+            _reloadPending = true;
+            return;
+        }
         IsLoading = true;
         StatusMessage = "Loading exited process forensics…";
 
@@ -94,6 +99,11 @@ public sealed partial class RecentlyExitedProcessesViewModel : ObservableObject
         finally
         {
             IsLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                _ = LoadRecentExitsAsync();
+            }
         }
     }
 }
