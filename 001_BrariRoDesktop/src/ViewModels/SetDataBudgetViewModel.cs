@@ -80,6 +80,7 @@ public sealed partial class SetDataBudgetViewModel : ObservableObject
 
                 // Only exact byte counts map to a preset. Any other value, even one byte off,
                 // falls through to the custom fields.
+                Preset10Gb = false;
                 if (existing.ByteAllowance == 100 * mb)
                 {
                     Preset100Mb = true;
