@@ -119,22 +119,50 @@ public sealed class DnsCorrelationEngine : BackgroundService
         foreach (var ip in answerIpsList)
         {
             // Every answer address points to the same pending object, and a later lookup resolving
-            // to the same address replaces the earlier one.
-            _pendingByIp[ip] = pending;
+            // to the same address replaces the earlier one, which is archived if no address keeps it.
+            PendingResolution? displaced = null;
+            _pendingByIp.AddOrUpdate(ip, pending, (_, old) => { displaced = old; return pending; });
+            if (displaced != null && !ReferenceEquals(displaced, pending) &&
+                !displaced.AnswerIps.Any(a => _pendingByIp.TryGetValue(a, out var cur) && ReferenceEquals(cur, displaced)))
+            {
+                ArchiveUncorrelated(displaced);
+            }
         }
+    }
+
+    private void ArchiveUncorrelated(PendingResolution p)
+    {
+        var query = new DnsQueryProto
+        {
+            TimestampUtcMs = p.TimestampMs,
+            QueryName = p.QueryName,
+            QueryType = p.QueryType,
+            Nxdomain = p.IsNxdomain,
+            Entropy = p.Entropy,
+            FlagReason = p.Reason,
+            PidCorrelated = false,
+            ProcessName = "System Resolver",
+            Pid = 0
+        };
+        query.Flags.AddRange(p.Flags);
+        query.AnswerIps.AddRange(p.AnswerIps);
+        _ringBuffer.RecordQuery(query);
     }
 
     public void OnSocketConnectionObserved(string processName, uint pid, string remoteIp)
     {
         if (string.IsNullOrWhiteSpace(remoteIp) || pid <= 4) return;
 
-        // Removal is per address only, so the other addresses of the same lookup stay pending and
-        // may later be archived as uncorrelated too, recording the lookup twice.
+        // Claiming one address also removes the other addresses of the same lookup, so it is
+        // recorded only once.
         if (_pendingByIp.TryRemove(remoteIp, out var pending))
         {
+            foreach (var otherIp in pending.AnswerIps)
+            {
+                _pendingByIp.TryRemove(new KeyValuePair<string, PendingResolution>(otherIp, pending));
+            }
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            // A match older than 10 s is dropped without being recorded; the expiry sweep will
-            // never see it because it is already removed.
+            // A match older than 10 s is recorded as uncorrelated, as the expiry sweep would.
             if (now - pending.TimestampMs <= 10000)
             {
                 var query = new DnsQueryProto
@@ -153,6 +181,10 @@ public sealed class DnsCorrelationEngine : BackgroundService
                 query.AnswerIps.AddRange(pending.AnswerIps);
 
                 _ringBuffer.RecordQuery(query);
+            }
+            else
+            {
+                ArchiveUncorrelated(pending);
             }
         }
     }
@@ -209,22 +241,7 @@ public sealed class DnsCorrelationEngine : BackgroundService
 
         foreach (var p in toArchive)
         {
-            var query = new DnsQueryProto
-            {
-                TimestampUtcMs = p.TimestampMs,
-                QueryName = p.QueryName,
-                QueryType = p.QueryType,
-                Nxdomain = p.IsNxdomain,
-                Entropy = p.Entropy,
-                FlagReason = p.Reason,
-                PidCorrelated = false,
-                ProcessName = "System Resolver",
-                Pid = 0
-            };
-            query.Flags.AddRange(p.Flags);
-            query.AnswerIps.AddRange(p.AnswerIps);
-
-            _ringBuffer.RecordQuery(query);
+            ArchiveUncorrelated(p);
         }
     }
 }
