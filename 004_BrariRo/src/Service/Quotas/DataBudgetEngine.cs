@@ -355,6 +355,7 @@ public sealed class DataBudgetEngine
                 {
                     rule.RuleId = existing.RuleId;
                     rule.ConsumedBytes = existing.ConsumedBytes; // Preserve used bytes on renewal
+                    rule.PeriodAnchorEpoch = existing.PeriodAnchorEpoch;
                 }
                 else
                 {
@@ -365,7 +366,12 @@ public sealed class DataBudgetEngine
             }
 
             // If data already exceeds allowance when creating (e.g. client user lowers allowance), block immediately
+            var wasBlocked = _budgetsById.TryGetValue(rule.RuleId, out var prior) && prior.CurrentlyBlocked;
             rule.CurrentlyBlocked = rule.ConsumedBytes >= rule.ByteAllowance;
+            if (!rule.CurrentlyBlocked && wasBlocked)
+            {
+                _ = _firewall.DeleteRuleAsync("", Path.GetFileName(rule.BinaryPath), rule.BinaryPath);
+            }
             if (rule.CurrentlyBlocked)
             {
                 _ = _firewall.SetRuleAsync(new Shared.Models.ProcessFirewallRule
