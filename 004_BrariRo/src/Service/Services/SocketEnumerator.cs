@@ -263,6 +263,15 @@ public sealed class SocketEnumerator : BackgroundService
                     int numEntries = Marshal.ReadInt32(buffer);
                     int rowSize = Marshal.SizeOf<MIB_TCPROW_OWNER_PID>();
 
+                    // Local ports with a listener; a non-listening row on one of them was accepted.
+                    var listeningPorts = new HashSet<ushort>();
+                    for (int i = 0; i < numEntries; i++)
+                    {
+                        var r = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(IntPtr.Add(buffer, 4 + i * rowSize));
+                        if (((TcpState)r.State).ToString() == "LISTENING")
+                            listeningPorts.Add(NativeHelpers.ConvertPort(r.LocalPort));
+                    }
+
                     for (int i = 0; i < numEntries; i++)
                     {
                         IntPtr rowPtr = IntPtr.Add(buffer, 4 + i * rowSize);
@@ -312,7 +321,8 @@ public sealed class SocketEnumerator : BackgroundService
                             ProcessPath = processPath,
                             BytesSent = bytesSent,
                             BytesReceived = bytesReceived,
-                            Direction = state == "LISTENING" ? "Listening" : "Outbound"
+                            Direction = state == "LISTENING" ? "Listening"
+                                : listeningPorts.Contains(localPort) ? "Inbound" : "Outbound"
                         });
                     }
                 }
@@ -340,6 +350,15 @@ public sealed class SocketEnumerator : BackgroundService
                 {
                     int numEntries = Marshal.ReadInt32(buffer);
                     int rowSize = Marshal.SizeOf<MIB_TCP6ROW_OWNER_PID>();
+
+                    // Local ports with a listener; a non-listening row on one of them was accepted.
+                    var listeningPorts = new HashSet<ushort>();
+                    for (int i = 0; i < numEntries; i++)
+                    {
+                        var r = Marshal.PtrToStructure<MIB_TCP6ROW_OWNER_PID>(IntPtr.Add(buffer, 4 + i * rowSize));
+                        if (((TcpState)r.State).ToString() == "LISTENING")
+                            listeningPorts.Add(NativeHelpers.ConvertPort(r.LocalPort));
+                    }
 
                     for (int i = 0; i < numEntries; i++)
                     {
@@ -377,7 +396,8 @@ public sealed class SocketEnumerator : BackgroundService
                             ProcessPath = processPath,
                             BytesSent = 0,
                             BytesReceived = 0,
-                            Direction = state == "LISTENING" ? "Listening" : "Outbound"
+                            Direction = state == "LISTENING" ? "Listening"
+                                : listeningPorts.Contains(localPort) ? "Inbound" : "Outbound"
                         });
                     }
                 }
