@@ -565,15 +565,15 @@ public sealed class FirewallAlertSoundService
                     using var doc = JsonDocument.Parse(raw);
                     foreach (var prop in doc.RootElement.EnumerateObject())
                     {
-                        // Nested objects and arrays become their JSON text as strings, and numbers
-                        // become doubles, so those values change type when saved back.
+                        // Nested objects, arrays and nulls are kept as they are; numbers become
+                        // doubles.
                         dict[prop.Name] = prop.Value.ValueKind switch
                         {
                             JsonValueKind.String => prop.Value.GetString(),
                             JsonValueKind.True => true,
                             JsonValueKind.False => false,
                             JsonValueKind.Number => prop.Value.GetDouble(),
-                            _ => prop.Value.ToString()
+                            _ => prop.Value.Clone()
                         };
                     }
                 }

@@ -58,15 +58,15 @@ public static class ReportExporterService
                 foreach (var prop in doc.RootElement.EnumerateObject())
                 {
                     // Every existing key is carried over, so saving the folder does not drop other
-                    // settings. Nested objects and arrays are kept only as their JSON text, and
-                    // all numbers become doubles.
+                    // settings. Nested objects, arrays and nulls are kept as they are, and all
+                    // numbers become doubles.
                     settings[prop.Name] = prop.Value.ValueKind switch
                     {
                         JsonValueKind.String => prop.Value.GetString()!,
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
                         JsonValueKind.Number => prop.Value.GetDouble(),
-                        _ => prop.Value.ToString()
+                        _ => prop.Value.Clone()
                     };
                 }
             }

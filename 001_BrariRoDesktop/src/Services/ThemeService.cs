@@ -641,7 +641,7 @@ public sealed class ThemeService
                                         prop.Value.ValueKind == JsonValueKind.True ? true :
                                         prop.Value.ValueKind == JsonValueKind.False ? false :
                                         prop.Value.ValueKind == JsonValueKind.Number ? prop.Value.GetDouble() :
-                                        prop.Value.ToString();
+                                        prop.Value.Clone();
                 }
             }
             
