@@ -67,6 +67,13 @@ public class FeedTests(ServiceFixture service)
             await Task.Delay(3200);
             Assert.Equal(consumed, await Consumed());
             Assert.InRange(consumed, 300_000ul, 450_000ul);
+
+            // A larger allowance applied again for the binary keeps the period's count and lifts the block.
+            await service.Client.ApplyDataBudgetAsync(new DataBudgetRule { BinaryPath = path, ByteAllowance = 1_000_000, Period = BudgetPeriodProto.Daily });
+            Get<DataBudgetEngine>().EvaluatePeriodResets();
+            Assert.Equal(consumed, await Consumed());
+            Assert.True(await Eventually(() => Task.FromResult(
+                !service.Netsh("advfirewall", "firewall", "show", "rule", "name=all").Output.Contains(path))));
         }
         finally
         {
@@ -157,6 +164,12 @@ public class FeedTests(ServiceFixture service)
             Assert.Equal(Environment.ProcessId, query.Pid);
             Assert.Equal(address.ToString(), query.AnswerIps.Single());
             Assert.Contains(DnsFlagProto.DnsFlagHighEntropy, query.Flags);
+
+            // A later lookup of another name to the same address takes its place; the earlier one is logged unclaimed.
+            Get<DnsMonitor>().HandleDnsResolution("first.example.net", 1, false, 0, ["192.0.2.77"]);
+            Get<DnsMonitor>().HandleDnsResolution("second.example.net", 1, false, 0, ["192.0.2.77"]);
+            var all = await service.Client.GetProcessDnsLogAsync(new DnsLogRequest { ProcessName = "System Resolver", Limit = 50 });
+            Assert.False(all.Queries.Single(q => q.QueryName == "first.example.net").PidCorrelated);
         }
         finally { listener.Stop(); }
     }

@@ -71,6 +71,9 @@ public class SocketEnumeratorTests
                 Assert.NotNull(sent);
                 var received = await WaitForAsync(cache, c => c.LocalPort == port && c.RemotePort == clientPort && c.BytesReceived >= 20_000);
                 Assert.NotNull(received);
+                // The side the listener accepted came in; the side that connected went out.
+                Assert.Equal("Inbound", received.Direction);
+                Assert.Equal("Outbound", sent.Direction);
             });
         }
         finally { listener.Stop(); }
