@@ -175,6 +175,11 @@ public class DialogBindingTests(HistoryService service)
         Assert.Contains(exit.VerdictDisplayName, texts);
         Assert.Contains("🛡️ Block App", texts);
         Assert.Contains($"Showing {exitsVm.TotalCount} terminated processes.", texts);
+        // A filter typed while the one before it still loads is loaded next.
+        exitsVm.FilterText = "no-such-process";
+        exitsVm.FilterText = "bash";
+        await Until(exits, () => !exitsVm.IsLoading);
+        Assert.Contains(exitsVm.ExitedProcesses, e => e.ProcessId == bash.Id);
 
         // Jump to Timeline shows the dashboard; Export opens the export dialog for this incident.
         vm.ActiveTabIndex = 2;

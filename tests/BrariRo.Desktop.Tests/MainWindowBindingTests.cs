@@ -212,7 +212,7 @@ public class MainWindowBindingTests
     }
 
     [AvaloniaFact]
-    public void Firewall_prompt_shows_the_connection_and_its_buttons_choose_mode_and_scope()
+    public async Task Firewall_prompt_shows_the_connection_and_its_buttons_choose_mode_and_scope()
     {
         using var errors = BindingErrors.Capture();
         var prompt = new PendingFirewallPrompt
@@ -241,6 +241,20 @@ public class MainWindowBindingTests
         Assert.Equal(AppFirewallMode.IncomingOnly, chosen?.Mode);
         Assert.Equal(RuleScope.UntilRestart, chosen?.Scope);
         Assert.False(window.IsVisible);
+
+        // A choice the service does not take (it refuses without a licence, or none answers) leaves the prompt open and raises nothing.
+        chosen = null;
+        var refusedVm = new FirewallPromptViewModel(prompt, new GrpcTelemetryClient());
+        refusedVm.RuleSelected += rule => chosen = rule;
+        var refused = new FirewallPromptWindow(refusedVm);
+        refused.Show();
+        Settle(refused);
+        refused.GetVisualDescendants().OfType<Button>().Single(b => Texts(b).Contains("⬇️ In Only")).Command!.Execute(null);
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); refusedVm.IsBusy && DateTime.UtcNow < deadline;) { await Task.Delay(50); Settle(refused); }
+        Assert.False(refusedVm.IsBusy);
+        Assert.Null(chosen);
+        Assert.True(refused.IsVisible);
+        refused.Close();
         NoBindingErrors(errors);
     }
 

@@ -55,6 +55,15 @@ public class NewViewsTests(HistoryService service)
         budgets.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "+5 GB").Command!.Execute(null);
         await Until(() => Texts(budgets).Contains("0 B / 6.0 GB (0%)"));
         Assert.Contains("0 B / 6.0 GB (0%)", Texts(budgets));
+        // A profile chosen in the list stays chosen, as the service now sends it, when the window refreshes.
+        await client.SaveTravelProfileAsync(new TravelProfile { DisplayName = "Hotel Wi-Fi", AllowlistedPaths = { "mail" } });
+        var budgetsVm = (DataBudgetsViewModel)budgets.DataContext!;
+        await budgetsVm.RefreshDataAsync();
+        budgets.GetVisualDescendants().OfType<ComboBox>().Single().SelectedItem = budgetsVm.Profiles.Single(p => p.DisplayName == "Hotel Wi-Fi");
+        await budgetsVm.RefreshDataAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(budgetsVm.Profiles.Single(p => p.DisplayName == "Hotel Wi-Fi"), budgets.GetVisualDescendants().OfType<ComboBox>().Single().SelectedItem);
+        Assert.Contains("mail", Texts(budgets));
 
         vm.ShowDnsIntelligenceCommand.Execute(null);
         var dns = Opened<DnsIntelligenceWindow>(owner);

@@ -100,6 +100,10 @@ public class SlipTests(HistoryService service)
         // "curl" resolves to curl.exe, the history holds the name as the service sees it.
         var curl = await executor.ExecuteAsync(await translator.TranslateAsync("How much did curl download in the last hour?"));
         Assert.Equal("**curl** downloaded **3.0 MB** last hour.", curl.AnswerText);
+
+        // A span that holds a shorter preset's words ("5 minutes") keeps its own length.
+        var quarter = (await translator.TranslateAsync("Which app uploaded the most in the last 15 minutes?")).TimeRange;
+        Assert.Equal(15 * 60_000, quarter.EndUtcMs - quarter.StartUtcMs);
     }
 
     [AvaloniaFact]
