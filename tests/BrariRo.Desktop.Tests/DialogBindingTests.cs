@@ -17,7 +17,7 @@ namespace BrariRo.Desktop.Tests;
 /// by the main window's commands with the service running: they show their view models' data and
 /// their buttons run their commands; a binding error is a failure.
 /// </summary>
-[Collection("slips")]
+[Collection("history service")]
 public class DialogBindingTests(HistoryService service)
 {
     /// <summary>The main window joined to its view model as App does, once the service answers.</summary>

@@ -15,8 +15,8 @@ using BrariRo.Shared.Models;
 namespace BrariRo.Desktop.Tests;
 
 /// <summary>The dashboard and the windows the main window's commands open; a binding error fails.</summary>
-[Collection("slips")]
-public class NewViewsTests(HistoryService service)
+[Collection("history service")]
+public class DashboardAndWindowsTests(HistoryService service)
 {
     private static string[] Texts(Visual root) => root.GetVisualDescendants().OfType<TextBlock>()
         .Where(t => t.IsEffectivelyVisible).Select(t => t.Inlines?.Count > 0 ? t.Inlines.Text : t.Text).OfType<string>().ToArray();

@@ -14,8 +14,8 @@ using BrariRo.Shared.Models;
 namespace BrariRo.Desktop.Tests;
 
 /// <summary>Runs alone, as these tests rewrite the shared settings file.</summary>
-[CollectionDefinition("slips", DisableParallelization = true)]
-public sealed class SlipCollection : ICollectionFixture<HistoryService>;
+[CollectionDefinition("history service", DisableParallelization = true)]
+public sealed class HistoryServiceCollection : ICollectionFixture<HistoryService>;
 
 /// <summary>
 /// The service as built beside the tests, on its own ports, with one minute of history on disk
@@ -28,7 +28,7 @@ public sealed class HistoryService : IDisposable
 
     public HistoryService()
     {
-        var data = Directory.CreateTempSubdirectory("brariro-slip-data").FullName;
+        var data = Directory.CreateTempSubdirectory("brariro-history-data").FullName;
         var history = Directory.CreateDirectory(Path.Combine(data, "BrariRo", "history")).FullName;
         var rollup = new
         {
@@ -81,8 +81,8 @@ public sealed class HistoryService : IDisposable
     }
 }
 
-[Collection("slips")]
-public class SlipTests(HistoryService service)
+[Collection("history service")]
+public class HistoryServiceTests(HistoryService service)
 {
     private static QueryTranslator Translator(ProcessFuzzyMatcher matcher) =>
         new(new PhiSilicaClient(), new TemplateQueryParser(matcher));
