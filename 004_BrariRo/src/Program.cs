@@ -142,9 +142,8 @@ _ = Task.Run(async () =>
     }
 });
 
-var tc = app.Services.GetRequiredService<StateCache>();
-tc.MachineId = Environment.MachineName;
-tc.MachineName = Environment.MachineName;
+stateCache.MachineId = Environment.MachineName;
+stateCache.MachineName = Environment.MachineName;
 
 app.UseWebSockets(new WebSocketOptions
 {

@@ -279,8 +279,8 @@ public sealed class ThroughputChartControl : Control
 
         Color dlColor = Color.TryParse(theme.DownloadColor, out var dlc) ? dlc : Color.Parse("#2DA4FF");
         Color ulColor = Color.TryParse(theme.UploadColor, out var ulc) ? ulc : Color.Parse("#FF6B35");
-        Color statusLineColor = Color.TryParse(theme.WarningColor, out var slc) ? slc : Color.Parse("#F59E0B");
-        Color scrubberColor = Color.TryParse(theme.AccentColor, out var scc) ? scc : Color.Parse("#38BDF8");
+        Color scrubMarkerColor = Color.TryParse(theme.WarningColor, out var smc) ? smc : Color.Parse("#F59E0B");
+        Color hoverLineColor = Color.TryParse(theme.AccentColor, out var hlc) ? hlc : Color.Parse("#38BDF8");
         Color cpuColor = Color.TryParse(theme.CpuColor, out var cpc) ? cpc : Color.Parse("#A855F7");
         Color memColor = Color.TryParse(theme.MemoryColor, out var memc) ? memc : Color.Parse("#10B981");
         Color gpuColor = Color.TryParse(theme.GpuColor, out var gpuc) ? gpuc : Color.Parse("#06B6D4");
@@ -292,8 +292,8 @@ public sealed class ThroughputChartControl : Control
         var gpuFill = new SolidColorBrush(Color.FromArgb(32, gpuColor.R, gpuColor.G, gpuColor.B));
 
         Color latencyColor = Color.Parse("#F59E0B");
-        var statusLineFill = new SolidColorBrush(Color.FromArgb(37, latencyColor.R, latencyColor.G, latencyColor.B));
-        var statusLinePen = new Pen(new SolidColorBrush(latencyColor), 2.0);
+        var latencyFill = new SolidColorBrush(Color.FromArgb(37, latencyColor.R, latencyColor.G, latencyColor.B));
+        var latencyPen = new Pen(new SolidColorBrush(latencyColor), 2.0);
         var dlPen = new Pen(new SolidColorBrush(dlColor), 2.0);
         var ulPen = new Pen(new SolidColorBrush(ulColor), 2.0);
 
@@ -301,8 +301,8 @@ public sealed class ThroughputChartControl : Control
         var memPen = new Pen(new SolidColorBrush(memColor), 1.8);
         var gpuPen = new Pen(new SolidColorBrush(gpuColor), 1.8);
 
-        var statusPen = new Pen(new SolidColorBrush(statusLineColor), 1.5, DashStyle.Dash);
-        var scrubberPen = new Pen(new SolidColorBrush(scrubberColor), 1.2, DashStyle.Dash);
+        var scrubMarkerPen = new Pen(new SolidColorBrush(scrubMarkerColor), 1.5, DashStyle.Dash);
+        var hoverLinePen = new Pen(new SolidColorBrush(hoverLineColor), 1.2, DashStyle.Dash);
 
         // Starting at 1 keeps maxRate positive, so the y mapping never divides by zero on an
         // all-zero window. The 10% headroom keeps the peak below the top edge: a peak of 1000
@@ -338,7 +338,7 @@ public sealed class ThroughputChartControl : Control
 
         if (ShowLatency && LatencyValues.Count > 0)
         {
-            DrawLatencySeries(ctx, LatencyValues, totalCount, w, h, maxLatency, statusLinePen, statusLineFill);
+            DrawLatencySeries(ctx, LatencyValues, totalCount, w, h, maxLatency, latencyPen, latencyFill);
         }
 
         DrawSeries(ctx, inVals, totalCount, w, h, maxRate, dlPen, dlFill);
@@ -349,7 +349,7 @@ public sealed class ThroughputChartControl : Control
             // ScrubFraction is clamped so an out-of-range value pins the marker to an edge.
             double frac = Math.Clamp(ScrubFraction, 0.0, 1.0);
             double x = w * frac;
-            ctx.DrawLine(statusPen, new Point(x, 0), new Point(x, h));
+            ctx.DrawLine(scrubMarkerPen, new Point(x, 0), new Point(x, h));
 
             // Series can be shorter than totalCount, so each dot is drawn only where its series
             // has a value at this index.
@@ -397,7 +397,7 @@ public sealed class ThroughputChartControl : Control
             int snapIdx = Math.Clamp((int)Math.Round((Math.Clamp(_hoverPoint.X, 0, w) / w) * (totalCount - 1)), 0, totalCount - 1);
             // The same x formula as DrawSeries, so the dots land on the drawn vertices.
             double snapX = w * snapIdx / (totalCount - 1.0);
-            ctx.DrawLine(scrubberPen, new Point(snapX, 0), new Point(snapX, h));
+            ctx.DrawLine(hoverLinePen, new Point(snapX, 0), new Point(snapX, h));
 
             // Draw circles at intersections of download and upload lines
             double snapInRate = snapIdx < inVals.Count ? inVals[snapIdx] : 0;
@@ -436,10 +436,8 @@ public sealed class ThroughputChartControl : Control
         // Render Anomaly Markers on timeline bottom boundary
         if (AnomalyClips != null && AnomalyClips.Count > 0 && DisplayedFrames != null && DisplayedFrames.Count > 1)
         {
-            var first = DisplayedFrames.First();
-            var last = DisplayedFrames.Last();
-            DateTime tStart = first.Timestamp;
-            DateTime tEnd = last.Timestamp;
+            DateTime tStart = DisplayedFrames.First().Timestamp;
+            DateTime tEnd = DisplayedFrames.Last().Timestamp;
             double totalSeconds = (tEnd - tStart).TotalSeconds;
             if (totalSeconds > 0)
             {
@@ -568,7 +566,7 @@ public sealed class ThroughputChartControl : Control
         string dlText = "↓ " + BrariRo.Desktop.Services.UnitFormatService.Instance.FormatRate(snapInRate);
         string ulText = "↑ " + BrariRo.Desktop.Services.UnitFormatService.Instance.FormatRate(snapOutRate);
 
-        var hardwareStats = new List<(string Text, Color StatusColor)>();
+        var hardwareStats = new List<(string Text, Color Color)>();
         if (ShowCpu)
         {
             // The frame's own reading is preferred. The plotted series is used only when no frame
@@ -750,17 +748,15 @@ public sealed class ThroughputChartControl : Control
         {
             foreach (var hw in hardwareStats)
             {
-                string statText = hw.Text;
-                Color statColor = hw.StatusColor;
                 // Each stat moves down one 17 px row, matching the row height used for cardHeight.
                 textY += 17;
                 var statDetail = new FormattedText(
-                    statText,
+                    hw.Text,
                     CultureInfo.CurrentCulture,
                     FlowDirection.LeftToRight,
                     new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.SemiBold),
                     10.5,
-                    new SolidColorBrush(statColor));
+                    new SolidColorBrush(hw.Color));
                 ctx.DrawText(statDetail, new Point(boxX + 10, textY));
             }
         }

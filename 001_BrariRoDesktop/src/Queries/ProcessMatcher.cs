@@ -109,12 +109,12 @@ public sealed class ProcessFuzzyMatcher
         else if (matches.Count > 1)
         {
             // Check if one is an exact match of the query
-            var prefixMatch = matches.FirstOrDefault(c => c.Equals(qWithExe, StringComparison.OrdinalIgnoreCase));
+            var exactMatch = matches.FirstOrDefault(c => c.Equals(qWithExe, StringComparison.OrdinalIgnoreCase));
             // An exact name found among several substring hits wins outright instead of asking the
             // user to choose.
-            if (prefixMatch is not null)
+            if (exactMatch is not null)
             {
-                result.Resolved = prefixMatch;
+                result.Resolved = exactMatch;
             }
             else
             {

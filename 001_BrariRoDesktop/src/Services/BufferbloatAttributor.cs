@@ -30,12 +30,12 @@ namespace BrariRo.Desktop.Services
             
             // A frame counts as bloated only above baseline plus at least 50 ms; with baseline 12
             // and deviation 30 the cut is 12 + 90 = 102 ms.
-            double increaseDetected = baselineRtt + Math.Max(50.0, 3.0 * stdDevRtt);
+            double bloatThresholdMs = baselineRtt + Math.Max(50.0, 3.0 * stdDevRtt);
 
             var bloatedFrameIndices = new HashSet<int>();
             for (int i = 0; i < frames.Count; i++)
             {
-                if (frames[i].GatewayRttMs > increaseDetected)
+                if (frames[i].GatewayRttMs > bloatThresholdMs)
                 {
                     bloatedFrameIndices.Add(i);
                 }
@@ -91,7 +91,7 @@ namespace BrariRo.Desktop.Services
                 int processFrameOverlapCount = 0;
                 double peakUpload = 0;
                 // Averages only positive handshake RTTs; with none, the value is -1.
-                double rttSum = processGroup.Where(p => p.AvgHandshakeRttMs > 0).Select(p => p.AvgHandshakeRttMs).DefaultIfEmpty(-1).Average();
+                double avgHandshakeRttMs = processGroup.Where(p => p.AvgHandshakeRttMs > 0).Select(p => p.AvgHandshakeRttMs).DefaultIfEmpty(-1).Average();
 
                 for (int i = 0; i < frames.Count; i++)
                 {
@@ -116,7 +116,7 @@ namespace BrariRo.Desktop.Services
                         Pid = pid,
                         OverlapFraction = overlapFraction,
                         PeakUploadBytesPerSec = peakUpload,
-                        AvgHandshakeRttMs = Math.Round(rttSum, 1),
+                        AvgHandshakeRttMs = Math.Round(avgHandshakeRttMs, 1),
                         FormattedSummary = $"Upload bursts coincided with {overlapFraction:P0} of RTT inflation; peaked at {formattedPeakUpload}"
                     });
                 }

@@ -152,7 +152,7 @@ public static class ReportExporterService
         // current dashboard strings, and the card titles stay the same in both cases.
         var dlRate = historicalData != null ? UnitFormatService.Instance.FormatRate(historicalData.PeakInRate) + " (Peak)" : (rootVm.Dashboard?.DownloadRate ?? "0 B/s");
         var ulRate = historicalData != null ? UnitFormatService.Instance.FormatRate(historicalData.PeakOutRate) + " (Peak)" : (rootVm.Dashboard?.UploadRate ?? "0 B/s");
-        var durationStr = historicalData != null ? $"{UnitFormatService.FormatBytes(historicalData.TotalInBytes)} Down / {UnitFormatService.FormatBytes(historicalData.TotalOutBytes)} Up" : "Real-Time Snapshot";
+        var volumeText = historicalData != null ? $"{UnitFormatService.FormatBytes(historicalData.TotalInBytes)} Down / {UnitFormatService.FormatBytes(historicalData.TotalOutBytes)} Up" : "Real-Time Snapshot";
         var fwMode = rootVm.FirewallIndicatorText ?? "Normal";
         var version = rootVm.AppVersion ?? "v1.3.0";
         var isConn = rootVm.IsConnected;
@@ -239,7 +239,7 @@ public static class ReportExporterService
         sb.AppendLine("      </div>");
         sb.AppendLine("      <div class=\"card\">");
         sb.AppendLine("        <div class=\"card-title\">Total Volume / Timeframe</div>");
-        sb.AppendLine($"        <div class=\"card-value\" style=\"font-size:16px;\">{HtmlEncode(durationStr)}</div>");
+        sb.AppendLine($"        <div class=\"card-value\" style=\"font-size:16px;\">{HtmlEncode(volumeText)}</div>");
         sb.AppendLine("      </div>");
         sb.AppendLine("      <div class=\"card\">");
         sb.AppendLine("        <div class=\"card-title\">Firewall Quick Mode</div>");

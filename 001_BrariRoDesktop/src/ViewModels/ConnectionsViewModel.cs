@@ -174,10 +174,10 @@ public sealed partial class ConnectionsViewModel : ObservableObject
         // Re-pin to the previously selected row if it still exists. If the
         // row disappeared, leave the selection as it is — but keep the
         // detail pane open.
-        if (_pinnedConnectionId is not null && _allById.TryGetValue(_pinnedConnectionId, out var re))
+        if (_pinnedConnectionId is not null && _allById.TryGetValue(_pinnedConnectionId, out var pinned))
         {
-            if (!ReferenceEquals(SelectedConnection, re))
-                SelectedConnection = re;
+            if (!ReferenceEquals(SelectedConnection, pinned))
+                SelectedConnection = pinned;
         }
     }
 

@@ -73,18 +73,18 @@ public sealed partial class DnsIntelligenceViewModel : ObservableObject
 
             // Only the server applies process name, the 200 limit and flagged-only; the resolver
             // and text filters run here on the returned rows, so counts above never reflect them.
-            var q = response.Queries.Select(q => new DnsQueryItemViewModel(q));
+            var rows = response.Queries.Select(q => new DnsQueryItemViewModel(q));
             
             if (HideSystemResolver)
             {
-                q = q.Where(q => q.AttributionDisplay != "System Resolver");
+                rows = rows.Where(q => q.AttributionDisplay != "System Resolver");
             }
 
             if (!string.IsNullOrWhiteSpace(FilterSearch))
             {
                 var search = FilterSearch.Trim();
                 // A null FlagReason from the item would throw here and skip the update.
-                q = q.Where(q => q.QueryName.Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                rows = rows.Where(q => q.QueryName.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                                  q.ProcessDisplay.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                                  q.FlagReason.Contains(search, StringComparison.OrdinalIgnoreCase));
             }
@@ -92,7 +92,7 @@ public sealed partial class DnsIntelligenceViewModel : ObservableObject
             // Overlapping refreshes from quick filter changes are not cancelled, so whichever
             // finishes last decides the list.
             Queries.Clear();
-            foreach (var item in q)
+            foreach (var item in rows)
             {
                 Queries.Add(item);
             }

@@ -38,23 +38,23 @@ public partial class DashboardView : UserControl
         content.Children.Add(header);
 
         // Badge text is fixed black because the badge background comes from the bound
-        // SeverityBrush, which varies per item.
-        var severityText = new TextBlock
+        // TriggerColor, which varies per item.
+        var triggerText = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFF000000),
             FontSize = 10,
             FontWeight = FontWeight.Bold
         };
-        severityText.Bind(TextBlock.TextProperty, new Binding("TriggerDisplayName"));
-        var severityBadge = new Border
+        triggerText.Bind(TextBlock.TextProperty, new Binding("TriggerDisplayName"));
+        var triggerBadge = new Border
         {
             CornerRadius = new CornerRadius(4),
             Padding = new Thickness(6, 2, 6, 2),
-            Child = severityText
+            Child = triggerText
         };
-        severityBadge.Bind(Border.BackgroundProperty, new Binding("TriggerColor"));
-        Grid.SetColumn(severityBadge, 0);
-        header.Children.Add(severityBadge);
+        triggerBadge.Bind(Border.BackgroundProperty, new Binding("TriggerColor"));
+        Grid.SetColumn(triggerBadge, 0);
+        header.Children.Add(triggerBadge);
 
         var timeText = new TextBlock
         {

@@ -107,9 +107,9 @@ namespace BrariRo.Shared.Evidence
             aBytes[31] &= 127;
             aBytes[31] |= 64;
 
-            var pubBytesWithSign = new byte[33];
-            Array.Copy(aBytes, pubBytesWithSign, 32);
-            var a = new BigInteger(pubBytesWithSign);
+            var aBytesSign = new byte[33];
+            Array.Copy(aBytes, aBytesSign, 32);
+            var a = new BigInteger(aBytesSign);
 
             var publicKeyPoint = ScalarMult(B, a);
             var publicKey = EncodePoint(publicKeyPoint);

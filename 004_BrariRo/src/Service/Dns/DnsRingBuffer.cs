@@ -138,12 +138,12 @@ namespace BrariRo.Service.Dns
         private void Prune1hDomainWindow()
         {
             long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            const long UnknownWindowMs = 3600_000; // 1 hour
+            const long DomainWindowMs = 3600_000; // 1 hour
 
             var keysToRemove = new List<string>();
             foreach (var kvp in _recentDomains1h)
             {
-                if (kvp.Value < (nowMs - UnknownWindowMs))
+                if (kvp.Value < (nowMs - DomainWindowMs))
                 {
                     keysToRemove.Add(kvp.Key);
                 }

@@ -53,7 +53,7 @@ public sealed class NicMonitorService : BackgroundService
 
             var props = nic.GetIPProperties();
             var stats = nic.GetIPStatistics();
-            var a = new AdapterSnapshot
+            var adapter = new AdapterSnapshot
             {
                 Name = nic.Name,
                 Description = nic.Description,
@@ -69,31 +69,31 @@ public sealed class NicMonitorService : BackgroundService
                 TransmitLinkSpeed = Math.Max(0, nic.Speed),
                 ReceiveLinkSpeed = Math.Max(0, nic.Speed)
             };
-            a.InterfaceIndex = Try(() => (uint)props.GetIPv4Properties().Index, Try(() => (uint)props.GetIPv6Properties().Index, 0u));
-            a.Mtu = Try(() => (uint)props.GetIPv4Properties().Mtu, Try(() => (uint)props.GetIPv6Properties().Mtu, 0u));
-            a.InErrors = Try(() => (ulong)stats.IncomingPacketsWithErrors, 0ul);
-            a.OutErrors = Try(() => (ulong)stats.OutgoingPacketsWithErrors, 0ul);
-            a.InDiscards = Try(() => (ulong)stats.IncomingPacketsDiscarded, 0ul);
-            a.OutDiscards = Try(() => (ulong)stats.OutgoingPacketsDiscarded, 0ul);
-            a.InUcastPkts = Try(() => (ulong)stats.UnicastPacketsReceived, 0ul);
-            a.OutUcastPkts = Try(() => (ulong)stats.UnicastPacketsSent, 0ul);
+            adapter.InterfaceIndex = Try(() => (uint)props.GetIPv4Properties().Index, Try(() => (uint)props.GetIPv6Properties().Index, 0u));
+            adapter.Mtu = Try(() => (uint)props.GetIPv4Properties().Mtu, Try(() => (uint)props.GetIPv6Properties().Mtu, 0u));
+            adapter.InErrors = Try(() => (ulong)stats.IncomingPacketsWithErrors, 0ul);
+            adapter.OutErrors = Try(() => (ulong)stats.OutgoingPacketsWithErrors, 0ul);
+            adapter.InDiscards = Try(() => (ulong)stats.IncomingPacketsDiscarded, 0ul);
+            adapter.OutDiscards = Try(() => (ulong)stats.OutgoingPacketsDiscarded, 0ul);
+            adapter.InUcastPkts = Try(() => (ulong)stats.UnicastPacketsReceived, 0ul);
+            adapter.OutUcastPkts = Try(() => (ulong)stats.UnicastPacketsSent, 0ul);
 
             // Counters that went backwards (an adapter reset) give no rate for this read.
-            if (_previous.TryGetValue(nic.Id, out var prev) && a.InOctets >= prev.In && a.OutOctets >= prev.Out)
+            if (_previous.TryGetValue(nic.Id, out var prev) && adapter.InOctets >= prev.In && adapter.OutOctets >= prev.Out)
             {
                 double seconds = Stopwatch.GetElapsedTime(prev.At, now).TotalSeconds;
                 if (seconds > 0)
                 {
-                    a.InBytesPerSec = (a.InOctets - prev.In) / seconds;
-                    a.OutBytesPerSec = (a.OutOctets - prev.Out) / seconds;
+                    adapter.InBytesPerSec = (adapter.InOctets - prev.In) / seconds;
+                    adapter.OutBytesPerSec = (adapter.OutOctets - prev.Out) / seconds;
                 }
             }
-            _previous[nic.Id] = (a.InOctets, a.OutOctets, now);
+            _previous[nic.Id] = (adapter.InOctets, adapter.OutOctets, now);
 
             // Link speed is in bits per second; utilisation is the percentage of it in use.
-            if (a.ReceiveLinkSpeed > 0) a.ReceiveUtilization = a.InBytesPerSec * 8 * 100 / a.ReceiveLinkSpeed;
-            if (a.TransmitLinkSpeed > 0) a.TransmitUtilization = a.OutBytesPerSec * 8 * 100 / a.TransmitLinkSpeed;
-            adapters.Add(a);
+            if (adapter.ReceiveLinkSpeed > 0) adapter.ReceiveUtilization = adapter.InBytesPerSec * 8 * 100 / adapter.ReceiveLinkSpeed;
+            if (adapter.TransmitLinkSpeed > 0) adapter.TransmitUtilization = adapter.OutBytesPerSec * 8 * 100 / adapter.TransmitLinkSpeed;
+            adapters.Add(adapter);
         }
         return adapters;
     }

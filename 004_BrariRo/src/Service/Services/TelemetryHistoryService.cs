@@ -213,27 +213,27 @@ public sealed class TelemetryHistoryService
                 if (request.IncludeConnections)
                 {
                     var seenConns = new Dictionary<string, BrariRo.Grpc.ConnectionSnapshotProto>();
-                    foreach (var rollup in allRelevant.SelectMany(r => r.ConnectionsSample))
+                    foreach (var connection in allRelevant.SelectMany(r => r.ConnectionsSample))
                     {
                         // The first sighting of each connection Id is kept, so its byte counts
                         // reflect the earliest minute in the window rather than the latest.
-                        if (!seenConns.ContainsKey(rollup.Id))
+                        if (!seenConns.ContainsKey(connection.Id))
                         {
-                            seenConns[rollup.Id] = new BrariRo.Grpc.ConnectionSnapshotProto
+                            seenConns[connection.Id] = new BrariRo.Grpc.ConnectionSnapshotProto
                             {
-                                Id = rollup.Id,
-                                Protocol = rollup.Protocol,
-                                LocalAddress = rollup.LocalAddress,
-                                LocalPort = rollup.LocalPort,
-                                RemoteAddress = rollup.RemoteAddress,
-                                RemotePort = rollup.RemotePort,
-                                State = rollup.State,
-                                Pid = rollup.Pid,
-                                ProcessName = rollup.ProcessName,
-                                ProcessPath = rollup.ProcessPath,
-                                Direction = rollup.Direction,
-                                BytesSent = rollup.BytesSent,
-                                BytesReceived = rollup.BytesReceived
+                                Id = connection.Id,
+                                Protocol = connection.Protocol,
+                                LocalAddress = connection.LocalAddress,
+                                LocalPort = connection.LocalPort,
+                                RemoteAddress = connection.RemoteAddress,
+                                RemotePort = connection.RemotePort,
+                                State = connection.State,
+                                Pid = connection.Pid,
+                                ProcessName = connection.ProcessName,
+                                ProcessPath = connection.ProcessPath,
+                                Direction = connection.Direction,
+                                BytesSent = connection.BytesSent,
+                                BytesReceived = connection.BytesReceived
                             };
                         }
                     }
