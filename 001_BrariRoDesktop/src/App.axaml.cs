@@ -142,13 +142,11 @@ public sealed class App : Application
             // Silently fallback if icon is missing
         }
 
-        var trayIcon = new TrayIcon
+        return new TrayIcon
         {
             Icon = icon,
             ToolTipText = "BrariRo",
             Menu = menu
         };
-
-        return trayIcon;
     }
 }

@@ -120,7 +120,7 @@ namespace BrariRo.Desktop.Services
                 string raw = await stdoutTask;
                 // Standard error is drained only to keep the child process from blocking and is
                 // not otherwise used.
-                string stderr = await stderrTask;
+                await stderrTask;
 
                 if (string.IsNullOrWhiteSpace(raw)) return null;
 

@@ -155,7 +155,6 @@ public static class ReportExporterService
         var volumeText = historicalData != null ? $"{UnitFormatService.FormatBytes(historicalData.TotalInBytes)} Down / {UnitFormatService.FormatBytes(historicalData.TotalOutBytes)} Up" : "Real-Time Snapshot";
         var fwMode = rootVm.FirewallIndicatorText ?? "Normal";
         var version = rootVm.AppVersion ?? "v1.3.0";
-        var isConn = rootVm.IsConnected;
 
         string bgColor, cardColor, textColor, mutedColor, accentColor, borderColor, tableHeaderColor, greenColor, redColor, orangeColor, blueColor;
 

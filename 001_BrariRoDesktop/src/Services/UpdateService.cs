@@ -134,8 +134,7 @@ public sealed partial class UpdateService : ObservableObject
             {
                 try
                 {
-                    var path = await DownloadAsync(url, sha256, size, progress);
-                    _installerPath = path;
+                    _installerPath = await DownloadAsync(url, sha256, size, progress);
                     UpdateStatus = $"Update {info.NewVersion} verified and ready to install";
                     IsInstallerReady = true;
                     return true;

@@ -58,11 +58,9 @@ public sealed class ConnectionRowViewModel : ObservableObject
     public void ApplySnapshot(ConnectionSnapshot c)
     {
         LocalAddress = c.LocalAddress;
-        // The cast keeps only the low 16 bits, so a port outside 0–65535 wraps instead of failing;
-        // for example 65536 becomes 0.
-        LocalPort = (ushort)c.LocalPort;
+        LocalPort = c.LocalPort;
         RemoteAddress = c.RemoteAddress;
-        RemotePort = (ushort)c.RemotePort;
+        RemotePort = c.RemotePort;
         State = c.State;
         Pid = c.Pid;
         ProcessName = c.ProcessName;

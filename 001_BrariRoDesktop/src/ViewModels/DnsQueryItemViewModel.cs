@@ -55,8 +55,7 @@ public sealed partial class DnsQueryItemViewModel : ObservableObject
     {
         get
         {
-            var list = Raw.Flags.Select(FormatFlag);
-            return string.Join(", ", list);
+            return string.Join(", ", Raw.Flags.Select(FormatFlag));
         }
     }
 

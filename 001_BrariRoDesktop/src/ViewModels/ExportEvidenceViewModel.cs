@@ -47,8 +47,7 @@ public sealed partial class ExportEvidenceViewModel : ObservableObject
 
         try
         {
-            var endUtc = DateTimeOffset.UtcNow;
-            long nowMs = endUtc.ToUnixTimeMilliseconds();
+            long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
             // Window length in milliseconds; any label not listed, including "Last 1 Hour", falls
             // back to one hour. For "Last 6 Hours" this is 21,600,000, so startMs is nowMs minus

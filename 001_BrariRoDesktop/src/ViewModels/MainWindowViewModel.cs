@@ -594,8 +594,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     {
         try
         {
-            var url = "https://helpdesk.example/kb";
-            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = "https://helpdesk.example/kb", UseShellExecute = true });
         }
         catch { /* ignore */ }
     }

@@ -109,7 +109,6 @@ public sealed partial class ProcessExitItemViewModel : ObservableObject
         Action<ProcessExitItemViewModel>? onExport = null)
     {
         var exitDt = DateTimeOffset.FromUnixTimeMilliseconds(proto.ExitTimestampUtcMs).LocalDateTime;
-        var unitService = UnitFormatService.Instance;
 
         string lifetimeText;
         // Under one second shows raw milliseconds, e.g. 850 gives "850ms".

@@ -123,8 +123,7 @@ public sealed partial class TrayFlyoutViewModel : ObservableObject
             // bound list keeps its row objects instead of being rebuilt on every refresh.
             if (i < TopProcesses.Count)
             {
-                var cell = TopProcesses[i];
-                cell.Apply(name, down, up, total, bytes);
+                TopProcesses[i].Apply(name, down, up, total, bytes);
             }
             else
             {

@@ -30,8 +30,7 @@ public partial class ThemeManagerWindow : Window
 
         try
         {
-            var storageProvider = StorageProvider;
-            var files = await storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Select BrariRo Theme JSON",
                 AllowMultiple = false,

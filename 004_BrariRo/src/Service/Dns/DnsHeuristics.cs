@@ -136,8 +136,7 @@ public sealed class DnsHeuristics
         {
             // Failed lookups are counted per process, across all names; resolver-side lookups all
             // share the "System Resolver" key.
-            var key = processName;
-            var queue = _nxdomainTimestamps.GetOrAdd(key, _ => new ConcurrentQueue<long>());
+            var queue = _nxdomainTimestamps.GetOrAdd(processName, _ => new ConcurrentQueue<long>());
             queue.Enqueue(now);
             PruneQueue(queue, now - 60000);
 
@@ -174,8 +173,7 @@ public sealed class DnsHeuristics
             }
         }
 
-        string finalReason = string.Join("; ", reasons);
-        return (flags, finalReason, maxEntropy);
+        return (flags, string.Join("; ", reasons), maxEntropy);
     }
 
     /// <summary>

@@ -124,8 +124,7 @@ namespace BrariRo.Service.Dns
             {
                 try
                 {
-                    var procName = _processResolver.Resolve((uint)eventPid).Item1;
-                    resolvedName = procName;
+                    resolvedName = _processResolver.Resolve((uint)eventPid).ProcessName;
                 }
                 catch { }
             }
