@@ -53,17 +53,17 @@ public static class Forum
         {
             var key = request.Headers["XF-Api-Key"].ToString();
             if (key.Length == 0)
-                return Error(400, "no_api_key_in_request", "No API key was included in the request.");
+                return Error(StatusCodes.Status400BadRequest, "no_api_key_in_request", "No API key was included in the request.");
             if (!usersByKey.TryGetValue(key, out var user))
-                return Error(401, "api_key_not_found", "The API key in the request was not found.");
+                return Error(StatusCodes.Status401Unauthorized, "api_key_not_found", "The API key in the request was not found.");
             if (request.Headers["XF-Api-User"].ToString() is { Length: > 0 } asUser && asUser != user.Id.ToString())
-                return Error(403, "do_not_have_permission", "This key may only post as its own user.");
+                return Error(StatusCodes.Status403Forbidden, "do_not_have_permission", "This key may only post as its own user.");
 
             var form = request.HasFormContentType ? await request.ReadFormAsync() : FormCollection.Empty;
             var title = form["title"].ToString();
             var message = form["message"].ToString();
             if (!int.TryParse(form["node_id"], out var nodeId) || string.IsNullOrWhiteSpace(title) || string.IsNullOrWhiteSpace(message))
-                return Error(400, "required_input_missing", "node_id, title and message are required.");
+                return Error(StatusCodes.Status400BadRequest, "required_input_missing", "node_id, title and message are required.");
 
             var thread = new Thread(Interlocked.Increment(ref lastThreadId), nodeId, title, message, user, DateTime.UtcNow);
             threads[thread.Id] = thread;

@@ -19,11 +19,11 @@ public static class Helpdesk
         app.MapPost("/api/conversations", async (HttpRequest request) =>
         {
             if (string.IsNullOrWhiteSpace(request.Headers["X-FreeScout-API-Key"]))
-                return Results.Json(new { message = "The API key is missing." }, statusCode: 401);
+                return Results.Json(new { message = "The API key is missing." }, statusCode: StatusCodes.Status401Unauthorized);
 
             JsonElement body;
             try { body = (await JsonDocument.ParseAsync(request.Body)).RootElement; }
-            catch (JsonException) { return Results.Json(new { message = "The request body is not JSON." }, statusCode: 400); }
+            catch (JsonException) { return Results.Json(new { message = "The request body is not JSON." }, statusCode: StatusCodes.Status400BadRequest); }
 
             string? Text(JsonElement e, string name) =>
                 e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
@@ -34,13 +34,13 @@ public static class Helpdesk
             var subject = Text(body, "subject");
             var email = Text(customer, "email");
             if (string.IsNullOrWhiteSpace(subject) || string.IsNullOrWhiteSpace(email) || texts.Length == 0)
-                return Results.Json(new { message = "A conversation needs a subject, a customer email and a thread with text." }, statusCode: 400);
+                return Results.Json(new { message = "A conversation needs a subject, a customer email and a thread with text." }, statusCode: StatusCodes.Status400BadRequest);
 
             int number = Interlocked.Increment(ref lastNumber);
             var conversation = new Conversation(number, subject!, Text(customer, "firstName") ?? "", email!, texts!, DateTime.UtcNow);
             conversations[number] = conversation;
             return Results.Json(new { id = number, number, subject, createdAt = conversation.CreatedAt },
-                statusCode: 201);
+                statusCode: StatusCodes.Status201Created);
         });
 
         app.MapGet("/conversation/{number:int}", (int number) =>

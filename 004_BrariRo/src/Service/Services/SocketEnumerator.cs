@@ -78,7 +78,7 @@ public sealed class SocketEnumerator : BackgroundService
             {
                 int result = IpHlpApi.GetExtendedTcpTable(buf, ref sz, true, IpHlpApi.AF_INET,
                     TcpTableClass.TCP_TABLE_OWNER_PID_ALL, 0);
-                if (result != 0) { Log($"GetExtendedTcpTable failed — using fallback {96}"); return 96; }
+                if (result != IpHlpApi.NO_ERROR) { Log($"GetExtendedTcpTable failed — using fallback {96}"); return 96; }
 
                 int count = Marshal.ReadInt32(buf);
                 int rowSize = Marshal.SizeOf<MIB_TCPROW_OWNER_PID>();
@@ -98,7 +98,7 @@ public sealed class SocketEnumerator : BackgroundService
                     var r = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(rowPtr);
                     // Only the client side of the loopback pair has this local port. Requiring
                     // state 5 excludes any row that has not finished the handshake.
-                    if (r.LocalPort == localPortNbo && r.State == 5 /* Established */)
+                    if (r.LocalPort == localPortNbo && (TcpState)r.State == TcpState.ESTABLISHED)
                     {
                         row = r;
                         break;
@@ -142,7 +142,7 @@ public sealed class SocketEnumerator : BackgroundService
                         uint err = IpHlpApi.GetPerTcpConnectionEStats(ref rawRow,
                             TCP_ESTATS_TYPE.TcpConnectionEstatsData,
                             IntPtr.Zero, 0, 0, IntPtr.Zero, 0, 0, rodBuf, 0, (uint)candidate);
-                        if (err == 0)
+                        if (err == IpHlpApi.ERROR_SUCCESS)
                         {
                             Log($"ROD buffer probe: size {candidate} succeeded (tested {string.Join(", ", RodCandidates)})");
                             return candidate;
@@ -258,7 +258,7 @@ public sealed class SocketEnumerator : BackgroundService
 
                 // The table can grow between the sizing call and this call. A nonzero result then
                 // just yields no IPv4 rows this time, and the next poll retries.
-                if (result == 0)
+                if (result == IpHlpApi.NO_ERROR)
                 {
                     int numEntries = Marshal.ReadInt32(buffer);
                     int rowSize = Marshal.SizeOf<MIB_TCPROW_OWNER_PID>();
@@ -268,7 +268,7 @@ public sealed class SocketEnumerator : BackgroundService
                     for (int i = 0; i < numEntries; i++)
                     {
                         var r = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(IntPtr.Add(buffer, 4 + i * rowSize));
-                        if (((TcpState)r.State).ToString() == "LISTENING")
+                        if ((TcpState)r.State == TcpState.LISTENING)
                             listeningPorts.Add(NativeHelpers.ConvertPort(r.LocalPort));
                     }
 
@@ -288,11 +288,11 @@ public sealed class SocketEnumerator : BackgroundService
                         var (processName, processPath) = _processResolver.Resolve(row.OwningPid);
 
                         // Track handshake timing via TCP state transitions
-                        if (row.State == 3 /* SynSent */ || row.State == 4 /* SynReceived */)
+                        if ((TcpState)row.State is TcpState.SYN_SENT or TcpState.SYN_RECEIVED)
                         {
                             _handshakeTracker?.RecordTcpConnect(row.OwningPid, remoteAddr, remotePort);
                         }
-                        else if (row.State == 5 /* Established */)
+                        else if ((TcpState)row.State == TcpState.ESTABLISHED)
                         {
                             _handshakeTracker?.RecordFirstData(row.OwningPid, remoteAddr, remotePort);
                         }
@@ -302,7 +302,7 @@ public sealed class SocketEnumerator : BackgroundService
                         long bytesReceived = 0;
                         // Only ESTABLISHED rows read byte counters. All other rows report 0 sent
                         // and 0 received.
-                        if (row.State == 5 /* Established */)
+                        if ((TcpState)row.State == TcpState.ESTABLISHED)
                         {
                             TryGetEStats(row, out bytesSent, out bytesReceived);
                         }
@@ -346,7 +346,7 @@ public sealed class SocketEnumerator : BackgroundService
                 result = IpHlpApi.GetExtendedTcpTable(buffer, ref bufferSize, true,
                     IpHlpApi.AF_INET6, TcpTableClass.TCP_TABLE_OWNER_PID_ALL, 0);
 
-                if (result == 0)
+                if (result == IpHlpApi.NO_ERROR)
                 {
                     int numEntries = Marshal.ReadInt32(buffer);
                     int rowSize = Marshal.SizeOf<MIB_TCP6ROW_OWNER_PID>();
@@ -356,7 +356,7 @@ public sealed class SocketEnumerator : BackgroundService
                     for (int i = 0; i < numEntries; i++)
                     {
                         var r = Marshal.PtrToStructure<MIB_TCP6ROW_OWNER_PID>(IntPtr.Add(buffer, 4 + i * rowSize));
-                        if (((TcpState)r.State).ToString() == "LISTENING")
+                        if ((TcpState)r.State == TcpState.LISTENING)
                             listeningPorts.Add(NativeHelpers.ConvertPort(r.LocalPort));
                     }
 
@@ -373,11 +373,11 @@ public sealed class SocketEnumerator : BackgroundService
 
                         var (processName, processPath) = _processResolver.Resolve(row.OwningPid);
 
-                        if (row.State == 3 || row.State == 4)
+                        if ((TcpState)row.State is TcpState.SYN_SENT or TcpState.SYN_RECEIVED)
                         {
                             _handshakeTracker?.RecordTcpConnect(row.OwningPid, remoteAddr, remotePort);
                         }
-                        else if (row.State == 5)
+                        else if ((TcpState)row.State == TcpState.ESTABLISHED)
                         {
                             _handshakeTracker?.RecordFirstData(row.OwningPid, remoteAddr, remotePort);
                         }
@@ -467,7 +467,7 @@ public sealed class SocketEnumerator : BackgroundService
                     0,
                     (uint)Marshal.SizeOf<TCP_ESTATS_DATA_RW_v0>(),
                     0);
-                if (err != 0)
+                if (err != IpHlpApi.ERROR_SUCCESS)
                 {
                     Interlocked.Increment(ref _diagSetFails);
                     return false;
@@ -493,7 +493,7 @@ public sealed class SocketEnumerator : BackgroundService
                 IntPtr.Zero, 0, 0,
                 rodBuffer, 0, (uint)ROD_BUFFER_SIZE);
 
-            if (error != 0)
+            if (error != IpHlpApi.ERROR_SUCCESS)
             {
                 Interlocked.Increment(ref _diagGetFails);
                 return false;
@@ -543,7 +543,7 @@ public sealed class SocketEnumerator : BackgroundService
                 result = IpHlpApi.GetExtendedUdpTable(buffer, ref bufferSize, true,
                     IpHlpApi.AF_INET, UdpTableClass.UDP_TABLE_OWNER_PID, 0);
 
-                if (result == 0)
+                if (result == IpHlpApi.NO_ERROR)
                 {
                     int numEntries = Marshal.ReadInt32(buffer);
                     int rowSize = Marshal.SizeOf<MIB_UDPROW_OWNER_PID>();
@@ -592,7 +592,7 @@ public sealed class SocketEnumerator : BackgroundService
                 result = IpHlpApi.GetExtendedUdpTable(buffer, ref bufferSize, true,
                     IpHlpApi.AF_INET6, UdpTableClass.UDP_TABLE_OWNER_PID, 0);
 
-                if (result == 0)
+                if (result == IpHlpApi.NO_ERROR)
                 {
                     int numEntries = Marshal.ReadInt32(buffer);
                     int rowSize = Marshal.SizeOf<MIB_UDP6ROW_OWNER_PID>();
