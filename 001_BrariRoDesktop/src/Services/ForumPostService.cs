@@ -36,7 +36,7 @@ public static class ForumPostService
     /// </summary>
     /// <param name="report">The diagnostic report to post.</param>
     /// <param name="userDescription">Optional user description/context.</param>
-    /// <param name="bearerToken">XenForo API bearer token (from LicenseActivationCache).</param>
+    /// <param name="bearerToken">XenForo API bearer token (from AccountService).</param>
     /// <param name="forumUserId">Forum user ID from login.</param>
     /// <returns>Thread URL on success, null otherwise.</returns>
     public static async Task<string?> PostThreadAsync(

@@ -183,7 +183,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 4, 0)
         };
         Grid.SetColumn(themeButton, 2);
-        // The toggle uses a Click handler instead of a command binding. The View menu item at 278
+        // The toggle uses a Click handler instead of a command binding. The View menu's Toggle item
         // shares the same handler, so both paths behave alike.
         themeButton.Click += OnThemeToggleClicked;
         ToolTip.SetTip(themeButton, "Toggle light / dark theme");

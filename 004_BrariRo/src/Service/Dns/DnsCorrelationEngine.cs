@@ -52,7 +52,7 @@ public sealed class DnsCorrelationEngine : BackgroundService
         long timestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var answerIpsList = answerIps?.ToList() ?? [];
 
-        // Direct PID correlation (from DnsQueryWatcher provider context)
+        // Direct PID correlation (the process id of the DNS-Client ETW event, from DnsMonitor)
         if (directPid > 4 && !string.IsNullOrWhiteSpace(directProcessName) &&
             !directProcessName.Equals("svchost.exe", StringComparison.OrdinalIgnoreCase) &&
             !directProcessName.Equals("svchost", StringComparison.OrdinalIgnoreCase))
