@@ -248,8 +248,10 @@ public class GrpcCallTests(ServiceFixture service)
         Get<DataBudgetEngine>().TrackProcessTransfer("fetcher", "/opt/tools/fetcher", 1500);
         Assert.True(await alerts.ResponseStream.MoveNext(cts.Token));
         Assert.Equal((BudgetAlert.Types.Kind.Exceeded, "/opt/tools/fetcher", 1500ul), (alerts.ResponseStream.Current.Kind, alerts.ResponseStream.Current.BinaryPath, alerts.ResponseStream.Current.ConsumedBytes));
-        // The block: outbound traffic of the binary is stopped through the firewall.
-        await Eventually(() => NetshRules().Contains("/opt/tools/fetcher"));
+        // The block: outbound traffic of the binary is stopped through the firewall. The service
+        // records the rule after its last netsh call, and only a recorded rule can be removed.
+        await Eventually(() => NetshRules().Contains("/opt/tools/fetcher") &&
+            Get<ProcessFirewallService>().GetRules().Any(r => r.ProcessPath == "/opt/tools/fetcher"));
 
         var removed = await Client.RemoveDataBudgetAsync(new RemoveBudgetRequest { RuleId = rule.RuleId });
         Assert.True(removed.Success);
