@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using BrariRo.Grpc;
 using BrariRo.Service.Dns;
@@ -55,6 +56,52 @@ public class GrpcCallTests(ServiceFixture service)
     }
 
     [Fact]
+    public async Task DesktopClientStreams_EndTheirServerCallsWhenLeftEarly_AndReconnectTheirDisposedChannel()
+    {
+        var config = Directory.CreateDirectory(Path.Combine(service.TempDir, "config", "BrariRo")).FullName;
+        File.WriteAllText(Path.Combine(config, "settings.json"), $$"""{"service_grpc_url":"http://localhost:{{service.GrpcPort}}"}""");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(config));
+        // The server's request activities, open until each call ends.
+        var open = new ConcurrentDictionary<Activity, bool>();
+        using var listener = new ActivityListener
+        {
+            ShouldListenTo = source => source.Name == "Microsoft.AspNetCore",
+            Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
+            ActivityStarted = a => open[a] = true,
+            ActivityStopped = a => open.TryRemove(a, out _)
+        };
+        ActivitySource.AddActivityListener(listener);
+        bool Open(string method) => open.Keys.Any(a => a.DisplayName.Contains(method) || a.TagObjects.Any(t => $"{t.Value}".Contains(method)));
+
+        using var client = new Desktop.Services.GrpcTelemetryClient();
+        await foreach (var _ in client.StreamTelemetryAsync())
+        {
+            Assert.True(Open("SubscribeTelemetry"));
+            break;
+        }
+        await Eventually(() => !Open("SubscribeTelemetry"));
+
+        var alerts = client.StreamBudgetAlertsAsync().GetAsyncEnumerator();
+        var first = alerts.MoveNextAsync().AsTask();
+        // Sent until the server's subscription passes one on.
+        await Eventually(() => { Get<DataBudgetEngine>().BroadcastAlert(new BudgetAlert { BinaryPath = "/opt/tools/any" }); return first.IsCompleted; });
+        Assert.True(await first);
+        Assert.True(Open("StreamBudgetAlerts"));
+        await alerts.DisposeAsync();
+        await Eventually(() => !Open("StreamBudgetAlerts"));
+
+        // The shared channel disposed under a running stream, as a failing stream loop does: the
+        // stream reconnects after its pause instead of ending.
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        var telemetry = client.StreamTelemetryAsync(cts.Token).GetAsyncEnumerator();
+        Assert.True(await telemetry.MoveNextAsync());
+        client.Dispose();
+        var watch = Stopwatch.StartNew();
+        while (watch.Elapsed < TimeSpan.FromSeconds(4)) Assert.True(await telemetry.MoveNextAsync());
+        await telemetry.DisposeAsync();
+    }
+
+    [Fact]
     public async Task IpInfo_DescribesALoopbackAddress()
     {
         var info = await Client.GetIpInfoAsync(new IpInfoRequest { Ip = "127.0.0.1" });
@@ -103,11 +150,15 @@ public class GrpcCallTests(ServiceFixture service)
         var listed = Assert.Single((await Client.GetFirewallRulesAsync(new Empty())).Rules, r => r.Id == rule.Id);
         Assert.Equal((AppFirewallModeProto.OutgoingOnly, RuleScopeProto.UntilRestart), (listed.Mode, listed.Scope));
 
-        // A protected system process is refused and nothing reaches the firewall.
-        var (protectedOk, reason) = await firewall.SetRuleAsync(new ProcessFirewallRule { ProcessName = "svchost.exe", ProcessPath = "/x/svchost.exe", Mode = AppFirewallMode.DisableAll });
+        // A protected system process is refused and nothing reaches the firewall. A program named
+        // like one outside the Windows folder is not protected.
+        var (protectedOk, reason) = await firewall.SetRuleAsync(new ProcessFirewallRule { ProcessName = "svchost.exe", Mode = AppFirewallMode.DisableAll });
         Assert.False(protectedOk);
         Assert.Contains("svchost", reason);
-        Assert.DoesNotContain("/x/svchost.exe", NetshRules());
+        Assert.DoesNotContain("svchost", NetshRules());
+        Assert.True((await firewall.SetRuleAsync(new ProcessFirewallRule { ProcessName = "svchost.exe", ProcessPath = "/x/svchost.exe", Mode = AppFirewallMode.DisableAll })).Success);
+        Assert.Contains("/x/svchost.exe", NetshRules());
+        await firewall.DeleteRuleAsync("", "svchost.exe", "/x/svchost.exe");
 
         await firewall.DeleteRuleAsync("", "wget", "/usr/bin/wget");
         Assert.DoesNotContain(firewall.GetRules(), r => r.Id == rule.Id);
@@ -197,16 +248,19 @@ public class GrpcCallTests(ServiceFixture service)
     {
         var cache = Get<StateCache>();
         using var child = Process.Start("sleep", "30");
+        using var system = Process.Start("sleep", "30"); // seen as a system process whose path could not be read
         cache.ReplaceConnections([new ConnectionSnapshot
         {
             Protocol = "TCP", State = "ESTABLISHED", Pid = (uint)child.Id, ProcessName = "sleep", ProcessPath = "/usr/bin/sleep",
             RemoteAddress = "203.0.113.7", RemotePort = 443, BytesSent = 10, BytesReceived = 20
-        }]);
+        }, new ConnectionSnapshot { Protocol = "TCP", State = "ESTABLISHED", Pid = (uint)system.Id, ProcessName = "lsass.exe", RemoteAddress = "203.0.113.8" }]);
         cache.ReplaceConnections([]); // still running without connections: not an exit
         Assert.DoesNotContain((await Client.GetRecentExitsAsync(new RecentExitsRequest { Limit = 50 })).Exits, e => e.ProcessId == child.Id);
 
         child.Kill();
         child.WaitForExit();
+        system.Kill();
+        system.WaitForExit();
         cache.ReplaceConnections([]);
 
         var exits = await Client.GetRecentExitsAsync(new RecentExitsRequest { Limit = 50, FilterSearch = "sleep" });
@@ -215,6 +269,7 @@ public class GrpcCallTests(ServiceFixture service)
         Assert.Equal("sleep 30", exit.CommandLine);
         Assert.Equal("203.0.113.7", exit.LastDestinations.Single());
         Assert.True(cache.GetSnapshot().LastProcessExitUtcMs >= exit.ExitTimestampUtcMs);
+        Assert.False(Assert.Single((await Client.GetRecentExitsAsync(new RecentExitsRequest { Limit = 50 })).Exits, e => e.ProcessId == system.Id).IsSystem32Masquerading);
     }
 
     [Fact]
@@ -258,6 +313,17 @@ public class GrpcCallTests(ServiceFixture service)
         Assert.DoesNotContain((await Client.GetDataBudgetsAsync(new Empty())).Budgets, b => b.RuleId == rule.RuleId);
         await Eventually(() => !NetshRules().Contains("/opt/tools/fetcher"));
         Assert.False((await Client.RemoveDataBudgetAsync(new RemoveBudgetRequest { RuleId = rule.RuleId })).Success);
+
+        // Allow once lifts the block, and later transfers over the allowance do not block again.
+        var engine = Get<DataBudgetEngine>();
+        var again = engine.ApplyBudget(new DataBudgetRule { BinaryPath = "/opt/tools/fetcher", ByteAllowance = 1000 }).Rule!;
+        engine.TrackProcessTransfer("fetcher", "/opt/tools/fetcher", 1500);
+        await Eventually(() => Get<ProcessFirewallService>().GetRules().Any(r => r.ProcessPath == "/opt/tools/fetcher"));
+        Assert.True(engine.OverrideAllowOnce(again.RuleId).Success);
+        await Eventually(() => !NetshRules().Contains("/opt/tools/fetcher"));
+        engine.TrackProcessTransfer("fetcher", "/opt/tools/fetcher", 500);
+        Assert.False(engine.GetAllBudgets().Single(b => b.RuleId == again.RuleId).CurrentlyBlocked);
+        engine.RemoveBudget(again.RuleId, null);
     }
 
     [Fact]
@@ -274,6 +340,9 @@ public class GrpcCallTests(ServiceFixture service)
             Assert.True(on.Success);
             Assert.True((await Client.GetTravelProfilesAsync(new Empty())).Profiles.Single(p => p.ProfileId == saved.ProfileId).IsActive);
             Assert.Contains("program:                              /usr/bin/sleep", NetshRules());
+            // A second activation that allows sleep keeps the first one's block, and restore lifts both.
+            var home = await Client.SaveTravelProfileAsync(new TravelProfile { DisplayName = "Home", AllowlistedPaths = { "dotnet", "testhost", "sleep" } });
+            Assert.True((await Client.SetTravelProfileActiveAsync(new SetTravelProfileActiveRequest { ProfileId = home.ProfileId, IsActive = true })).Success);
 
             var off = await Client.SetTravelProfileActiveAsync(new SetTravelProfileActiveRequest { ProfileId = saved.ProfileId, IsActive = false });
             Assert.True(off.Success);

@@ -51,11 +51,17 @@ public sealed class GrpcTelemetryClient : IDisposable
 
         // The producer is started without awaiting it; it owns the writer and always completes it
         // in its finally block, which ends the ReadAllAsync loop below. Faults inside it never
-        // reach the caller, which only sees the stream stop.
-        _ = ProduceTelemetryAsync(channel.Writer, ct);
+        // reach the caller, which only sees the stream stop. A consumer that leaves the loop
+        // early stops it too.
+        using var producerCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _ = ProduceTelemetryAsync(channel.Writer, producerCts.Token);
 
-        await foreach (var item in channel.Reader.ReadAllAsync(ct))
-            yield return item;
+        try
+        {
+            await foreach (var item in channel.Reader.ReadAllAsync(ct))
+                yield return item;
+        }
+        finally { producerCts.Cancel(); }
     }
 
     /// <summary>
@@ -77,10 +83,11 @@ public sealed class GrpcTelemetryClient : IDisposable
                     await foreach (var proto in call.ResponseStream.ReadAllAsync(ct))
                         await writer.WriteAsync(MapFromProto(proto), ct);
                 }
-                catch (global::Grpc.Core.RpcException ex) when (ex.StatusCode == global::Grpc.Core.StatusCode.Cancelled || ct.IsCancellationRequested)
+                catch (global::Grpc.Core.RpcException) when (ct.IsCancellationRequested)
                 {
-                    // A Cancelled status, or any RpcException raised after the token fired, is
-                    // treated as shutdown rather than as a fault to retry.
+                    // Any RpcException raised after the token fired is treated as shutdown rather
+                    // than as a fault to retry. A Cancelled status without it (the shared channel
+                    // disposed under the call) is retried below.
                     return;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -432,33 +439,39 @@ public sealed class GrpcTelemetryClient : IDisposable
 
         // Same reconnect pattern as the telemetry stream, run through Task.Run. Breaking out of
         // the loop, rather than returning, still reaches TryComplete, which ends the reader loop
-        // below.
+        // below. A consumer that leaves the reader loop early cancels the pass.
+        using var producerCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var producerCt = producerCts.Token;
         _ = Task.Run(async () =>
         {
-            while (!ct.IsCancellationRequested)
+            while (!producerCt.IsCancellationRequested)
             {
                 try
                 {
                     EnsureConnected();
-                    using var call = _client!.StreamBudgetAlerts(new Empty(), cancellationToken: ct);
-                    await foreach (var alert in call.ResponseStream.ReadAllAsync(ct))
-                        await channel.Writer.WriteAsync(alert, ct);
+                    using var call = _client!.StreamBudgetAlerts(new Empty(), cancellationToken: producerCt);
+                    await foreach (var alert in call.ResponseStream.ReadAllAsync(producerCt))
+                        await channel.Writer.WriteAsync(alert, producerCt);
                 }
-                catch (global::Grpc.Core.RpcException ex) when (ex.StatusCode == global::Grpc.Core.StatusCode.Cancelled || ct.IsCancellationRequested) { break; }
-                catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+                catch (global::Grpc.Core.RpcException) when (producerCt.IsCancellationRequested) { break; }
+                catch (OperationCanceledException) when (producerCt.IsCancellationRequested) { break; }
                 catch (Exception) { ResetChannel(); }
                 // This delay runs after every pass, with no cancellation check before it; a
                 // cancelled token throws here and ends the loop.
-                try { await Task.Delay(TimeSpan.FromSeconds(2), ct); }
+                try { await Task.Delay(TimeSpan.FromSeconds(2), producerCt); }
                 catch (OperationCanceledException) { break; }
             }
             // TryComplete is not in a finally, so an exception thrown outside the inner try would
             // leave the reader waiting until its own token is cancelled.
             channel.Writer.TryComplete();
-        }, ct);
+        }, producerCt);
 
-        await foreach (var alert in channel.Reader.ReadAllAsync(ct))
-            yield return alert;
+        try
+        {
+            await foreach (var alert in channel.Reader.ReadAllAsync(ct))
+                yield return alert;
+        }
+        finally { producerCts.Cancel(); }
     }
 
     // ── Process DNS Log ──

@@ -72,11 +72,17 @@ public sealed class EvidenceKeyManager
 
                 if (File.Exists(_privateKeyPath))
                 {
-                    var encryptedBytes = File.ReadAllBytes(_privateKeyPath);
-                    var storedKeyBytes = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine) : encryptedBytes;
+                    var storedKeyBytes = Array.Empty<byte>();
+                    try
+                    {
+                        var encryptedBytes = File.ReadAllBytes(_privateKeyPath);
+                        storedKeyBytes = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine) : encryptedBytes;
+                    }
+                    catch (Exception) { }
                     
                     // The stored blob is the 32-byte public key followed by the 32-byte private
-                    // key; any other length falls through and a new pair replaces the file.
+                    // key; any other length, or a file that cannot be read or unprotected, falls
+                    // through and a new pair replaces the file.
                     if (storedKeyBytes.Length == 64)
                     {
                         _publicKey = new byte[32];

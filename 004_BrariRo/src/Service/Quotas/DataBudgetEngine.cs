@@ -26,6 +26,8 @@ public sealed class DataBudgetEngine
     // TrackProcessTransfer returns after one lock+HashSet probe when the process name
     // is not in this set.
     private readonly HashSet<string> _activeBudgetKeys = new(StringComparer.OrdinalIgnoreCase);
+    // Rule ids granted an allow-once override: not blocked again until the service restarts.
+    private readonly HashSet<string> _allowedOnce = new();
     private readonly object _budgetLock = new();
 
     // Alert streaming subscribers
@@ -197,7 +199,7 @@ public sealed class DataBudgetEngine
             // keep adding bytes but skip the block because CurrentlyBlocked is already set.
             matchedBudget.ConsumedBytes += bytesTransferred;
 
-            if (matchedBudget.ConsumedBytes >= matchedBudget.ByteAllowance && !matchedBudget.CurrentlyBlocked)
+            if (matchedBudget.ConsumedBytes >= matchedBudget.ByteAllowance && !matchedBudget.CurrentlyBlocked && !_allowedOnce.Contains(matchedBudget.RuleId))
             {
                 // Budget exhausted -> enforce WFP block automatically
                 matchedBudget.CurrentlyBlocked = true;
@@ -434,8 +436,8 @@ public sealed class DataBudgetEngine
     }
 
     /// <summary>
-    /// Clears the block without touching consumption. Because the flag is now false, the next
-    /// tracked transfer re-blocks the binary while consumed bytes remain at or above the allowance.
+    /// Clears the block without touching consumption. The rule is remembered, so later transfers
+    /// do not re-block the binary until the service restarts.
     /// </summary>
     public (bool Success, string Message) OverrideAllowOnce(string ruleId)
     {
@@ -445,6 +447,7 @@ public sealed class DataBudgetEngine
                 return (false, "Budget rule not found.");
 
             b.CurrentlyBlocked = false;
+            _allowedOnce.Add(ruleId);
             _ = _firewall.DeleteRuleAsync("", Path.GetFileName(b.BinaryPath), b.BinaryPath);
             _store.LogAuditEvent("OVERRIDE_ALLOW_ONCE", b.BinaryPath, "Temporary override applied; unblocked until restart.");
             _store.SaveBudgets(_budgetsById.Values);

@@ -172,16 +172,11 @@ public sealed class MeteredConnectionMonitor : BackgroundService
     }
 
     /// <summary>
-    /// Replaces the tracked list, so names blocked by an earlier activation are forgotten and never
-    /// restored by RestoreProfileAsync.
+    /// Adds to the tracked list, so names blocked by an earlier activation stay tracked and are
+    /// restored by RestoreProfileAsync too.
     /// </summary>
     private async Task EnforceProfileAsync(TravelProfile profile)
     {
-        lock (_stateLock)
-        {
-            _activeBlockedProcesses.Clear();
-        }
-
         var allowlist = new HashSet<string>(profile.AllowlistedPaths, StringComparer.OrdinalIgnoreCase);
         var processes = Process.GetProcesses();
         int blockedCount = 0;

@@ -16,6 +16,8 @@ public static class ProtectedProcesses
         "BrariRo.Service.exe", "BrariRo.Service", "BrariRo.exe", "BrariRo", "LucidDoc.exe", "LucidDoc"
     };
 
+    private static readonly string WindowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+
     /// <summary>
     /// Checks if the specified process/executable is protected from network blocking.
     /// </summary>
@@ -25,7 +27,7 @@ public static class ProtectedProcesses
         // matches by file name alone.
         string name = !string.IsNullOrWhiteSpace(processName) ? Path.GetFileName(processName) : "";
         
-        // The binary path is consulted only when the process name yields nothing usable.
+        // The binary path gives the name only when the process name yields nothing usable.
         if (string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(binaryPath))
         {
             name = Path.GetFileName(binaryPath);
@@ -43,9 +45,18 @@ public static class ProtectedProcesses
         // entry; lookup ignores case.
         if (ProtectedNames.Contains(name) || ProtectedNames.Contains(name + ".exe"))
         {
+            bool isInternal = name.StartsWith("BrariRo", StringComparison.OrdinalIgnoreCase) ||
+                              name.StartsWith("LucidDoc", StringComparison.OrdinalIgnoreCase);
+            // A known path must lie in the folder the named program runs from (BrariRo's own
+            // folder, or the Windows folder); elsewhere the program is only named like it.
+            if (!string.IsNullOrWhiteSpace(binaryPath) && !IsUnder(binaryPath, isInternal ? AppContext.BaseDirectory : WindowsDir))
+            {
+                reason = string.Empty;
+                return false;
+            }
+
             // Detailed architectural or security rationale
-            if (name.StartsWith("BrariRo", StringComparison.OrdinalIgnoreCase) || 
-                name.StartsWith("LucidDoc", StringComparison.OrdinalIgnoreCase))
+            if (isInternal)
             {
                 reason = "BrariRo internal runtime process: blocking would sever local gRPC control plane and diagnostic monitoring.";
                 return true;
@@ -67,4 +78,8 @@ public static class ProtectedProcesses
         reason = string.Empty;
         return false;
     }
+
+    private static bool IsUnder(string path, string folder) =>
+        !string.IsNullOrEmpty(folder) &&
+        Path.GetFullPath(path).StartsWith(Path.TrimEndingDirectorySeparator(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 }

@@ -81,8 +81,8 @@ public static class AuthenticodeVerifier
     {
         if (string.IsNullOrWhiteSpace(binaryPath))
         {
-            // An empty path still yields a verdict: a process claiming a known system name with no
-            // path is reported as masquerading.
+            // An empty path still yields a verdict: with no path to compare, a process claiming a
+            // known system name is not reported as masquerading.
             bool masquerade = DetectMasquerading("", processName);
             return new AuthenticodeResult { Status = "Unknown", SignerName = "", IsSystem32Masquerading = masquerade };
         }
@@ -239,7 +239,8 @@ public static class AuthenticodeVerifier
         if (!isKnown) return false;
 
         // If claim is a known Windows binary but path is location outside standard system folders -> Masquerading
-        if (string.IsNullOrWhiteSpace(binaryPath)) return true;
+        // A path that could not be read (a protected process such as lsass) proves nothing.
+        if (string.IsNullOrWhiteSpace(binaryPath)) return false;
 
         // The WinDir prefix already covers System32 and SysWOW64, so any path under the Windows
         // folder counts as a system location. This is a plain string prefix test with no separator
